@@ -1,0 +1,72 @@
+// Stand-in for UnityEngine.Bounds (Unity engine): the members the game's scripts use, with real maths.
+using System;
+
+namespace UnityEngine
+{
+	public struct Bounds
+	{
+		private Vector3 m_Center;
+		private Vector3 m_Extents;
+
+		public Bounds(Vector3 center, Vector3 size)
+		{
+			m_Center = center;
+			m_Extents = size * 0.5f;
+		}
+
+		public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+		public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
+		public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
+		public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
+		public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+
+		public bool Contains(Vector3 point)
+		{
+			Vector3 lo = min;
+			Vector3 hi = max;
+			return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
+		}
+
+		public void Encapsulate(Vector3 point)
+		{
+			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+		}
+
+		public void Encapsulate(Bounds bounds)
+		{
+			Encapsulate(bounds.center - bounds.extents);
+			Encapsulate(bounds.center + bounds.extents);
+		}
+
+		private void SetMinMax(Vector3 lo, Vector3 hi)
+		{
+			m_Extents = (hi - lo) * 0.5f;
+			m_Center = lo + m_Extents;
+		}
+
+		public static bool operator ==(Bounds lhs, Bounds rhs)
+		{
+			return lhs.center == rhs.center && lhs.extents == rhs.extents;
+		}
+
+		public static bool operator !=(Bounds lhs, Bounds rhs)
+		{
+			return !(lhs == rhs);
+		}
+
+		public override bool Equals(object other)
+		{
+			return other is Bounds b && m_Center.Equals(b.m_Center) && m_Extents.Equals(b.m_Extents);
+		}
+
+		public override int GetHashCode()
+		{
+			return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
+		}
+
+		public override string ToString()
+		{
+			return string.Format("Center: {0}, Extents: {1}", m_Center, m_Extents);
+		}
+	}
+}
