@@ -52,6 +52,7 @@ namespace UnityEngine
 		internal readonly string methodName;
 		internal object waitingOn;
 		internal float resumeTime;
+		internal int yieldFrame;
 		internal bool done;
 
 		internal Coroutine(MonoBehaviour in_owner, IEnumerator in_routine, string in_methodName)

@@ -477,6 +477,7 @@ namespace UnityEngine.Hosting
 					continue;
 				}
 				in_coroutine.waitingOn = yielded;
+				in_coroutine.yieldFrame = Time.frameCount;
 				WaitForSeconds seconds = yielded as WaitForSeconds;
 				if (seconds != null)
 					in_coroutine.resumeTime = Time.time + seconds.seconds;
@@ -511,6 +512,8 @@ namespace UnityEngine.Hosting
 					continue;
 				}
 				if (!in_ready(coroutine.waitingOn))
+					continue;
+				if (coroutine.yieldFrame == Time.frameCount && !(coroutine.waitingOn is WaitForEndOfFrame))
 					continue;
 				if (coroutine.waitingOn is WaitForSeconds && Time.time < coroutine.resumeTime)
 					continue;
