@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -43,6 +44,7 @@ namespace Backend
 			builder.Logging.ClearProviders();
 			builder.WebHost.UseUrls(in_url);
 			builder.Services.Configure<ConsoleLifetimeOptions>(x => x.SuppressStatusMessages = true);
+			builder.Services.Configure<FormOptions>(x => x.ValueLengthLimit = 64 * 1024 * 1024);
 			BackendState state = new BackendState(in_seedUsers);
 			builder.Services.AddSingleton(state);
 			WebApplication app = builder.Build();
