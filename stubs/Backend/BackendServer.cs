@@ -91,8 +91,8 @@ namespace Backend
 			Post(in_app, in_state, "/user/token/", in_state.RegisterDeviceToken);
 			Post(in_app, in_state, "/user/gcm/register/", in_state.RegisterGcmId);
 			Post(in_app, in_state, "/user/gcm/unregister/", in_state.UnregisterGcmId);
-			Post(in_app, in_state, "/push/", Refuse<SimpleRequest>("NotAvailable: the stand-in sends no push notification"));
-			Post(in_app, in_state, "/push/localized/", Refuse<SimpleRequest>("NotAvailable: the stand-in sends no push notification"));
+			Post(in_app, in_state, "/push/", in_state.AcceptPush);
+			Post(in_app, in_state, "/push/localized/", in_state.AcceptPush);
 
 			Post(in_app, in_state, "/user/currency/synchronize/", in_state.SynchronizeCurrency);
 			Post(in_app, in_state, "/user/currency/refresh/", in_state.RefreshCurrency);

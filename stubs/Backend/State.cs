@@ -576,7 +576,28 @@ namespace Backend
 
 		public StatRequest IncrementUserStat(Call in_call)
 		{
-			throw new Refusal(RequestErrorDetails.ServerError_Unknown, "NotAvailable: the stand-in keeps no stat increments");
+			UserStats stats = FindUser(in_call.Int("userId")).stats;
+			StatRequest result = new StatRequest();
+			switch (in_call.Str("statName"))
+			{
+				case "FacebookInvitesSent": result.value = ++stats.fb_inv; break;
+				case "FacebookWallPosts": result.value = ++stats.fb_posts; break;
+				case "SMSInvitesSent": result.value = ++stats.sms; break;
+				case "EmailInvitesSent": result.value = ++stats.email; break;
+				default: throw new Refusal(RequestErrorDetails.ServerError_Unknown, "Unknown stat " + in_call.Str("statName"));
+			}
+			result.success = true;
+			return result;
+		}
+
+		// No device is reached from here: a push is accepted for users that exist, and nothing is sent.
+		public SimpleRequest AcceptPush(Call in_call)
+		{
+			foreach (int userId in in_call.IntList("userIds"))
+				FindUser(userId);
+			SimpleRequest result = new SimpleRequest();
+			result.success = true;
+			return result;
 		}
 
 		public PushedDeviceTokenRequest RegisterDeviceToken(Call in_call)
