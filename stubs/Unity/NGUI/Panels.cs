@@ -1,0 +1,256 @@
+// Stand-in for NGUI's panels and layout (UI plug-in): UIPanel keeps its clipping and alpha, UIGrid lays out its children, UIRoot scales the UI to its height, UIAnchor and UIStretch place and size by the screen or a widget.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class UIPanel : MonoBehaviour
+{
+	public enum Clipping
+	{
+		None,
+		HardClip,
+		AlphaClip,
+		SoftClip
+	}
+
+	public Clipping clipping = Clipping.None;
+	// Centre x, y and size z, w of the clipped area, in the panel's space.
+	public Vector4 clipRange = new Vector4(0f, 0f, 0f, 0f);
+	public Vector2 clipSoftness = new Vector2(40f, 40f);
+	[SerializeField]
+	float mAlpha = 1f;
+
+	public float alpha
+	{
+		get { return mAlpha; }
+		set { mAlpha = Mathf.Clamp01(value); }
+	}
+
+	// Rebuilds the draw calls: nothing is drawn here.
+	public void Refresh()
+	{
+	}
+
+	// The panel above the object; as NGUI does, one is added to the top of the hierarchy when there is none.
+	internal static UIPanel Find(Transform trans)
+	{
+		Transform origin = trans;
+		while (trans != null)
+		{
+			UIPanel found = trans.GetComponent<UIPanel>();
+			if (found != null)
+				return found;
+			if (trans.parent == null)
+				break;
+			trans = trans.parent;
+		}
+		if (trans == null || trans == origin || !trans.gameObject.isLive)
+			return null;
+		return trans.gameObject.AddComponent<UIPanel>();
+	}
+}
+
+// Lays its children out in cells along the arrangement, maxPerLine to a line (0 for one line).
+public class UIGrid : MonoBehaviour
+{
+	public enum Arrangement
+	{
+		Horizontal,
+		Vertical
+	}
+
+	public Arrangement arrangement = Arrangement.Horizontal;
+	public int maxPerLine;
+	public float cellWidth = 200f;
+	public float cellHeight = 200f;
+	public bool repositionNow;
+	public bool sorted;
+	public bool hideInactive = true;
+	// Modified NGUI: the order when sorted (by name when there is none).
+	public System.Comparison<Transform> sortComparison;
+
+	void Start()
+	{
+		Reposition();
+	}
+
+	void Update()
+	{
+		if (repositionNow)
+		{
+			repositionNow = false;
+			Reposition();
+		}
+	}
+
+	public void Reposition()
+	{
+		List<Transform> children = new List<Transform>();
+		foreach (Transform child in transform)
+			children.Add(child);
+		if (sorted)
+			children.Sort(sortComparison ?? SortByName);
+		int x = 0;
+		int y = 0;
+		foreach (Transform child in children)
+		{
+			if (hideInactive && !child.gameObject.activeSelf)
+				continue;
+			float depth = child.localPosition.z;
+			child.localPosition = arrangement == Arrangement.Horizontal ? new Vector3(cellWidth * x, -cellHeight * y, depth) : new Vector3(cellWidth * y, -cellHeight * x, depth);
+			if (++x >= maxPerLine && maxPerLine > 0)
+			{
+				x = 0;
+				++y;
+			}
+		}
+	}
+
+	static int SortByName(Transform a, Transform b)
+	{
+		return string.CompareOrdinal(a.name, b.name);
+	}
+}
+
+// The UI's root: scaled so that one unit is one pixel of a screen activeHeight pixels high (for a UI camera of size 1).
+public class UIRoot : MonoBehaviour
+{
+	public enum Scaling
+	{
+		PixelPerfect,
+		FixedSize,
+		FixedSizeOnMobiles
+	}
+
+	// The game's UI is laid out for a fixed height of 1536 pixels.
+	public Scaling scalingStyle = Scaling.FixedSize;
+	public int manualHeight = 1536;
+	public int minimumHeight = 320;
+	public int maximumHeight = 1536;
+
+	// This player is a desktop one: FixedSizeOnMobiles is pixel perfect here.
+	public int activeHeight
+	{
+		get
+		{
+			if (scalingStyle == Scaling.FixedSize)
+				return manualHeight;
+			return Mathf.Clamp(Screen.height, minimumHeight, maximumHeight);
+		}
+	}
+
+	void Update()
+	{
+		float height = activeHeight;
+		if (height <= 0f)
+			return;
+		float size = 2f / height;
+		Vector3 scale = transform.localScale;
+		if (scale.x != size || scale.y != size || scale.z != size)
+			transform.localScale = new Vector3(size, size, size);
+	}
+
+	// UI units per screen pixel for an object under a root (1 when there is no root).
+	internal static float GetPixelSizeAdjustment(GameObject go)
+	{
+		UIRoot root = NGUITools.FindInParents<UIRoot>(go);
+		if (root == null)
+			return 1f;
+		return (float)root.activeHeight / Mathf.Max(1, Screen.height);
+	}
+}
+
+// Keeps its object on a side of the screen (through the camera that draws its layer) or of a widget.
+public class UIAnchor : MonoBehaviour
+{
+	public enum Side
+	{
+		BottomLeft,
+		Left,
+		TopLeft,
+		Top,
+		TopRight,
+		Right,
+		BottomRight,
+		Bottom,
+		Center
+	}
+
+	public Camera uiCamera;
+	public UIWidget widgetContainer;
+	public Side side = Side.Center;
+	public Vector2 relativeOffset = Vector2.zero;
+
+	void Update()
+	{
+		float h = (side == Side.BottomLeft || side == Side.Left || side == Side.TopLeft) ? 0f : (side == Side.BottomRight || side == Side.Right || side == Side.TopRight) ? 1f : 0.5f;
+		float v = (side == Side.BottomLeft || side == Side.Bottom || side == Side.BottomRight) ? 0f : (side == Side.TopLeft || side == Side.Top || side == Side.TopRight) ? 1f : 0.5f;
+		h += relativeOffset.x;
+		v += relativeOffset.y;
+		Vector3 target;
+		if (widgetContainer != null)
+		{
+			Vector3[] corners = widgetContainer.worldCorners;
+			target = new Vector3(corners[0].x + (corners[2].x - corners[0].x) * h, corners[0].y + (corners[2].y - corners[0].y) * v, transform.position.z);
+		}
+		else
+		{
+			if (uiCamera == null)
+				uiCamera = NGUITools.FindCameraForLayer(gameObject.layer);
+			if (uiCamera == null)
+				return;
+			float depth = uiCamera.WorldToScreenPoint(transform.position).z;
+			target = uiCamera.ScreenToWorldPoint(new Vector3(Screen.width * h, Screen.height * v, depth));
+		}
+		if (transform.position != target)
+			transform.position = target;
+	}
+}
+
+// Scales its object to the screen's size in UI units, or to a widget's size, by the style.
+public class UIStretch : MonoBehaviour
+{
+	public enum Style
+	{
+		None,
+		Horizontal,
+		Vertical,
+		Both,
+		BasedOnHeight
+	}
+
+	public UIWidget widgetContainer;
+	public Style style = Style.None;
+	public Vector2 relativeSize = new Vector2(1f, 1f);
+
+	public void Update()
+	{
+		if (style == Style.None)
+			return;
+		float width;
+		float height;
+		if (widgetContainer != null)
+		{
+			Bounds bounds = NGUIMath.CalculateRelativeWidgetBounds(transform.parent, widgetContainer.transform);
+			width = bounds.size.x;
+			height = bounds.size.y;
+		}
+		else
+		{
+			float adjustment = UIRoot.GetPixelSizeAdjustment(gameObject);
+			width = Screen.width * adjustment;
+			height = Screen.height * adjustment;
+		}
+		Vector3 scale = transform.localScale;
+		if (style == Style.Horizontal || style == Style.Both)
+			scale.x = relativeSize.x * width;
+		if (style == Style.Vertical || style == Style.Both)
+			scale.y = relativeSize.y * height;
+		if (style == Style.BasedOnHeight)
+		{
+			scale.x = relativeSize.x * height;
+			scale.y = relativeSize.y * height;
+		}
+		if (transform.localScale != scale)
+			transform.localScale = scale;
+	}
+}
