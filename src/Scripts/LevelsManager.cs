@@ -48,6 +48,7 @@ public class LevelsManager : MonoBehaviour
 	public List<ObjectiveData> objectives = new List<ObjectiveData>();
 	public Dictionary<string, List<LevelData>> levelsPerChapter = new Dictionary<string, List<LevelData>>();
 	public List<LevelData> levels = new List<LevelData>();
+	public int chapter1Index = 0;
 	
 	private TestVehicleInput vehicle;
 
@@ -266,6 +267,10 @@ public class LevelsManager : MonoBehaviour
 	
 	public void LoadLevel(int in_levelId, bool in_showInterface, Action in_delegate) {
 		StartCoroutine(LoadLevel( levels[in_levelId].levelName, in_showInterface, in_delegate ));
+	}
+
+	public IEnumerator LoadLevel(string in_levelName) {
+		return LoadLevel(in_levelName, true, null);
 	}
 
 	public IEnumerator LoadLevel(string in_levelName, bool in_showInterface, Action in_delegate, bool in_showIntro = true) {

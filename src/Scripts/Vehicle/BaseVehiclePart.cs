@@ -342,6 +342,14 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 		ConnectToParent(in_newParent, 0, 0f, in_newParent.GetPoint(0, false));
 	}
 	
+	public void DisconnectFromParent()
+	{
+		if(parentConnection != null)
+		{
+			DisconnectFromParent(parentConnection.parentPart);
+		}
+	}
+	
 	public virtual void DisconnectFromParent(BaseVehiclePart in_parentToRemove)
 	{
 		if(parentConnection != null && (parentConnection.parentPart == in_parentToRemove || in_parentToRemove == null))
@@ -784,11 +792,11 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 	/// <param name="in_prefix"></param>
     public virtual void ReadPropertiesFromPlayerPrefs(VehicleData in_data, string in_levelName, string in_prefix)
     {
-        int partId = in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_partId", -1);
-        int parentPartId = in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_parentPartId", -1);
-        int parentPointIndex = in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_parentPointIndex", 0);
-		float parentDistanceRatio = in_data.ReadPlayerPrefsFloat(in_levelName, in_prefix + "_parentDistanceRatio", 0f);
-		int parentSide = in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_parentSide", 0);
+        in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_partId", -1);
+        in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_parentPartId", -1);
+        in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_parentPointIndex", 0);
+		in_data.ReadPlayerPrefsFloat(in_levelName, in_prefix + "_parentDistanceRatio", 0f);
+		in_data.ReadPlayerPrefsInt(in_levelName, in_prefix + "_parentSide", 0);
     }
 	
 	public virtual void ReestablishParenting()

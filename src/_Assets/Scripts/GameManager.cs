@@ -2066,6 +2066,34 @@ public class GameManager : MonoBehaviour
 		StartCoroutine(DoSimpleMixpanelEvent(in_eventName, properties));
 	}
 
+	public void TrackSingleAction(string in_actionName, string in_value)
+	{
+		if (!IsMixpanelAllowed())
+		{
+			return;
+		}
+
+		Dictionary<string, object> properties = new Dictionary<string, object>();
+		properties["value"] = in_value;
+		StartCoroutine(DoSimpleMixpanelEvent(in_actionName, properties));
+	}
+
+	public void TryCompletingAchievement(OnlineUserAchievement.AchievementType in_achievement, object in_argument)
+	{
+		if (!IsMixpanelAllowed())
+		{
+			return;
+		}
+
+		Dictionary<string, object> properties = new Dictionary<string, object>();
+		properties["achievement"] = in_achievement.ToString();
+		if (in_argument != null)
+		{
+			properties["argument"] = in_argument;
+		}
+		StartCoroutine(DoSimpleMixpanelEvent("try_completing_achievement", properties));
+	}
+
 	private System.Collections.IEnumerator DoSimpleMixpanelEvent(string in_eventName, 
 
 		Dictionary<string, object> in_properties)

@@ -21,6 +21,15 @@ namespace UnityEngine
 			return Answer<ReturnType>();
 		}
 
+		public void CallStatic(string methodName, params object[] args)
+		{
+		}
+
+		public ReturnType CallStatic<ReturnType>(string methodName, params object[] args)
+		{
+			return Answer<ReturnType>();
+		}
+
 		public FieldType GetStatic<FieldType>(string fieldName)
 		{
 			return Answer<FieldType>();

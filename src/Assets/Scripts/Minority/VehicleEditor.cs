@@ -76,7 +76,7 @@ public class VehicleEditor : MonoBehaviour
 		modeTextures[(int)EditorMode.Move] = moveModeTexture;
 		modeTextures[(int)EditorMode.Erase] = eraseModeTexture;
 
-		SerializeToFile.PlayerPrefs.LoadSection(VehiclePrefSection);
+		Minority.SerializeToFile.PlayerPrefs.LoadSection(VehiclePrefSection);
 	}
 	
 	//Saving:
@@ -218,7 +218,7 @@ public class VehicleEditor : MonoBehaviour
 	public void LoadVehicleForLevel()
 	{
 		string savedValue = "CarScreenshot_" + SavedCarIdentifier();
-		if (SerializeToFile.PlayerPrefs.HasKey(savedValue, VehiclePrefSection))
+		if (Minority.SerializeToFile.PlayerPrefs.HasKey(savedValue, VehiclePrefSection))
 		{
 			LoadCar( SavedCarIdentifier() );
 		}
@@ -237,7 +237,7 @@ public class VehicleEditor : MonoBehaviour
 				do 
 				{
 					string levelToTrySavedValue = "CarScreenshot_" + levelToTry;
-					if( SerializeToFile.PlayerPrefs.HasKey( levelToTrySavedValue, VehiclePrefSection) )
+					if( Minority.SerializeToFile.PlayerPrefs.HasKey( levelToTrySavedValue, VehiclePrefSection) )
 					{
 						LoadCar( levelToTry );
 						carFound = true;
@@ -1258,7 +1258,7 @@ public class VehicleEditor : MonoBehaviour
 		
 		tmpData.WriteToPlayerPrefs( SavedCarIdentifier() );
 
-		SerializeToFile.PlayerPrefs.SetString("CarScreenshot_" + SavedCarIdentifier(), string.Empty, VehiclePrefSection);
+		Minority.SerializeToFile.PlayerPrefs.SetString("CarScreenshot_" + SavedCarIdentifier(), string.Empty, VehiclePrefSection);
 		
 		if( GameManager.Instance.gameType == GameType.Challenge )
 		{

@@ -227,7 +227,7 @@ public class EndOfLevelStoryPanel : BasePanel
 
         // Check if we have all the scores already
         if(GameServer.Instance.IsOnline()
-            && GameManager.Instance.gameType == eGameType.Story
+            && GameManager.Instance.gameType == GameType.Story
             && vehicle.storyScores != null
             && vehicle.storyScores.Count > 0)
         {
@@ -549,7 +549,7 @@ public class EndOfLevelStoryPanel : BasePanel
     {
         GameManager.Instance.SendAutomaticChallenges(levelName);
 
-        if(GameManager.Instance.gameType == eGameType.Story)
+        if(GameManager.Instance.gameType == GameType.Story)
         {
             string title = Localization.instance.Get("Popup_Warning");
             string description = Localization.instance.Get("Popup_ConfirmLostOfCoins_Description");
@@ -669,7 +669,7 @@ public class EndOfLevelStoryPanel : BasePanel
     /// </summary>
     public void OnContinueButton()
     {
-        if(GameManager.Instance.gameType == eGameType.Story && GameManager.Instance.storyLevelStats != null
+        if(GameManager.Instance.gameType == GameType.Story && GameManager.Instance.storyLevelStats != null
             && GameManager.Instance.storyLevelStats.started && !GameManager.Instance.storyLevelStats.ended)
         {
             GameManager.Instance.TrackStoryLevelEnded("First Continue Button");

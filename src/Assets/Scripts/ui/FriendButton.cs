@@ -65,7 +65,7 @@ public class FriendButton : MonoBehaviour
 				facebookFriend = in_facebookFriend;
 				friendButtonMessage.target = in_messageTarget;
 				dragCamera.draggableCamera = in_draggableCamera;
-				if (friendTypeToReplicate == FacebookFriend.FriendType.Player) {
+				if (friendTypeToReplicate == FacebookFriend.FriendType.PlayingFriend) {
 						friendButtonMessage.functionName = "OnChallengeFriendButton";
 						winsLabel.gameObject.SetActive (true);
 						winsLabel.text = string.Format (Localization.instance.Get ("Label_Wins"), in_facebookFriend.wins.ToString ());
@@ -73,7 +73,7 @@ public class FriendButton : MonoBehaviour
 						friendButtonMessage.functionName = "OnInviteFriendButton";
 						winsLabel.gameObject.SetActive (false);
 				}
-				if (friendTypeToReplicate == FacebookFriend.FriendType.Player) {
+				if (friendTypeToReplicate == FacebookFriend.FriendType.PlayingFriend) {
 						actionButtonLabel.text = Localization.instance.Get ("Button_Play");
 				} else {
 						actionButtonLabel.text = Localization.instance.Get ("Button_Invite");

@@ -159,7 +159,7 @@ public class PartButton : DragDropItem
 
 				if (!subPartSelection) {
 						foreach (VehiclePartType partType in parentPanel.vehicle.partTypes) {
-								if (partType.name == parentName && partType.requirement != VehiclePartRequirement.zero) {
+								if (partType.name == parentName && partType.requirement != PartRequirement.NotRequired) {
 										required = true;
 										requiredPartType = partType;
 								}

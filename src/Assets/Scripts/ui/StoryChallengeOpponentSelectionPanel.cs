@@ -97,7 +97,7 @@ public class StoryChallengeOpponentSelectionPanel : OpponentSelectionPanel
 	private void OnFacebookDialogClosed(bool in_success) {
 		if(in_success) {
 			InvalidateSelectedUser();
-			if(friendToChallenge.friendType == FacebookFriend.FriendType.Friend) {
+			if(friendToChallenge.friendType == FacebookFriend.FriendType.PlayingFriend) {
 				StartStoryChallenge();
 			}
 		}

@@ -38,7 +38,8 @@ public enum RequestErrorDetails {
     ServerError_MaintenanceMode,
     ServerError_UnknownGooglePayload,
     ServerError_InvalidBundleIdentifier,
-    ServerError_NoStoryResultYet
+    ServerError_NoStoryResultYet,
+    ServerError_InvalidUser
 }
 
 public class GameServer : IgnoreTimeScale
@@ -1291,6 +1292,11 @@ public class GameServer : IgnoreTimeScale
 	{
 		string url = "/user/stats/?userId=" + in_userId.ToString();
 		yield return StartCoroutine(DoServerGetRequest<UserStatsRequest>(url, in_delegate));
+	}
+	
+	public IEnumerator IncrementUserStat(int in_userId, UserStat in_userStat)
+	{
+		return IncrementUserStat(in_userId, in_userStat, delegate(StatRequest in_result) { });
 	}
 	
 	public IEnumerator IncrementUserStat(int in_userId, UserStat in_userStat, System.Action<StatRequest> in_delegate)

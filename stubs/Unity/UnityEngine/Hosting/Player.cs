@@ -35,7 +35,11 @@ namespace UnityEngine.Hosting
 		public static void Reset()
 		{
 			foreach (GameObject gameObject in gameObjects.ToArray())
+			{
 				gameObject.destroyed = true;
+				foreach (Component component in gameObject.components)
+					component.destroyed = true;
+			}
 			gameObjects = new List<GameObject>();
 			behaviours = new List<MonoBehaviour>();
 			pendingStart = new List<MonoBehaviour>();

@@ -46,6 +46,10 @@ public class ShakeObject : MonoBehaviour
         }
         StartCoroutine(ShakeObj());
     }
+    public void StartShaking(float in_shakeIntensity)
+    {
+        StartShaking(in_shakeIntensity, false, 0.5f, false, true, false);
+    }
     public void StopShaking()
     {
         if (this.callback != null)

@@ -1,0 +1,9 @@
+public enum PartAnimationState
+{
+	Idle,
+	Editor,
+	Propulsion,
+	Driving,
+	Win,
+	Fail
+}

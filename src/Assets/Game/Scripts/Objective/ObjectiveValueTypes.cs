@@ -1,0 +1,6 @@
+public enum ObjectiveValueTypes
+{
+	ObjectiveTypeInt,
+	ObjectiveTypeFloat,
+	ObjectiveTypeBool
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class Objective_LeastNumberOfWheels : Objective_SmallestInt
+{
+    public override ObjectiveTypes GetObjectiveType()
+    {
+        return ObjectiveTypes.LeastNumberOfWheels;
+    }
+}

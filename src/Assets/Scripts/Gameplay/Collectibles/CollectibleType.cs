@@ -1,0 +1,6 @@
+public enum CollectibleType
+{
+	Accumulatable,
+	ReachTheEnd,
+	PartUnlock
+}

@@ -1,0 +1,11 @@
+public enum ReplayEventType
+{
+	CollectibleGrabbed,
+	EngineStateChanged,
+	ActivateTrigger,
+	VehicleImpact,
+	EngineSoundEvent,
+	WheelGroundedChanged,
+	VehicleSoundEvent,
+	LevelScriptSoundEvent
+}

@@ -1,0 +1,7 @@
+public enum EngineSoundType
+{
+	Urban,
+	Racer,
+	Muscle,
+	Tractor
+}

@@ -1,0 +1,7 @@
+public enum EngineState
+{
+	Idle,
+	Running,
+	Propulsion,
+	OutOfGas
+}

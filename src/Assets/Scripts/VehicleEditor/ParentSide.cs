@@ -1,0 +1,6 @@
+public enum ParentSide
+{
+	Unknown,
+	Left,
+	Right
+}

@@ -1,0 +1,6 @@
+public enum LevelButtonState
+{
+	Locked,
+	CanBeUnlocked,
+	Unlocked
+}

@@ -1,0 +1,6 @@
+public enum PartRequirement
+{
+	NotRequired,
+	Required,
+	RequiredOnce
+}

@@ -1,0 +1,7 @@
+public enum IntroCameraPause
+{
+	None,
+	Short,
+	Medium,
+	Long
+}

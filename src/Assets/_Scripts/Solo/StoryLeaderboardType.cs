@@ -1,0 +1,5 @@
+public enum StoryLeaderboardType
+{
+	Friends,
+	Global
+}

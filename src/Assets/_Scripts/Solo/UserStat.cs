@@ -1,0 +1,7 @@
+public enum UserStat
+{
+	FacebookInvitesSent,
+	FacebookWallPosts,
+	SMSInvitesSent,
+	EmailInvitesSent
+}

@@ -1,0 +1,6 @@
+public enum EaseCurve
+{
+	In,
+	Out,
+	InOut
+}

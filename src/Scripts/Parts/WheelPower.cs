@@ -1,0 +1,7 @@
+public enum WheelPower
+{
+	Invalid = -1,
+	Clockwise,
+	CounterClockwise,
+	FreeMovement
+}

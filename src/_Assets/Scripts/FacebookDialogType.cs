@@ -1,0 +1,5 @@
+public enum FacebookDialogType
+{
+	Invite,
+	Post
+}

@@ -1,0 +1,13 @@
+public enum GameStatus
+{
+	Start,
+	Title,
+	Intro,
+	Menus,
+	LevelView,
+	Garage,
+	Editor,
+	Simulation,
+	Win,
+	Fail
+}

@@ -1,0 +1,8 @@
+public enum GameType
+{
+	Story,
+	Challenge,
+	Arcade,
+	Campaign,
+	Pro
+}

@@ -1,0 +1,8 @@
+public enum PlayerComparison
+{
+	Winner,
+	Loser,
+	Tied,
+	Equal,
+	MissingScore
+}

@@ -1,0 +1,5 @@
+public enum ContactType
+{
+	Grinding,
+	Squealing
+}
