@@ -380,8 +380,6 @@ public class UISlider : IgnoreTimeScale
 	[SerializeField]
 	float rawValue = 1f;
 
-	bool mInitDone;
-
 	public float sliderValue
 	{
 		get { return rawValue; }
@@ -398,11 +396,9 @@ public class UISlider : IgnoreTimeScale
 		Set(rawValue, true);
 	}
 
+	// The full size is the foreground's scale when first seen.
 	void Init()
 	{
-		if (mInitDone)
-			return;
-		mInitDone = true;
 		if (foreground != null && fullSize == Vector2.zero)
 			fullSize = new Vector2(foreground.localScale.x, foreground.localScale.y);
 	}

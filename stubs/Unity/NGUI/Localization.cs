@@ -32,8 +32,8 @@ public class Localization : MonoBehaviour
 		}
 	}
 
-	// Stand-in entry point for the host, not NGUI API: a language's key/value pairs (replacing those it had), found by
-	// its name as the languages' TextAssets are.
+	// Stand-in entry point for the host, not NGUI API: a language's key/value pairs (replacing those added before), by
+	// its name, over its TextAsset if it has one.
 	public static void AddLanguage(string in_name, IDictionary<string, string> in_values)
 	{
 		addedLanguages[in_name] = new Dictionary<string, string>(in_values);
@@ -50,13 +50,7 @@ public class Localization : MonoBehaviour
 	{
 		get
 		{
-			if (string.IsNullOrEmpty(mLanguage))
-			{
-				string name = PlayerPrefs.GetString("Language", startingLanguage);
-				if (!HasLanguage(name) && languages != null && languages.Length > 0 && languages[0] != null)
-					name = languages[0].name;
-				Load(name);
-			}
+			EnsureLanguage();
 			return mLanguage;
 		}
 		set
@@ -84,12 +78,21 @@ public class Localization : MonoBehaviour
 
 	public string Get(string key)
 	{
-		if (string.IsNullOrEmpty(mLanguage))
-			mLanguage = currentLanguage;
+		EnsureLanguage();
 		if (key == null)
 			return null;
 		string value;
 		return mDictionary.TryGetValue(key, out value) ? value : key;
+	}
+
+	void EnsureLanguage()
+	{
+		if (!string.IsNullOrEmpty(mLanguage))
+			return;
+		string name = PlayerPrefs.GetString("Language", startingLanguage);
+		if (!HasLanguage(name) && languages != null && languages.Length > 0 && languages[0] != null)
+			name = languages[0].name;
+		Load(name);
 	}
 
 	TextAsset FindAsset(string name)
@@ -110,17 +113,18 @@ public class Localization : MonoBehaviour
 		return !string.IsNullOrEmpty(name) && (addedLanguages.ContainsKey(name) || FindAsset(name) != null);
 	}
 
+	// The language's TextAsset, with the pairs the host added over it.
 	void Load(string name)
 	{
 		mLanguage = name;
+		TextAsset asset = FindAsset(name);
+		mDictionary = asset != null ? Parse(asset.text) : new Dictionary<string, string>();
 		Dictionary<string, string> added;
 		if (addedLanguages.TryGetValue(name, out added))
 		{
-			mDictionary = added;
-			return;
+			foreach (KeyValuePair<string, string> pair in added)
+				mDictionary[pair.Key] = pair.Value;
 		}
-		TextAsset asset = FindAsset(name);
-		mDictionary = asset != null ? Parse(asset.text) : new Dictionary<string, string>();
 	}
 
 	// "key = value" lines; blank lines and lines starting with // are skipped, \n in a value is a new line.
