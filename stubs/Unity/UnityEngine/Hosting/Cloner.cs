@@ -87,6 +87,31 @@ namespace UnityEngine.Hosting
 			}
 		}
 
+		// Like Unity's serializer, a new component's serialized arrays, lists, strings and [Serializable] objects are never null.
+		internal static void FillSerializedDefaults(object in_target, int in_depth)
+		{
+			for (Type type = in_target.GetType(); type != null && type != typeof(Object) && type != typeof(object); type = type.BaseType)
+			{
+				foreach (FieldInfo field in type.GetFields(Fields))
+				{
+					if (!IsSerialized(field) || field.GetValue(in_target) != null || typeof(Object).IsAssignableFrom(field.FieldType))
+						continue;
+					Type fieldType = field.FieldType;
+					if (fieldType == typeof(string))
+						field.SetValue(in_target, string.Empty);
+					else if (fieldType.IsArray)
+						field.SetValue(in_target, Array.CreateInstance(fieldType.GetElementType(), 0));
+					else if (!fieldType.IsValueType && !fieldType.IsAbstract && in_depth < 5 && fieldType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+					{
+						object value = Activator.CreateInstance(fieldType, true);
+						if (!(value is IList))
+							FillSerializedDefaults(value, in_depth + 1);
+						field.SetValue(in_target, value);
+					}
+				}
+			}
+		}
+
 		private static bool IsSerialized(FieldInfo in_field)
 		{
 			if (in_field.IsInitOnly || in_field.IsLiteral || in_field.IsNotSerialized)

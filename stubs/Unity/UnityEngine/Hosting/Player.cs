@@ -208,6 +208,7 @@ namespace UnityEngine.Hosting
 			MonoBehaviour behaviour = in_component as MonoBehaviour;
 			if (behaviour == null)
 				return;
+			Cloner.FillSerializedDefaults(behaviour, 0);
 			behaviours.Add(behaviour);
 			GameObject gameObject = in_component.gameObject;
 			if (loadDepth > 0 && !loadedDuringLoad.Contains(gameObject))
