@@ -1,17 +1,12 @@
-// The start: does the Unity player's part. Makes the data folder, runs the frame loop at the fixed step and reads one
-// command a line from standard input or from a command file: wait SECONDS, screen, quit.
+// The start: does the Unity player's part. Makes the data folder, loads the game's resources and its first scene, runs
+// the frame loop at the fixed step and reads one command a line from standard input or from a command file.
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Text;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.Hosting;
 
 public static class Program
 {
-	private static readonly Stopwatch clock = Stopwatch.StartNew();
-
 	public static int Main(string[] in_args)
 	{
 		string dataFolder = in_args.Length > 0 ? in_args[0] : Path.Combine(Directory.GetCurrentDirectory(), "data");
@@ -27,59 +22,51 @@ public static class Program
 			if (!Execute(line))
 				break;
 		}
+		if (Player.quitRequested)
+			Console.WriteLine("the game quit");
+		Quit();
 		return 0;
 	}
 
+	// The player's quit: the scene's objects hear it.
+	public static void Quit()
+	{
+		foreach (GameObject gameObject in Player.LiveGameObjects())
+		{
+			if (gameObject.activeInHierarchy)
+				gameObject.SendMessage("OnApplicationQuit", null, SendMessageOptions.DontRequireReceiver);
+		}
+	}
+
+	// A new player on the data folder: the resources, the first scene, and its first frame.
 	public static void Start(string in_dataFolder)
 	{
 		Directory.CreateDirectory(in_dataFolder);
 		Player.Reset();
 		Application.persistentDataPath = in_dataFolder;
+		Player.levelLoader = Level.Load;
+		SceneBuilder scene = new SceneBuilder();
+		Player.BeginLoad();
+		try
+		{
+			Prefabs.Register(scene);
+			StartupScene.Build(scene);
+		}
+		finally
+		{
+			Player.EndLoad();
+		}
 		Player.Frame();
 	}
 
 	// Runs one command; false on quit.
 	public static bool Execute(string in_line)
 	{
-		string[] words = in_line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-		switch (words[0])
-		{
-			case "wait":
-				Wait(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture));
-				return true;
-			case "screen":
-				Console.Write(Screen());
-				return true;
-			case "quit":
-				return false;
-			default:
-				Console.WriteLine("unknown command: " + words[0]);
-				return true;
-		}
+		return Commands.Execute(in_line);
 	}
 
-	// Runs frames for that much game time, no faster than real time.
-	public static void Wait(float in_seconds)
-	{
-		float end = Time.realtimeSinceStartup + in_seconds;
-		while (Time.realtimeSinceStartup < end - 1e-4f && !Player.quitRequested)
-		{
-			Player.Frame();
-			int ahead = (int)(Time.realtimeSinceStartup * 1000f - clock.ElapsedMilliseconds);
-			if (ahead > 0)
-				Thread.Sleep(ahead);
-		}
-	}
-
-	// What the renderer would show: the active objects at the top of the scene.
 	public static string Screen()
 	{
-		StringBuilder text = new StringBuilder();
-		foreach (GameObject gameObject in Player.LiveGameObjects())
-		{
-			if (gameObject.transform.parent == null && gameObject.activeInHierarchy)
-				text.AppendLine(gameObject.name);
-		}
-		return text.ToString();
+		return Commands.Screen();
 	}
 }

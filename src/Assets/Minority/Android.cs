@@ -3,7 +3,8 @@ using UnityEngine;
 namespace Minority
 {
 	// The game's bridge to its Java plug-in on Android. On other players the calls do nothing and the
-	// queries answer empty, as iOS does off the iPhone; the version name is then the standalone build's.
+	// queries answer empty, as iOS does off the iPhone; the version name is then the standalone build's,
+	// and leaving for the launcher quits.
 	public static class Android
 	{
 		private const string PluginClassName = "com.minority.android.MinorityAndroid";
@@ -121,6 +122,10 @@ namespace Minority
 			if (IsAndroid)
 			{
 				Plugin.CallStatic("navigateToLauncher");
+			}
+			else
+			{
+				Application.Quit();
 			}
 		}
 	}

@@ -30,8 +30,12 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public sealed class RequireComponent : Attribute
 	{
+		// The component that the editor adds with this one.
+		public Type m_Type0;
+
 		public RequireComponent(Type in_type)
 		{
+			m_Type0 = in_type;
 		}
 	}
 }

@@ -47,7 +47,7 @@ public class GameServer : IgnoreTimeScale
 	private static GameServerData minorityServer = new GameServerData(
 		"TAVP_Backend",
 		"ENCRYPTED_BACKEND_TOKEN_PLACEHOLDER",
-		"https://backend.gamestudio.example",
+		System.Environment.GetEnvironmentVariable("GAME_SERVER_URL") ?? "https://backend.gamestudio.example",
 		"b"
     );
 

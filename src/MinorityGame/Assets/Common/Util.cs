@@ -185,16 +185,16 @@ namespace Minority
 
 
 		//--------------------------------------------------------------------------------
-		// Only the objects on in_fromLayer move to in_toLayer.
-		public static void SetLayerRecursively(GameObject in_object, int in_fromLayer, int in_toLayer)
+		// Only the objects on in_replacedLayer move to in_layer.
+		public static void SetLayerRecursively(GameObject in_object, int in_layer, int in_replacedLayer)
 		{
-			if (in_object.layer == in_fromLayer)
+			if (in_object.layer == in_replacedLayer)
 			{
-				in_object.layer = in_toLayer;
+				in_object.layer = in_layer;
 			}
 			foreach (Transform child in in_object.transform)
 			{
-				SetLayerRecursively(child.gameObject, in_fromLayer, in_toLayer);
+				SetLayerRecursively(child.gameObject, in_layer, in_replacedLayer);
 			}
 		}
 

@@ -53,10 +53,24 @@ namespace UnityEngine.Hosting
 			fixedAccumulator = 0f;
 			quitRequested = false;
 			physicsStep = null;
+			Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+			Application.lastOpenedURL = null;
 			Resources.registry.Clear();
+			ResetPlugIns();
 			Input.Reset();
 			Time.Reset();
 			PlayerPrefs.Reload();
+		}
+
+		// The plug-in stand-ins' static state (events, sessions, banks...) starts anew, as in a new process.
+		private static void ResetPlugIns()
+		{
+			foreach (Type type in typeof(Player).Assembly.GetTypes())
+			{
+				if (type.Namespace != null && type.Namespace.StartsWith("UnityEngine") || type.IsGenericTypeDefinition || type.TypeInitializer == null)
+					continue;
+				type.TypeInitializer.Invoke(null, null);
+			}
 		}
 
 		// Objects made between BeginLoad and EndLoad get their fields set before their Awake, as a scene's do.
@@ -84,6 +98,12 @@ namespace UnityEngine.Hosting
 			if (gameObject != null)
 				gameObject.isAsset = true;
 			Resources.registry[in_path] = in_asset;
+		}
+
+		// An asset that no Resources path names (a prefab that a scene's objects refer to): no messages, not found.
+		public static void RegisterAsset(GameObject in_asset)
+		{
+			in_asset.isAsset = true;
 		}
 
 		public static void RunOnMainThread(Action in_action)
