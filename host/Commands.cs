@@ -19,7 +19,7 @@ public static class Commands
 
 	private static readonly Stopwatch clock = Stopwatch.StartNew();
 
-	// Off in tests: the frames run as fast as they can.
+	// Off in tests: the frames run as fast as they can, and requests come back before the next frame.
 	public static bool realTime = true;
 	public static TextWriter output = Console.Out;
 
@@ -82,7 +82,13 @@ public static class Commands
 		{
 			Player.Frame();
 			if (!realTime)
+			{
+				// As fast as the frames can run, but the network answers in no game time.
+				Stopwatch answer = Stopwatch.StartNew();
+				while (Player.networkBusy && answer.ElapsedMilliseconds < 10000)
+					Thread.Sleep(1);
 				continue;
+			}
 			int ahead = (int)((Time.realtimeSinceStartup - startTime) * 1000f - (clock.ElapsedMilliseconds - startMilliseconds));
 			if (ahead > 0)
 				Thread.Sleep(ahead);

@@ -9,6 +9,7 @@ public class StartTests
 	private static string NewDataFolder()
 	{
 		string folder = Path.Combine(Path.GetTempPath(), "start-tests-" + Guid.NewGuid().ToString("N"));
+		TestServer.Unreachable();
 		Commands.realTime = false;
 		Commands.output = new StringWriter();
 		return folder;

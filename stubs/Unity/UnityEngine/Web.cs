@@ -15,6 +15,25 @@ namespace UnityEngine
 	{
 		internal static readonly HttpClient client = new HttpClient(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
+		// Requests on their way; the host may let them come back before it runs more frames.
+		internal static int pending;
+
+		internal static void Start(Func<Task> in_work)
+		{
+			Interlocked.Increment(ref pending);
+			Task.Run(async () =>
+			{
+				try
+				{
+					await in_work();
+				}
+				finally
+				{
+					Interlocked.Decrement(ref pending);
+				}
+			});
+		}
+
 		internal static bool IsReachable(Uri in_uri)
 		{
 			return (in_uri.Scheme == Uri.UriSchemeHttp || in_uri.Scheme == Uri.UriSchemeHttps) && in_uri.IsLoopback;
@@ -38,7 +57,7 @@ namespace UnityEngine
 			if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.IsFile)
 				ReadFile(uri != null && uri.IsFile ? uri.LocalPath : url);
 			else if (LocalNetwork.IsReachable(uri))
-				Task.Run(() => Fetch(uri));
+				LocalNetwork.Start(() => Fetch(uri));
 			else
 				Finish(null, LocalNetwork.NoHostMessage(uri));
 		}

@@ -82,7 +82,7 @@ namespace HTTP
 					message.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
 			}
 			TimeSpan limit = timeout > 0f ? TimeSpan.FromSeconds(timeout) : Timeout.InfiniteTimeSpan;
-			Task.Run(() => Run(message, limit));
+			LocalNetwork.Start(() => Run(message, limit));
 		}
 
 		private async Task Run(HttpRequestMessage in_message, TimeSpan in_timeout)

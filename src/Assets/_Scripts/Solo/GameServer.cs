@@ -47,7 +47,7 @@ public class GameServer : IgnoreTimeScale
 	private static GameServerData minorityServer = new GameServerData(
 		"TAVP_Backend",
 		"ENCRYPTED_BACKEND_TOKEN_PLACEHOLDER",
-		System.Environment.GetEnvironmentVariable("GAME_SERVER_URL") ?? "https://backend.gamestudio.example",
+		"https://backend.gamestudio.example",
 		"b"
     );
 
@@ -120,6 +120,7 @@ public class GameServer : IgnoreTimeScale
 	
 	void Awake()
 	{
+		minorityServer.url = System.Environment.GetEnvironmentVariable("GAME_SERVER_URL") ?? minorityServer.url;
 		minorityServer.token = SimpleAES.Instance.DecryptString(minorityServer.token);
 	}
 	

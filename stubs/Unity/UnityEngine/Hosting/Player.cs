@@ -32,6 +32,12 @@ namespace UnityEngine.Hosting
 		public static event Action physicsStep;
 		public static bool quitRequested;
 
+		// True while an HTTP request or WWW of the game is on its way.
+		public static bool networkBusy
+		{
+			get { return LocalNetwork.pending > 0; }
+		}
+
 		public static void Reset()
 		{
 			foreach (GameObject gameObject in gameObjects.ToArray())
