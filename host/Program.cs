@@ -44,6 +44,7 @@ public static class Program
 		Directory.CreateDirectory(in_dataFolder);
 		Player.Reset();
 		Application.persistentDataPath = in_dataFolder;
+		Application.streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 		Player.levelLoader = Level.Load;
 		SceneBuilder scene = new SceneBuilder();
 		Player.BeginLoad();

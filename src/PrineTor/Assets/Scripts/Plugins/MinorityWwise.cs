@@ -32,6 +32,7 @@ public class MinorityWwise
 	{
 		if ( IsBankLoaded( bankName ) )
 		{
+			LoadBankData( bankName );
 			return AKRESULT.AK_Success;
 		}
 		
