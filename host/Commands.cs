@@ -118,13 +118,32 @@ public static class Commands
 
 	#region Tap, send, drag, key, contact
 
+	// A UI object is tapped through NGUI; a world object, or a point of the screen given as X,Y, with the finger.
 	private static void Tap(string in_name)
 	{
+		Vector2 point;
+		if (TryPoint(in_name, out point))
+		{
+			FingerTap(point);
+			output.WriteLine("tap: at " + point.x + "," + point.y);
+			return;
+		}
 		string note;
 		GameObject target = Find(in_name, true, out note);
 		if (target == null)
 		{
 			output.WriteLine("tap: " + note);
+			return;
+		}
+		if (!IsUI(target))
+		{
+			if (!ScreenPointOf(target, out point))
+			{
+				output.WriteLine("tap: no main camera sees " + Path(target));
+				return;
+			}
+			FingerTap(point);
+			output.WriteLine("tap: " + target.name + " (" + Path(target) + ") at " + Mathf.Round(point.x) + "," + Mathf.Round(point.y) + note);
 			return;
 		}
 		Collider collider = target.GetComponent<Collider>();
@@ -186,16 +205,20 @@ public static class Commands
 		return false;
 	}
 
-	// A UI object is dragged through NGUI; a world object, or a point of the screen given as X,Y, with the finger.
+	// A UI object is dragged through NGUI; a world object, or a point of the screen given as X,Y, with the finger. The
+	// finger moves by DX DY, or to the screen point X,Y.
 	private static void Drag(string[] in_words)
 	{
-		Vector2 delta = new Vector2(Number(in_words[2]), Number(in_words[3]));
-		string[] point = in_words[1].Split(',');
-		float x, y;
-		if (point.Length == 2 && float.TryParse(point[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && float.TryParse(point[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y))
+		Vector2 destination = Vector2.zero;
+		bool toPoint = in_words.Length == 3 && TryPoint(in_words[2], out destination);
+		Vector2 delta = toPoint ? Vector2.zero : new Vector2(Number(in_words[2]), Number(in_words[3]));
+		Vector2 point;
+		if (TryPoint(in_words[1], out point))
 		{
-			Finger(new Vector2(x, y), delta);
-			output.WriteLine("drag: from " + x + "," + y + " by " + delta.x + "," + delta.y);
+			if (toPoint)
+				delta = destination - point;
+			Finger(point, delta);
+			output.WriteLine("drag: from " + point.x + "," + point.y + " by " + delta.x + "," + delta.y);
 			return;
 		}
 		string note;
@@ -207,26 +230,71 @@ public static class Commands
 		}
 		if (IsUI(target))
 		{
-			if (!UICamera.Drag(target, delta))
+			if (!UICamera.BeginTouch(target))
 			{
 				output.WriteLine("drag: " + Path(target) + " can't be touched: no enabled UI camera sees its layer (is a popup in front?)");
 				return;
 			}
+			// The finger on the UI is the one the game's scripts read too; a frame runs at each step.
+			point = UICamera.currentTouch.pos;
+			if (toPoint)
+				delta = destination - point;
+			Player.Touch(point, true);
+			Player.Frame();
+			int steps = UICamera.DragSteps(delta);
+			for (int i = 1; i <= steps; i++)
+			{
+				UICamera.MoveTouch(delta / steps);
+				Player.Touch(point + delta * ((float)i / steps), true);
+				Player.Frame();
+			}
+			UICamera.EndTouch();
+			Player.Touch(point + delta, false);
 			Player.Frame();
 		}
 		else
 		{
-			Camera camera = Camera.main;
-			if (camera == null)
+			if (!ScreenPointOf(target, out point))
 			{
 				output.WriteLine("drag: no main camera sees " + Path(target));
 				return;
 			}
-			Collider collider = target.GetComponent<Collider>();
-			Vector3 screen = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : target.transform.position);
-			Finger(new Vector2(screen.x, screen.y), delta);
+			if (toPoint)
+				delta = destination - point;
+			Finger(point, delta);
 		}
-		output.WriteLine("drag: " + target.name + " (" + Path(target) + ") by " + delta.x + "," + delta.y + note);
+		output.WriteLine("drag: " + target.name + " (" + Path(target) + ") from " + Mathf.Round(point.x) + "," + Mathf.Round(point.y) + " by " + Mathf.Round(delta.x) + "," + Mathf.Round(delta.y) + note);
+	}
+
+	private static bool TryPoint(string in_word, out Vector2 out_point)
+	{
+		string[] point = in_word.Split(',');
+		float x = 0f, y = 0f;
+		bool parsed = point.Length == 2 && float.TryParse(point[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && float.TryParse(point[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y);
+		out_point = new Vector2(x, y);
+		return parsed;
+	}
+
+	// Where the main camera shows a world object (its collider's centre when it has one).
+	private static bool ScreenPointOf(GameObject in_target, out Vector2 out_point)
+	{
+		out_point = Vector2.zero;
+		Camera camera = Camera.main;
+		if (camera == null)
+			return false;
+		Collider collider = in_target.GetComponent<Collider>();
+		Vector3 screen = camera.WorldToScreenPoint(collider != null ? collider.bounds.center : in_target.transform.position);
+		out_point = new Vector2(screen.x, screen.y);
+		return true;
+	}
+
+	// A finger put down and lifted.
+	private static void FingerTap(Vector2 in_point)
+	{
+		Player.Touch(in_point, true);
+		Player.Frame();
+		Player.Touch(in_point, false);
+		Player.Frame();
 	}
 
 	// A finger put down, moved a little each frame, and lifted.
@@ -284,6 +352,16 @@ public static class Commands
 		Collider colliderB = b.GetComponentInChildren<Collider>();
 		if (colliderA == null || colliderB == null)
 		{
+			// A level in Box2D physics has bodies in place of its colliders: the two bodies begin touching.
+			B2DBody bodyA = a.GetComponentInParent<B2DBody>();
+			B2DBody bodyB = b.GetComponentInParent<B2DBody>();
+			if (bodyA != null && bodyB != null)
+			{
+				B2DWorld.BeginContact(bodyA, bodyB);
+				output.WriteLine("contact: " + Path(bodyA.gameObject) + " touches " + Path(bodyB.gameObject) + noteA + noteB);
+				Player.Frame();
+				return;
+			}
 			output.WriteLine("contact: " + Path(colliderA == null ? a : b) + " has no collider");
 			return;
 		}
@@ -477,10 +555,42 @@ public static class Commands
 		}
 		GameManager gameManager = UnityEngine.Object.FindObjectOfType<GameManager>();
 		if (gameManager != null && gameManager.vehicle != null && !string.IsNullOrEmpty(gameManager.vehicle.levelName))
+		{
 			text.AppendLine("level " + gameManager.vehicle.levelName + " (" + gameManager.gameStatus + ", " + gameManager.vehicle.allParts.Count + " parts)");
+			if (gameManager.vehicle.allParts.Count > 0)
+				text.AppendLine("  parts: " + Parts(gameManager.vehicle));
+			TestCameraFollower follower = gameManager.vehicle.cameraFollower;
+			if (follower != null)
+				text.AppendLine("  camera " + string.Join("+", follower.contextualSettings.GetContext().conditions) + (follower.enabled && follower.target != null ? ", following " + follower.target.name : ", free") + ", at " + follower.transform.position);
+		}
 		if (text.Length == 0)
 			text.AppendLine("(nothing is shown)");
 		return text.ToString();
+	}
+
+	// The vehicle's parts by type: how many beams and connectors, and each other part with its place (a wheel with its
+	// drive direction too).
+	private static string Parts(TestVehicleInput in_vehicle)
+	{
+		List<string> parts = new List<string>();
+		foreach (VehiclePartType partType in in_vehicle.partTypes)
+		{
+			int count = 0;
+			foreach (BaseVehiclePart part in in_vehicle.allParts)
+			{
+				if (part == null || part.GetCategoryName() != partType.name)
+					continue;
+				count++;
+				if (part is ChassisPart || part is Connector)
+					continue;
+				Vector3 position = part.transform.position;
+				Wheel wheel = part as Wheel;
+				parts.Add(part.name + " at " + position.x.ToString("0.0", CultureInfo.InvariantCulture) + "," + position.y.ToString("0.0", CultureInfo.InvariantCulture) + (wheel != null ? " " + wheel.wheelPower : string.Empty));
+			}
+			if (count > 0 && (partType.name == "Chassis" || partType.name == "Connectors"))
+				parts.Add(count + " " + partType.name);
+		}
+		return string.Join(", ", parts);
 	}
 
 	private static void Describe(StringBuilder inout_text, string in_title, Transform in_root, bool in_always)

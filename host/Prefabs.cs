@@ -2,6 +2,7 @@
 // for each field the code reads, made by the scene builder), and a blank texture for any texture path.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using UnityEngine.Hosting;
 
@@ -30,8 +31,17 @@ public static class Prefabs
 		ExtraVersionInfo versionInfo = Resource<ExtraVersionInfo>(in_scene, "Prefabs/Temp/VersionInfo");
 		versionInfo.bundleVersion = VersionNumber;
 		versionInfo.svnRevision = "0";
-		Player.RegisterResource("unibillInventory", Named(new TextAsset("{ \"items\": [ { \"id\": \"coins_small\", \"localizedPrice\": \"$0.99\" }, { \"id\": \"coins_large\", \"localizedPrice\": \"$4.99\" } ] }"), "unibillInventory"));
-		Player.RegisterResource("Credits/Credits", Named(new TextAsset("!Credits_Title\n*Credits_Studio\n"), "Credits"));
+		// The store's products: the coin packs that the game's server lists in its store items.
+		Player.RegisterResource("unibillInventory", Named(new TextAsset("{ \"items\": [ " +
+			"{ \"id\": \"com.gamestudio.locomotors.coins100\", \"localizedPrice\": \"$0.99\" }, { \"id\": \"com.gamestudio.locomotors.coins300\", \"localizedPrice\": \"$1.99\" }, " +
+			"{ \"id\": \"com.gamestudio.locomotors.coins650\", \"localizedPrice\": \"$3.99\" }, { \"id\": \"com.gamestudio.locomotors.coins1500\", \"localizedPrice\": \"$6.99\" } ] }"), "unibillInventory"));
+		// The game's text files (src/Assets/Resources, installed beside the player): a TextAsset each, by its path.
+		string resources = Path.Combine(AppContext.BaseDirectory, "Resources");
+		foreach (string file in Directory.GetFiles(resources, "*.txt", SearchOption.AllDirectories))
+		{
+			string path = Path.ChangeExtension(Path.GetRelativePath(resources, file), null).Replace('\\', '/');
+			Player.RegisterResource(path, Named(new TextAsset(File.ReadAllText(file)), Path.GetFileName(path)));
+		}
 
 		RegisterPopups(in_scene);
 		RegisterActionItems(in_scene);
@@ -80,17 +90,34 @@ public static class Prefabs
 		Clickable(levelButton.gameObject, null, "OnLevelButton");
 		levelButton.message = levelButton.GetComponent<UIButtonMessage>();
 		storyLevel.levelButtonPrefab = levelButton.gameObject;
+		// The cost shown beside the play button: the coin flies to it.
+		storyLevel.costLabel = in_scene.Add<UILabel>("costLabel", in_scene.Child("Cost", storyLevel.transform).transform);
+		storyLevel.storyLevelGroup = in_scene.Add<StoryLevelGroup>("storyLevelGroup", storyLevel.transform);
+		storyLevel.storyLevelGroup.storyLeaderboard = StoryLeaderboard(in_scene, storyLevel.storyLevelGroup);
 
 		StorePopup store = PopupPrefab<StorePopup>(in_scene, "Prefabs/UI/PopupStore", Popup.PopupPriorities.Store, null, "Popup_Cancel");
 		store.androidBackPressedHandler = "OnCancel";
-		in_scene.Buttons(store, "OnTapjoyButton", "OnFlurryButton");
-		GameObject storeItem = in_scene.Prefab<StoreItem>("StoreItem").gameObject;
-		Clickable(storeItem, null, "OnStoreButtonPressed");
-		store.storeItemPrefab = storeItem;
+		// The offer wall and the video ad, hidden with the items while offline; an item is a button showing its pack and price.
+		in_scene.Button("getMoreCoinsButton", store, "OnTapjoyButton");
+		in_scene.Button("watchForMoreButton", store, "OnFlurryButton");
+		store.spriteItemIcons = new List<string> { "store_coins_1", "store_coins_2", "store_coins_3", "store_coins_4" };
+		StoreItem storeItem = in_scene.Prefab<StoreItem>("StoreItem");
+		storeItem.button = Clickable(storeItem.gameObject, null, "OnStoreButtonPressed");
+		storeItem.storeItemBonusParent = in_scene.Child("storeItemBonusParent", storeItem.transform);
+		storeItem.storeItemBonusAmount = in_scene.Add<UILabel>("storeItemBonusAmount", storeItem.storeItemBonusParent.transform);
+		store.storeItemPrefab = storeItem.gameObject;
 
 		InvitePopup invite = PopupPrefab<InvitePopup>(in_scene, "Prefabs/UI/PopupInvite", Popup.PopupPriorities.MenuGeneric, null, "Popup_Cancel");
 		invite.androidBackPressedHandler = "OnCancel";
 		in_scene.Button("facebookButton", invite, "OnFacebookButtonPressed");
+		// Sharing by e-mail and by SMS.
+		SendEmailOnClick email = in_scene.Add<SendEmailOnClick>("emailButton", invite.transform);
+		email.gameObject.AddComponent<BoxCollider>();
+		email.subjectKey = "Share_Email_Subject";
+		email.bodyKey = "Share_Email_Body";
+		SendSMSOnClick sms = in_scene.Add<SendSMSOnClick>("smsButton", invite.transform);
+		sms.gameObject.AddComponent<BoxCollider>();
+		sms.bodyKey = "Share_SMS_Body";
 
 		HtmlPopup html = PopupPrefab<HtmlPopup>(in_scene, "Prefabs/UI/PopupHtml", Popup.PopupPriorities.MenuGeneric, null, "Popup_Cancel");
 		html.androidBackPressedHandler = "OnCancel";
@@ -98,6 +125,12 @@ public static class Prefabs
 
 		PartInfoPopup partInfo = PopupPrefab<PartInfoPopup>(in_scene, "Prefabs/UI/PopupPartInfo", Popup.PopupPriorities.MenuGeneric, "Label_Ok", null);
 		partInfo.androidBackPressedHandler = "OnAccept";
+		// A line of the part's figures: its title, and a gauge or a text.
+		partInfo.partInfoPrefab = in_scene.Prefab<PartInfoElement>("PartInfoElement");
+		partInfo.partInfoPrefab.gameObject.layer = popupLayer;
+		partInfo.partInfoPrefab.levelSlider = in_scene.Add<UISlider>("levelSlider", partInfo.partInfoPrefab.transform);
+		partInfo.partInfoPrefab.levelSlider.foreground = in_scene.Add<UISprite>("Foreground", partInfo.partInfoPrefab.levelSlider.transform).transform;
+		partInfo.partInfoPrefab.levelSlider.foreground.localScale = new Vector3(300f, 30f, 1f);
 
 		Popup sendStoryChallenge = PopupPrefab<Popup>(in_scene, "Prefabs/UI/PopupSendStoryChallenge", Popup.PopupPriorities.MenuGeneric, null, "Popup_Cancel");
 		sendStoryChallenge.androidBackPressedHandler = "OnCancel";
@@ -106,17 +139,33 @@ public static class Prefabs
 
 		SuccessPopup success = PopupPrefab<SuccessPopup>(in_scene, "Prefabs/UI/PopupSuccess", Popup.PopupPriorities.MenuGeneric, "Label_Ok", null);
 		success.androidBackPressedHandler = "OnAccept";
+		// The body's text comes in letter by letter.
+		success.animLabel = in_scene.Add<SuccessPopupAnimation>("animLabel", success.transform);
+		success.animLabel.refLabel = success.bodyTextLabel;
+		success.bodyTextLabel.font = in_scene.Prefab<UIFont>("Font");
 
 		TutorialSelectionPopup tutorials = PopupPrefab<TutorialSelectionPopup>(in_scene, "Prefabs/UI/Tutorials/TutorialSelectionPopup", Popup.PopupPriorities.MenuGeneric, null, "Popup_Cancel");
 		tutorials.androidBackPressedHandler = "OnCancel";
 		TutorialSelectionButton tutorialButton = in_scene.Prefab<TutorialSelectionButton>("TutorialSelectionButton");
 		tutorialButton.viewButtonMessage = Clickable(tutorialButton.gameObject, null, "OnShowTutorialButton");
 		tutorials.tutorialSelectionButtonPrefab = tutorialButton.gameObject;
-		foreach (string tutorial in new string[] { "1", "2", "ChallengesUnlocked", "Rope", "Coins" })
+		foreach (string tutorial in new string[] { "1", "2", "ChallengesUnlocked", "Rope" })
 		{
 			PopupPrefab<Popup>(in_scene, "Prefabs/UI/Tutorials/TutorialPopup_" + tutorial, Popup.PopupPriorities.MenuGeneric, "Label_Ok", null).androidBackPressedHandler = "OnAccept";
 		}
-		Resource<TutorialOverlay>(in_scene, "Prefabs/UI/Tutorials/TutorialHole").gameObject.layer = popupLayer;
+		// The coins tutorial: its reward is claimed, then the end of the level comes back.
+		Popup coins = PopupPrefab<Popup>(in_scene, "Prefabs/UI/Tutorials/TutorialPopup_Coins", Popup.PopupPriorities.MenuGeneric, null, null);
+		TutorialCoins coinsTutorial = in_scene.Add<TutorialCoins>(coins.gameObject);
+		coinsTutorial.popupParent = coins;
+		coinsTutorial.claimButton = in_scene.Button("claimButton", coinsTutorial, "OnCollectRewardButton");
+		ButtonLabel(in_scene, coinsTutorial.claimButton, "Button_ClaimReward");
+		// The dark cover with a hole around the hint, each side on its own anchor, and the hint's text.
+		TutorialOverlay overlay = Resource<TutorialOverlay>(in_scene, "Prefabs/UI/Tutorials/TutorialHole");
+		overlay.gameObject.layer = popupLayer;
+		overlay.top = in_scene.Add<UISprite>("top", in_scene.Child("topAnchor", overlay.transform).transform).gameObject;
+		overlay.bottom = in_scene.Add<UISprite>("bottom", in_scene.Child("bottomAnchor", overlay.transform).transform).gameObject;
+		overlay.left = in_scene.Add<UISprite>("left", in_scene.Child("leftAnchor", overlay.transform).transform).gameObject;
+		overlay.right = in_scene.Add<UISprite>("right", in_scene.Child("rightAnchor", overlay.transform).transform).gameObject;
 	}
 
 	// A popup on the popup layer with its own panel, its title and body labels, and an accept and a cancel button
@@ -141,7 +190,7 @@ public static class Prefabs
 		return popup;
 	}
 
-	private static UILabel ButtonLabel(SceneBuilder in_scene, GameObject in_button, string in_key)
+	public static UILabel ButtonLabel(SceneBuilder in_scene, GameObject in_button, string in_key)
 	{
 		UILabel label = in_scene.Add<UILabel>("Label", in_button.transform);
 		label.text = in_key;
@@ -157,6 +206,21 @@ public static class Prefabs
 		message.target = in_target;
 		message.functionName = in_handler;
 		return message;
+	}
+
+	// A leaderboard of a level's times, in a list that recycles its rows; each row's button plays its replay.
+	public static StoryLeaderboard StoryLeaderboard(SceneBuilder in_scene, Component in_owner)
+	{
+		StoryLeaderboard leaderboard = in_scene.Add<StoryLeaderboard>("storyLeaderboard", in_owner.transform);
+		leaderboard.targetForMessages = in_owner.gameObject;
+		leaderboard.infiniteGridBoundsTarget = in_scene.Child("infiniteGridBoundsTarget", leaderboard.transform);
+		leaderboard.infiniteGridBoundsTarget.AddComponent<MeshRenderer>();
+		leaderboard.infiniteGridBoundsTarget.transform.localScale = new Vector3(1600f, 1200f, 1f);
+		StoryLeaderboardScore score = in_scene.Prefab<StoryLeaderboardScore>("FriendScore");
+		score.gameObject.layer = in_owner.gameObject.layer;
+		score.button = Clickable(in_scene.Child("button", score.transform), null, "OnFriendReplayButton");
+		leaderboard.friendScorePrefab = score.gameObject;
+		return leaderboard;
 	}
 
 	#endregion
@@ -220,8 +284,12 @@ public static class Prefabs
 		chassis.frameCap2.localPosition = new Vector3(0.5f, 0f, 0f);
 		chassis.frameCenter = in_scene.Child("frameCenter", chassis.transform).transform;
 
-		Part<Connector>(in_scene, "Connectors", "Connector", new Vector3(0.25f, 0.25f, 0.25f), 0.1f);
-		Part<RotatingJointConnector>(in_scene, "Hinge", "RotatingJointConnector", new Vector3(0.3f, 0.3f, 0.3f), 0.3f);
+		Part<Connector>(in_scene, "Connectors", "Connector", new Vector3(0.25f, 0.25f, 1f), 0.1f);
+		// The hinge: an arm standing on the chassis, whose collider's centre is the joint that a new line starts from.
+		CapsuleCollider hinge = Part<RotatingJointConnector>(in_scene, "Hinge", "RotatingJointConnector", Vector3.zero, 0.3f).gameObject.AddComponent<CapsuleCollider>();
+		hinge.center = new Vector3(0f, 0.5f, 0f);
+		hinge.radius = 0.2f;
+		hinge.height = 1f;
 
 		GameObject suspension = in_scene.NewAsset("Suspension");
 		suspension.layer = carLayer;
@@ -237,16 +305,23 @@ public static class Prefabs
 			wheel.gameObject.layer = wheelLayer;
 			CapsuleCollider wheelCollider = wheel.gameObject.AddComponent<CapsuleCollider>();
 			wheelCollider.radius = 0.4f + 0.1f * i;
-			wheelCollider.height = 2f * wheelCollider.radius;
+			// Across the vehicle, a little wider than the chassis: a touch on the wheel finds it before the beam behind.
+			wheelCollider.height = 1.2f;
 			wheelCollider.direction = 2;
 			wheel.suspensionPrefab = suspension;
+			wheel.suspensionAttachDistance = 1.2f;
+			wheel.minSuspensionForce = 50f;
+			wheel.maxSuspensionForce = 200f;
+			wheel.minSuspensionHz = 2f;
+			wheel.maxSuspensionHz = 6f;
+			wheel.B2DSpringDamping = 0.5f;
 			wheel.sortIndex = i;
 		}
 
 		string[] engines = { "GoodEngine", "TractorEngine" };
 		for (int i = 0; i < engines.Length; i++)
 		{
-			Engine engine = Part<Engine>(in_scene, "Engines", engines[i], new Vector3(0.5f, 0.4f, 0.4f), 2f + i);
+			Engine engine = Part<Engine>(in_scene, "Engines", engines[i], new Vector3(0.5f, 0.4f, 1f), 2f + i);
 			engine.engineSoundType = i == 0 ? EngineSoundType.Racer : EngineSoundType.Tractor;
 			engine.maxForce = 30f - 10f * i;
 			engine.maxSpeed = 15f - 5f * i;
@@ -259,7 +334,7 @@ public static class Prefabs
 		string[] tanks = { "HugeGasTank", "SmallGasTank" };
 		for (int i = 0; i < tanks.Length; i++)
 		{
-			EnergySource tank = Part<EnergySource>(in_scene, "Energy", tanks[i], new Vector3(0.4f, 0.4f, 0.4f) * (i == 0 ? 1.5f : 1f), i == 0 ? 1.5f : 0.5f);
+			EnergySource tank = Part<EnergySource>(in_scene, "Energy", tanks[i], new Vector3(0.4f, 0.4f, 1f) * (i == 0 ? 1.5f : 1f), i == 0 ? 1.5f : 0.5f);
 			tank.initialEnergy = i == 0 ? 30f : 10f;
 			tank.sortIndex = i == 0 ? 2 : 0;
 		}
@@ -267,7 +342,7 @@ public static class Prefabs
 		string[] cockpits = { "Cockpit_Racer", "Cockpit_Truck" };
 		for (int i = 0; i < cockpits.Length; i++)
 		{
-			SimpleVehiclePart cockpit = Part<SimpleVehiclePart>(in_scene, "Cockpits", cockpits[i], new Vector3(0.6f, 0.6f, 0.4f), 1f + 0.5f * i);
+			SimpleVehiclePart cockpit = Part<SimpleVehiclePart>(in_scene, "Cockpits", cockpits[i], new Vector3(0.6f, 0.6f, 1f), 1f + 0.5f * i);
 			cockpit.categoryName = "Cockpits";
 			cockpit.sortIndex = i;
 			Animation animation = in_scene.Add<Animation>("Model", cockpit.transform);
@@ -301,6 +376,15 @@ public static class Prefabs
 		in_scene.Leave(part, "assignedRigidbody", "assignedB2DBody");
 		if (typeof(T) != typeof(ChassisPart) && typeof(T) != typeof(Connector) && typeof(T) != typeof(RotatingJointConnector))
 		{
+			// Two looks (variations), each a model under Models/Cars.
+			part.visualVariationCount = 1;
+			for (int variation = 0; variation <= part.visualVariationCount; variation++)
+			{
+				GameObject model = in_scene.NewAsset(in_name + "_" + variation.ToString("00"));
+				model.layer = carLayer;
+				in_scene.Add<MeshRenderer>("Model", model.transform).sharedMaterial = mesh.sharedMaterial;
+				Player.RegisterResource("Models/Cars/" + model.name, model);
+			}
 			if (Resources.LoadAll("Prefabs/CarParts/" + in_category).Length == 1)
 				defaultParts.Add(part.gameObject);
 			else

@@ -1,6 +1,8 @@
 // The game's first scene, as Unity would load it: the objects that the code finds by name or type, with the inspector
 // values they read. Everything else (each panel's widgets, labels, grids...) is filled in by the scene builder.
+using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using UnityEngine.Hosting;
 
@@ -35,7 +37,10 @@ public static class StartupScene
 		ObjectiveManager objectiveManager = in_scene.Add<ObjectiveManager>("ObjectiveManager", null);
 		objectiveManager.handleObjectives = true;
 		Localization localization = in_scene.Add<Localization>("Localization", null);
-		localization.languages = new TextAsset[] { Language("English"), Language("French") };
+		// The game's languages, each with its help page where the player installs it (the game's streaming assets).
+		localization.languages = new TextAsset[] { Resources.Load<TextAsset>("English"), Resources.Load<TextAsset>("French") };
+		foreach (TextAsset language in localization.languages)
+			Localization.AddLanguage(language.name, new Dictionary<string, string> { { "Link_Help", new Uri(Path.Combine(Application.streamingAssetsPath, "Help", language.name + ".html")).AbsoluteUri } });
 		PopupManager popupManager = in_scene.Add<PopupManager>("PopupManager", null);
 		foreach (Component manager in new Component[] { gameManager, gameServer, levelsManager, objectiveManager, popupManager })
 			in_scene.Share(manager);
@@ -49,6 +54,14 @@ public static class StartupScene
 		TestCameraFollower cameraFollower = in_scene.Add<TestCameraFollower>(mainCamera);
 		in_scene.Leave(cameraFollower, "target");
 		in_scene.Share(cameraFollower);
+		cameraFollower.cameraTarget = in_scene.Add<CarCameraTarget>(mainCamera);
+		// Dragged and zoomed in the level view once the HUD turns them on, within the drag limits that the zoom sets.
+		CameraPinchZoom cameraZoomer = in_scene.Add<CameraPinchZoom>(mainCamera);
+		cameraZoomer.enabled = false;
+		cameraZoomer.targetCamera = worldCamera;
+		cameraZoomer.targetDraggableCamera = mainCamera.AddComponent<UIDraggableCamera>();
+		in_scene.Leave(cameraZoomer, "dragScriptToDisable");
+		in_scene.Share(cameraZoomer);
 
 		GameObject carBody = in_scene.Child("CarBody", null);
 		TestVehicleInput vehicle = in_scene.Add<TestVehicleInput>(carBody);
@@ -58,6 +71,9 @@ public static class StartupScene
 		foreach (Component component in new Component[] { vehicle, replayManager, editor })
 			in_scene.Share(component);
 		AddPartTypes(vehicle);
+		vehicle.topLeftDragScreenLimit = in_scene.Child("TopLeftDragScreenLimit", null);
+		vehicle.bottomRightDragScreenLimit = in_scene.Child("BottomRightDragScreenLimit", vehicle.topLeftDragScreenLimit.transform);
+		cameraZoomer.targetDraggableCamera.rootForBounds = vehicle.topLeftDragScreenLimit.transform;
 		vehicle.screenShotCamera = in_scene.Add<Camera>("ScreenShotCamera", carBody.transform).gameObject;
 		vehicle.screenShotCamera.SetActive(false);
 		BuildEditor(in_scene, editor);
@@ -69,6 +85,8 @@ public static class StartupScene
 		uiRoot.AddComponent<UIPanel>();
 		UICamera uiCamera = UICamera(in_scene, "Camera", uiRoot.transform, uiLayer, 1f);
 		UICamera popupCamera = UICamera(in_scene, "PopupCamera", uiRoot.transform, popupLayer, 2f);
+		// The menus' camera also shows the one button that a hand-holding tutorial leaves to the touch.
+		uiCamera.GetComponent<Camera>().cullingMask |= 1 << LayerMask.NameToLayer("UI Limited");
 		popupManager.mainCamera = uiCamera;
 		popupManager.popupCamera = popupCamera;
 
@@ -82,6 +100,9 @@ public static class StartupScene
 
 		in_scene.Fill();
 		AfterFill(in_scene, mainMenu);
+		BuildHandHoldingTutorial(in_scene, mainMenu.vehicleEditorPanel, levelsManager.chapters[1].levels[1]);
+		// Scaled as the saved scene has it (UIRoot scales its object in the editor too), its children keeping their own scale.
+		uiRoot.transform.localScale = Vector3.one * (2f / uiRoot.GetComponent<UIRoot>().activeHeight);
 	}
 
 	// Two chapters of three levels, each level with its database id, its allowed objectives and a part to unlock.
@@ -127,13 +148,6 @@ public static class StartupScene
 			}
 			in_levels.chapters.Add(chapter);
 		}
-	}
-
-	private static TextAsset Language(string in_name)
-	{
-		TextAsset language = new TextAsset(string.Empty);
-		language.name = in_name;
-		return language;
 	}
 
 	// The part types, each keeping its parts under a child of the vehicle named after it.
@@ -261,6 +275,7 @@ public static class StartupScene
 		levelButton.playButtonLabel = in_scene.Add<UILabel>("playButtonLabel", levelButton.playButton.transform);
 		levelButton.playButtonLabel.text = "Button_Play";
 		levelButton.playButtonLabel.gameObject.AddComponent<UILocalize>().key = "Button_Play";
+		levelButton.unlockCost = CostLabel(in_scene, "unlockCostLabel", levelButton.playButton.transform, UpdateLabelWithValue.LabelValueTypes.coinsForSkipLevel).transform.parent.gameObject;
 		levels.levelButtonPrefab = levelButton.gameObject;
 		in_scene.Buttons(levels, "OnBackButton");
 		in_scene.Button("playIntroButton", levels, "OnShowIntroButton");
@@ -298,6 +313,26 @@ public static class StartupScene
 		hud.title = in_scene.Add<UILabel>("title", hud.titleHolderTweener.transform);
 		hud.accumulatableCollectibleObject = in_scene.Child("accumulatableCollectibleObject", hud.transform);
 		hud.accumulatableCollectiblesLabel = in_scene.Add<UILabel>("accumulatableCollectiblesLabel", hud.accumulatableCollectibleObject.transform);
+		// The energy left and the warning when it is out, the gears and gift of the run, the retry's cost.
+		hud.vehicleEnergy = in_scene.Child("vehicleEnergy", hud.transform);
+		UpdateSliderWithValue energy = in_scene.Add<UISlider>("energySlider", hud.vehicleEnergy.transform).gameObject.AddComponent<UpdateSliderWithValue>();
+		energy.slider = energy.GetComponent<UISlider>();
+		energy.slider.foreground = in_scene.Add<UISprite>("Foreground", energy.transform).transform;
+		energy.valueType = UpdateSliderWithValue.SliderValueTypes.vehicleRemainingEnergy;
+		energy.maxValue = 30f;
+		energy.valueLabel = in_scene.Add<UILabel>("energyLabel", energy.transform);
+		ConditionalWidget noEnergy = in_scene.Child("noEnergy", hud.vehicleEnergy.transform).AddComponent<ConditionalWidget>();
+		in_scene.Add<UIAnchor>("anchor", noEnergy.transform);
+		noEnergy.widget = in_scene.Add<UISprite>("noEnergyWarning", noEnergy.transform);
+		noEnergy.widget.gameObject.AddComponent<TweenPosition>().enabled = false;
+		hud.collectiblesParent = in_scene.Child("collectiblesParent", hud.transform);
+		foreach (string checkbox in new string[] { "collectibleEasy", "collectibleMedium", "collectibleHard", "gift" })
+		{
+			UICheckbox box = in_scene.Add<UICheckbox>(checkbox, hud.collectiblesParent.transform);
+			box.checkSprite = in_scene.Add<UISprite>("Checkmark", box.transform);
+			typeof(InterfacePanel).GetField(checkbox).SetValue(hud, box);
+		}
+		hud.coinValueObject = CostLabel(in_scene, "coinValueLabel", hud.transform, UpdateLabelWithValue.LabelValueTypes.coinsForRetry).transform.parent.gameObject;
 
 		BuildEditorPanel(in_scene, Panel<VehicleEditorPanel>(in_scene, in_mainMenu, "VehicleEditorPanel"));
 
@@ -329,20 +364,26 @@ public static class StartupScene
 
 		EndOfLevelStoryPanel endOfLevel = Panel<EndOfLevelStoryPanel>(in_scene, in_mainMenu, "EndOfLevelStoryPanel");
 		endOfLevel.gameObject.AddComponent<ShakeObject>();
-		endOfLevel.storyLeaderboard = StoryLeaderboard(in_scene, endOfLevel);
+		endOfLevel.storyLeaderboard = Prefabs.StoryLeaderboard(in_scene, endOfLevel);
 		foreach (string widget in new string[] { "filledCollectibleEasy", "filledCollectibleMedium", "filledCollectibleHard", "filledGift" })
 		{
 			UISprite sprite = in_scene.Add<UISprite>(widget, endOfLevel.transform);
 			sprite.gameObject.AddComponent<CollectibleAnimation>();
 			typeof(EndOfLevelStoryPanel).GetField(widget).SetValue(endOfLevel, sprite);
 		}
-		in_scene.Button("continueButton", endOfLevel, "OnContinueButton");
-		in_scene.Button("buttonSkipLevel", endOfLevel, "OnSkipLevelButton");
+		// The buttons of each case: the first flow's continue, or its retry after a failure; the next level, or its unlock for coins.
+		endOfLevel.buttonGroupContinueConfig = in_scene.Child("buttonGroupContinueConfig", endOfLevel.transform);
+		in_scene.Button("continueButton", endOfLevel, "OnContinueButton", endOfLevel.buttonGroupContinueConfig.transform);
+		endOfLevel.buttonGroupFirstFlowConfig = ButtonGroup(in_scene, endOfLevel, "buttonGroupFirstFlowConfig", "OnEditorButton", "OnRetryButton");
+		endOfLevel.buttonGroupNextUnlockedConfig = ButtonGroup(in_scene, endOfLevel, "buttonGroupNextUnlockedConfig", "OnMenuButton", "OnEditorButton", "OnRetryButton", "OnNextLevelButton");
+		endOfLevel.buttonGroupNextNotUnlockedConfig = ButtonGroup(in_scene, endOfLevel, "buttonGroupNextNotUnlockedConfig", "OnMenuButton", "OnEditorButton", "OnRetryButton");
+		in_scene.Button("buttonSkipLevel", endOfLevel, "OnSkipLevelButton", endOfLevel.buttonGroupNextNotUnlockedConfig.transform);
+		endOfLevel.skipLevelCostLabel = CostLabel(in_scene, "skipLevelCostLabel", endOfLevel.buttonSkipLevel.transform, UpdateLabelWithValue.LabelValueTypes.coinsForSkipLevel);
 		in_scene.Button("bragButton", endOfLevel, "OnBragButton");
 		in_scene.Button("seeReplayButton", endOfLevel, "OnReplayButton");
 		in_scene.Button("inviteFriendsButton", endOfLevel, "OnInviteFriendsButton");
 		in_scene.Button("facebookLoginObject", endOfLevel, "OnFacebookLoginButton");
-		in_scene.Buttons(endOfLevel, "OnMenuButton", "OnEditorButton", "OnRetryButton", "OnNextLevelButton", "OnRecordReplayButton", "OnGoOnlineButton", "OnGoOfflineButton");
+		in_scene.Buttons(endOfLevel, "OnRecordReplayButton", "OnGoOnlineButton", "OnGoOfflineButton");
 		endOfLevel.friendsButton = Checkbox(in_scene, endOfLevel, "friendsButton", "OnFriendsButton", endOfLevel.transform);
 		endOfLevel.globalButton = Checkbox(in_scene, endOfLevel, "globalButton", "OnGlobalButton", endOfLevel.transform);
 
@@ -354,6 +395,9 @@ public static class StartupScene
 		options.facebookButtonLabel = in_scene.Add<UILabel>("facebookButtonLabel", options.transform.Find("facebookButton"));
 		in_scene.Buttons(options, "OnBackButton", "OnCreditsButton", "OnHelpButton");
 		in_scene.Button("EmailSupportButton", options, "OnEmailSupportRequested");
+		foreach (string button in new string[] { "Back", "Credits", "Help" })
+			Prefabs.ButtonLabel(in_scene, options.transform.Find(button + "Button").gameObject, "Button_" + button);
+		Prefabs.ButtonLabel(in_scene, options.transform.Find("EmailSupportButton").gameObject, "Button_Support");
 		Transform notificationGroup = in_scene.Child("Notifications", options.transform).transform;
 		options.notificationOn = Checkbox(in_scene, options, "notificationOn", "OnEnableNotificationsButton", notificationGroup);
 		options.notificationOff = Checkbox(in_scene, options, "notificationOff", "OnDisableNotificationsButton", notificationGroup);
@@ -380,6 +424,7 @@ public static class StartupScene
 		creditsView.cullingMask = 1 << creditsLayer;
 		credits.creditsCamera = creditsCamera;
 		in_scene.Buttons(credits, "OnBackButton");
+		Prefabs.ButtonLabel(in_scene, credits.transform.Find("BackButton").gameObject, "Button_Back");
 
 		PartUnlockedPanel partUnlocked = Panel<PartUnlockedPanel>(in_scene, in_mainMenu, "PartUnlockedPanel");
 		partUnlocked.bannerObject = in_scene.Child("bannerObject", partUnlocked.transform);
@@ -400,9 +445,11 @@ public static class StartupScene
 
 		CurrencyPanel currency = Panel<CurrencyPanel>(in_scene, in_mainMenu, "CurrencyPanel");
 		currency.parentObject = in_scene.Child("parentObject", currency.transform);
-		CoinGenerator coins = in_scene.Add<CoinGenerator>("CoinGenerator", currency.parentObject.transform);
+		// The gauge's script stays active (the lobby finds it to start the gauge); its coins and labels are shown with the panel.
+		CoinGenerator coins = in_scene.Add<CoinGenerator>("CoinGenerator", currency.transform);
 		in_scene.Share(coins);
-		coins.coinValueLabel = in_scene.Add<UILabel>("coinValueLabel", coins.transform);
+		coins.rootCoins = in_scene.Child("rootCoins", currency.parentObject.transform).transform;
+		coins.coinValueLabel = in_scene.Add<UILabel>("coinValueLabel", currency.parentObject.transform);
 		currency.nextCoinObject = in_scene.Child("nextCoinObject", currency.parentObject.transform);
 		coins.nextCoinTitle = in_scene.Add<UILabel>("nextCoinTitle", currency.nextCoinObject.transform);
 		coins.nextCoinLabel = in_scene.Add<UILabel>("nextCoinLabel", currency.nextCoinObject.transform);
@@ -420,8 +467,16 @@ public static class StartupScene
 		UpdateLabelWithValue playerName = in_scene.Add<UILabel>("playerName", playerInfo.parentObject.transform).gameObject.AddComponent<UpdateLabelWithValue>();
 		playerName.valueType = UpdateLabelWithValue.LabelValueTypes.playerName;
 		playerName.label = playerName.GetComponent<UILabel>();
+		LoadPlayerFacebookPicture playerPicture = in_scene.Add<LoadPlayerFacebookPicture>("playerPicture", playerInfo.parentObject.transform);
+		playerPicture.friendPicture = playerPicture.gameObject.AddComponent<UITexture>();
+		playerPicture.friendPicture.mainTexture = Texture("UI/UnknownFriend");
 
-		in_mainMenu.alwaysActivePanels.AddRange(new BasePanel[] { background, currency, playerInfo, notifications, partUnlocked });
+		// The debug panel: always shown by default, removed by MainMenuManager.Start.
+		DebugPanel debug = Panel<DebugPanel>(in_scene, in_mainMenu, "DebugPanel");
+		in_scene.Buttons(debug, "OnSimulateOfflineButton", "OnSimulateLongQueriesButton", "OnForegroundHandshakeButton");
+		in_mainMenu.debugPanel = debug;
+
+		in_mainMenu.alwaysActivePanels.AddRange(new BasePanel[] { background, currency, playerInfo, notifications, partUnlocked, debug });
 	}
 
 	// The editor's panel: its mode and play buttons, the wheel of the five part categories (a spot and a decoration for
@@ -432,15 +487,21 @@ public static class StartupScene
 		foreach (string handler in new string[] { "OnMenuButton", "OnDrawButton", "OnMoveButton", "OnEraseButton", "OnUndoButton", "OnPlayButton", "OnDisabledPlayButton" })
 			in_scene.Button(char.ToLower(handler[2]) + handler.Substring(3), in_panel, handler);
 		in_scene.Buttons(in_panel, "OnShowLevelButton", "OnShowTutorialSelectionButton");
+		// The mode buttons down the right edge.
+		string[] modes = { "drawButton", "moveButton", "eraseButton" };
+		for (int i = 0; i < modes.Length; i++)
+			in_panel.transform.Find(modes[i]).localPosition = new Vector3(850f, 650f - 150f * i, 0f);
 		in_panel.objectiveIcon = in_scene.Add<UISprite>("objectiveIcon", in_scene.Child("Objective", in_panel.transform).transform);
 		in_panel.objectiveLabel = in_scene.Add<UILabel>("objectiveLabel", in_panel.objectiveIcon.transform.parent);
 
+		// The wheel of categories along the screen's left edge (it slides out of the screen while there is no part).
 		in_panel.availableSpotsListParent = in_scene.Child("availableSpotsListParent", in_panel.transform).transform;
+		in_panel.availableSpotsListParent.localPosition = new Vector3(-900f, 0f, 0f);
 		in_panel.availableSpotsParent = in_scene.Child("availableSpotsParent", in_panel.availableSpotsListParent).transform;
 		in_panel.rootLeftDecoration = in_scene.Child("rootLeftDecoration", in_panel.transform).transform;
 		for (int i = 0; i < 5; i++)
 		{
-			in_scene.Child(i.ToString(), in_panel.availableSpotsParent).transform.localPosition = new Vector3(0f, -200f * i, 0f);
+			in_scene.Child(i.ToString(), in_panel.availableSpotsParent).transform.localPosition = new Vector3(0f, 300f - 150f * i, 0f);
 			in_scene.Add<UISprite>((i + 1).ToString(), in_panel.rootLeftDecoration).spriteName = "vehiculeeditor_btn_background";
 		}
 		in_panel.subPartsListAnchor = in_scene.Add<UIAnchor>("subPartsListAnchor", in_panel.transform);
@@ -456,13 +517,69 @@ public static class StartupScene
 		partButton.infoButton = in_scene.Button("infoButton", partButton, "OnInfoButton");
 		partButton.variationsButton = in_scene.Button("variationsButton", partButton, "OnVariationsButton");
 		partButton.subListArrow = in_scene.Button("subListArrow", partButton, "OnSubpartsButton");
+		// The small buttons sit on the part button's corners and side, apart from it.
+		partButton.infoButton.transform.localPosition = new Vector3(-60f, 60f, 0f);
+		partButton.variationsButton.transform.localPosition = new Vector3(60f, 60f, 0f);
+		partButton.subListArrow.transform.localPosition = new Vector3(90f, 0f, 0f);
 		in_panel.partButtonPrefab = partButton.gameObject;
+	}
+
+	// The hand-holding tutorial of the second chapter's second level, on the editor's panel: the off-road wheel chosen in
+	// the wheels' list, then the vehicle's plain wheels erased (when it has some) to make room for it; the draw mode first
+	// when it is off, and last. Each step's hint is where its button is (the off-road wheel is the second of the wheels' list).
+	private static void BuildHandHoldingTutorial(SceneBuilder in_scene, VehicleEditorPanel in_panel, LevelData in_level)
+	{
+		HandHoldingTutorial tutorial = in_scene.Child("HandHoldingTutorial_Wheels", in_panel.transform).AddComponent<HandHoldingTutorial>();
+		tutorial.steps = new List<HandHoldingStep>();
+		Transform wheelsList = in_scene.Child("WheelsListHint", in_panel.availableSpotsListParent).transform;
+		wheelsList.localPosition = in_panel.availableSpotsParent.localPosition + in_panel.availableSpotsParent.Find("3").localPosition + new Vector3(90f, 0f, 0f);
+		Transform offroadWheel = in_scene.Child("OffroadWheelHint", in_panel.subPartsListAnchor.transform).transform;
+		offroadWheel.localPosition = in_panel.subPartsSelectionList.transform.localPosition + new Vector3(in_panel.subPartsSelectionList.cellWidth, 0f, 0f);
+		Transform draw = in_panel.transform.Find("drawButton");
+		Step(tutorial, "Draw", draw, Condition(HandHoldingConditionType.Editor_Mode, VehicleEditor.EditorMode.Draw, null)).preConditions.Add(Condition(HandHoldingConditionType.Editor_Mode, VehicleEditor.EditorMode.Draw, null, true));
+		Step(tutorial, "OpenWheels", wheelsList, Condition(HandHoldingConditionType.EditorPartListOpened_Name, VehicleEditor.EditorMode.None, null));
+		Step(tutorial, "PickWheel", offroadWheel, Condition(HandHoldingConditionType.EditorPartSelected_Name, VehicleEditor.EditorMode.None, "OffroadWheel"), Condition(HandHoldingConditionType.NoTouch, VehicleEditor.EditorMode.None, null)).completionFrameDelay = 5;
+		Step(tutorial, "Erase", in_panel.transform.Find("eraseButton"), Condition(HandHoldingConditionType.Editor_Mode, VehicleEditor.EditorMode.Erase, null)).preConditions.Add(Condition(HandHoldingConditionType.VehicleHasPart_Name, VehicleEditor.EditorMode.None, "Wheel"));
+		HandHoldingStep erase = Step(tutorial, "EraseWheel", null, Condition(HandHoldingConditionType.VehicleHasPart_Name, VehicleEditor.EditorMode.None, "Wheel", true));
+		erase.preConditions.Add(Condition(HandHoldingConditionType.VehicleHasPart_Name, VehicleEditor.EditorMode.None, "Wheel"));
+		erase.erasablePartName = "Wheel";
+		Step(tutorial, "Draw", draw, Condition(HandHoldingConditionType.Editor_Mode, VehicleEditor.EditorMode.Draw, null)).preConditions.Add(Condition(HandHoldingConditionType.Editor_Mode, VehicleEditor.EditorMode.Draw, null, true));
+		in_level.handHoldingTutorial = tutorial;
+	}
+
+	private static HandHoldingStep Step(HandHoldingTutorial in_tutorial, string in_suffix, Transform in_hint, params HandHoldingCondition[] in_postConditions)
+	{
+		HandHoldingStep step = new HandHoldingStep();
+		step.localizationSuffix = in_suffix;
+		if (in_hint != null)
+		{
+			step.overlayHint = in_hint.GetComponent<TutorialOverlayHint>();
+			if (step.overlayHint == null)
+				step.overlayHint = in_hint.gameObject.AddComponent<TutorialOverlayHint>();
+		}
+		step.postConditions.AddRange(in_postConditions);
+		in_tutorial.steps.Add(step);
+		return step;
+	}
+
+	// A condition on the editor's mode, or on a part of the wheels.
+	private static HandHoldingCondition Condition(HandHoldingConditionType in_type, VehicleEditor.EditorMode in_mode, string in_part, bool in_invert = false)
+	{
+		HandHoldingCondition condition = new HandHoldingCondition();
+		condition.type = in_type;
+		condition.editorModeParameter = in_mode;
+		condition.partCategory = "Wheels";
+		condition.partName = in_part ?? string.Empty;
+		condition.invertCondition = in_invert;
+		return condition;
 	}
 
 	// What needs the widgets that the builder made.
 	private static void AfterFill(SceneBuilder in_scene, MainMenuManager in_mainMenu)
 	{
 		in_mainMenu.mainMenuPanel.infiniteGridDraggableCamera.rootForBounds = in_mainMenu.mainMenuPanel.infiniteGrid.transform;
+		in_mainMenu.interfacePanel.cameraZoomer.dragScriptToDisable = in_mainMenu.interfacePanel.cameraDragger;
+		in_mainMenu.interfacePanel.cameraDragger.draggableCamera = in_mainMenu.interfacePanel.cameraZoomer.targetDraggableCamera;
 		in_mainMenu.optionsPanel.musicVolumeLabel.transform.parent = in_mainMenu.optionsPanel.musicVolumeSlider.transform;
 		in_mainMenu.optionsPanel.sfxVolumeLabel.transform.parent = in_mainMenu.optionsPanel.sfxVolumeSlider.transform;
 	}
@@ -499,15 +616,29 @@ public static class StartupScene
 		button.actionButton = in_scene.Child("actionButton", button.transform);
 		button.friendButtonMessage = Clickable(button.actionButton, null);
 		button.actionButtonLabel = in_scene.Add<UILabel>("actionButtonLabel", button.actionButton.transform);
+		// The picture shown until the friend's own comes (it stays when it can't be fetched).
+		button.friendPicture = in_scene.Add<UITexture>("friendPicture", button.transform);
+		button.friendPicture.mainTexture = Texture("UI/UnknownFriend");
+		in_scene.Add<UISprite>("Background", button.transform);
 		return button.gameObject;
 	}
 
-	private static StoryLeaderboard StoryLeaderboard(SceneBuilder in_scene, Component in_panel)
+	// A group of buttons, each named after its handler.
+	private static GameObject ButtonGroup(SceneBuilder in_scene, Component in_target, string in_name, params string[] in_handlers)
 	{
-		StoryLeaderboard leaderboard = in_scene.Add<StoryLeaderboard>("storyLeaderboard", in_panel.transform);
-		leaderboard.infiniteGridBoundsTarget = ListBounds(in_scene, leaderboard);
-		leaderboard.targetForMessages = in_panel.gameObject;
-		return leaderboard;
+		GameObject group = in_scene.Child(in_name, in_target.transform);
+		foreach (string handler in in_handlers)
+			in_scene.Button(handler.Substring(2), in_target, handler, group.transform);
+		return group;
+	}
+
+	// A cost in coins, kept up to date, under a holder that the spent coins fly to.
+	private static UILabel CostLabel(SceneBuilder in_scene, string in_name, Transform in_parent, UpdateLabelWithValue.LabelValueTypes in_cost)
+	{
+		UpdateLabelWithValue cost = in_scene.Child("Cost", in_parent).AddComponent<UpdateLabelWithValue>();
+		cost.valueType = in_cost;
+		cost.label = in_scene.Add<UILabel>(in_name, cost.transform);
+		return cost.label;
 	}
 
 	private static UISlider Slider(SceneBuilder in_scene, Component in_receiver, string in_name, string in_handler)

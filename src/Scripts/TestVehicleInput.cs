@@ -605,6 +605,7 @@ public class TestVehicleInput : MonoBehaviour
 		{
 			world = gameObject.AddComponent<B2DWorld>();
 		}
+		world.beginContact = HandleBeginContact;
 		GameManager.Instance.b2dWorld = world;
 		nativeBox2DPhysicsInitialized = true;
 	}
@@ -2259,6 +2260,42 @@ public class TestVehicleInput : MonoBehaviour
 		if (in_other.CompareTag(ObjectiveTag))
 		{
 			OnSuccess();
+		}
+	}
+
+	// Box2D's contacts: a level body hears the vehicle through what LevelCollisionSimplifier linked to it, as Unity's
+	// triggers would tell them; a balance hears each of its contacts.
+	public void HandleBeginContact(B2DBody in_bodyA, B2DBody in_bodyB)
+	{
+		foreach (B2DBody body in new B2DBody[] { in_bodyA, in_bodyB })
+		{
+			if (body.associatedBalance != null)
+			{
+				((BalanceSoundController)body.associatedBalance).HandleBeginContact(in_bodyA, in_bodyB);
+			}
+		}
+
+		B2DBody vehicleBody = in_bodyA.associatedVehiclePart != null ? in_bodyA : in_bodyB;
+		B2DBody levelBody = vehicleBody == in_bodyA ? in_bodyB : in_bodyA;
+		if (vehicleBody.associatedVehiclePart == null || !IsLiveContact(levelBody.gameObject))
+		{
+			return;
+		}
+		if (levelBody.associatedPassenger != null && levelBody.associatedPassenger.CompareTag(ObjectiveTag))
+		{
+			OnSuccess();
+			return;
+		}
+		if (levelBody.associatedCollectible != null)
+		{
+			((Collectible)levelBody.associatedCollectible).OnTriggerEnter(null);
+		}
+		if (levelBody.associatedLevelScripts != null)
+		{
+			foreach (LevelScript script in levelBody.associatedLevelScripts)
+			{
+				script.TriggerEnter(vehicleBody.gameObject);
+			}
 		}
 	}
 

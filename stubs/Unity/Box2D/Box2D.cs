@@ -1,7 +1,8 @@
 // Stand-in for the native Box2D wrapper (NativeBox2D, B2DWorld, B2DBody, the shapes and joints): bodies keep their
 // type, velocities and forces and move by them at each fixed step (gravity for dynamic bodies, their velocities for
 // kinematic ones, static ones stay put), with their transform as their position and angle; there is no collision
-// solving, and joints keep their settings without enforcing them. Contacts are reported by the host or a test.
+// solving, and joints keep their settings without enforcing them. Contacts are reported by the host or a test, and the
+// world hands them to the game's contact listener.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,6 +21,16 @@ public static class NativeBox2D
 
 public class B2DWorld : MonoBehaviour
 {
+	// The game's contact listener: told when two bodies begin touching.
+	public Action<B2DBody, B2DBody> beginContact;
+
+	// A contact, as the solver would find it at its step (reported by the host or a test).
+	public static void BeginContact(B2DBody in_a, B2DBody in_b)
+	{
+		B2DWorld world = FindObjectOfType<B2DWorld>();
+		if (world != null && world.beginContact != null)
+			world.beginContact(in_a, in_b);
+	}
 }
 
 public class B2DBody : MonoBehaviour

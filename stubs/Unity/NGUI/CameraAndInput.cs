@@ -33,6 +33,7 @@ public class UICamera : MonoBehaviour
 	public static bool skipEvents;
 
 	static GameObject lastTouched;
+	static Vector2 lastPressPosition;
 
 	public LayerMask eventReceiverMask = -1;
 
@@ -44,7 +45,7 @@ public class UICamera : MonoBehaviour
 	}
 
 	// The collider under the screen point, through the enabled UI cameras from the front one; else the object the host
-	// last touched, when the point is where it was touched.
+	// last touched, when the point is where it was pressed.
 	public static bool Raycast(Vector3 inPos, ref RaycastHit hit)
 	{
 		foreach (UICamera uiCamera in EnabledCameras())
@@ -60,7 +61,7 @@ public class UICamera : MonoBehaviour
 				return true;
 			}
 		}
-		if (lastTouched != null && lastTouched.activeInHierarchy && (new Vector2(inPos.x, inPos.y) - lastTouchPosition).sqrMagnitude < 1f)
+		if (lastTouched != null && lastTouched.activeInHierarchy && (new Vector2(inPos.x, inPos.y) - lastPressPosition).sqrMagnitude < 1f)
 		{
 			Collider collider = lastTouched.GetComponent<Collider>();
 			if (collider != null)
@@ -90,11 +91,17 @@ public class UICamera : MonoBehaviour
 	{
 		if (!BeginTouch(in_target))
 			return false;
-		int steps = Mathf.Clamp((int)System.Math.Ceiling(in_delta.magnitude / 10f), 2, 20);
+		int steps = DragSteps(in_delta);
 		for (int i = 0; i < steps; i++)
 			MoveTouch(in_delta / steps);
 		EndTouch();
 		return true;
+	}
+
+	// Stand-in entry point for the host, not NGUI API: the number of moves a drag by that delta is made of.
+	public static int DragSteps(Vector2 in_delta)
+	{
+		return Mathf.Clamp((int)System.Math.Ceiling(in_delta.magnitude / 10f), 2, 20);
 	}
 
 	int listenedLayers
@@ -150,7 +157,9 @@ public class UICamera : MonoBehaviour
 		return false;
 	}
 
-	static bool BeginTouch(GameObject target)
+	// Stand-in entry points for the host, not NGUI API: a drag a step at a time (the finger put on the object, moved by
+	// a delta, lifted), for a host that runs frames between the steps.
+	public static bool BeginTouch(GameObject target)
 	{
 		if (target == null || !target.activeInHierarchy || skipEvents)
 			return false;
@@ -175,13 +184,14 @@ public class UICamera : MonoBehaviour
 		currentTouch.current = target;
 		currentTouch.clickNotification = ClickNotification.BasedOnDelta;
 		lastTouchPosition = pos;
+		lastPressPosition = pos;
 		hoveredObject = target;
 		lastTouched = target;
 		Notify(target, "OnPress", true);
 		return true;
 	}
 
-	static void MoveTouch(Vector2 delta)
+	public static void MoveTouch(Vector2 delta)
 	{
 		MouseOrTouch touch = currentTouch;
 		touch.delta = delta;
@@ -192,7 +202,7 @@ public class UICamera : MonoBehaviour
 		Notify(touch.pressed, "OnDrag", delta);
 	}
 
-	static void EndTouch()
+	public static void EndTouch()
 	{
 		MouseOrTouch touch = currentTouch;
 		touch.delta = Vector2.zero;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics (colliders, rigid bodies, joints, Physics queries, meshes): bounds-based queries, bodies moved by gravity and velocity each fixed step, no collision solving.
+// Stand-in for Unity's physics (colliders, rigid bodies, joints, Physics queries, meshes): bounds-based queries, bodies moved by gravity and velocity each fixed step, trigger messages from overlapping bounds, no collision solving.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Hosting;
@@ -58,7 +58,7 @@ namespace UnityEngine
 
 		private static readonly HashSet<long> ignoredPairs = new HashSet<long>();
 
-		private static long PairKey(Collider in_a, Collider in_b)
+		internal static long PairKey(Collider in_a, Collider in_b)
 		{
 			return ((long)in_a.GetInstanceID() << 32) | (uint)in_b.GetInstanceID();
 		}
@@ -71,6 +71,26 @@ namespace UnityEngine
 		internal static bool IsIgnored(Collider in_a, Collider in_b)
 		{
 			return ignoredPairs.Contains(PairKey(in_a, in_b)) || ignoredPairs.Contains(PairKey(in_b, in_a));
+		}
+
+		// The project's layer collision matrix: the UI layers touch nothing, the editor's collision helpers only the car's
+		// parts.
+		internal static bool LayersCollide(int in_a, int in_b)
+		{
+			if (IsUILayer(in_a) || IsUILayer(in_b))
+				return false;
+			int helper = LayerMask.NameToLayer("CollisionHelper");
+			if (in_a == helper || in_b == helper)
+			{
+				int other = in_a == helper ? in_b : in_a;
+				return other == LayerMask.NameToLayer("Car") || other == LayerMask.NameToLayer("CarWheels");
+			}
+			return true;
+		}
+
+		internal static bool IsUILayer(int in_layer)
+		{
+			return in_layer == LayerMask.NameToLayer("UI") || in_layer == LayerMask.NameToLayer("UI Limited") || in_layer == LayerMask.NameToLayer("UI PopUp") || in_layer == LayerMask.NameToLayer("UIPopUpInactive") || in_layer == LayerMask.NameToLayer("UI Credits");
 		}
 
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance, int layerMask)
@@ -427,6 +447,7 @@ namespace UnityEngine
 				if (owner != null && !body.isKinematic && owner.isLive && owner.activeInHierarchy)
 					body.Integrate(Time.fixedDeltaTime);
 			}
+			Contacts.ReportTriggers();
 		}
 
 		private void Integrate(float in_deltaTime)
@@ -485,11 +506,61 @@ namespace UnityEngine
 
 namespace UnityEngine.Hosting
 {
-	// The physics engine's reports, made by the host or a test: each message goes to both colliders' objects (and to
-	// their rigid bodies' objects when those are elsewhere), with the other collider; ignored pairs and disabled or
-	// inactive colliders report nothing.
+	// The physics engine's reports: trigger overlaps found from the colliders' bounds at each physics step, and the
+	// contacts that the host or a test reports. Each message goes to both colliders' objects (and to their rigid bodies'
+	// objects when those are elsewhere), with the other collider; ignored pairs and disabled or inactive colliders report
+	// nothing.
 	public static class Contacts
 	{
+		private static Dictionary<long, Collider[]> overlapping = new Dictionary<long, Collider[]>();
+
+		// As the physics engine does after its step: OnTriggerEnter for a pair whose bounds begin to overlap, OnTriggerStay
+		// while they do, OnTriggerExit when they part. A pair needs a trigger, a rigid body on either side (not the same
+		// one), layers that collide and no ignore; a collider disabled, deactivated or destroyed leaves with no message.
+		internal static void ReportTriggers()
+		{
+			List<Collider> colliders = new List<Collider>();
+			List<Bounds> bounds = new List<Bounds>();
+			List<Rigidbody> bodies = new List<Rigidbody>();
+			foreach (Object found in Player.FindLive(typeof(Collider), false))
+			{
+				Collider collider = (Collider)found;
+				if (!collider.enabled || Physics.IsUILayer(collider.gameObject.layer))
+					continue;
+				colliders.Add(collider);
+				bounds.Add(collider.bounds);
+				bodies.Add(collider.attachedRigidbody);
+			}
+			Dictionary<long, Collider[]> previous = overlapping;
+			overlapping = new Dictionary<long, Collider[]>();
+			for (int i = 0; i < colliders.Count; i++)
+			{
+				for (int j = i + 1; j < colliders.Count; j++)
+				{
+					Collider a = colliders[i];
+					Collider b = colliders[j];
+					if (!a.isTrigger && !b.isTrigger || bodies[i] == null && bodies[j] == null || bodies[i] == bodies[j])
+						continue;
+					if (!Physics.LayersCollide(a.gameObject.layer, b.gameObject.layer) || Physics.IsIgnored(a, b) || !Overlap(bounds[i], bounds[j]))
+						continue;
+					long key = a.GetInstanceID() < b.GetInstanceID() ? Physics.PairKey(a, b) : Physics.PairKey(b, a);
+					overlapping[key] = new Collider[] { a, b };
+					Report(a, b, previous.Remove(key) ? "OnTriggerStay" : "OnTriggerEnter", false);
+				}
+			}
+			foreach (Collider[] pair in previous.Values)
+				Report(pair[0], pair[1], "OnTriggerExit", false);
+		}
+
+		private static bool Overlap(Bounds in_a, Bounds in_b)
+		{
+			Vector3 minA = in_a.min;
+			Vector3 maxA = in_a.max;
+			Vector3 minB = in_b.min;
+			Vector3 maxB = in_b.max;
+			return minA.x < maxB.x && minB.x < maxA.x && minA.y < maxB.y && minB.y < maxA.y && minA.z < maxB.z && minB.z < maxA.z;
+		}
+
 		public static void TriggerEnter(Collider in_a, Collider in_b)
 		{
 			Report(in_a, in_b, "OnTriggerEnter", false);

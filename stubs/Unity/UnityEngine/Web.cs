@@ -34,9 +34,10 @@ namespace UnityEngine
 			});
 		}
 
+		// Loopback only, and nothing while the device reports no network (Application.internetReachability).
 		internal static bool IsReachable(Uri in_uri)
 		{
-			return (in_uri.Scheme == Uri.UriSchemeHttp || in_uri.Scheme == Uri.UriSchemeHttps) && in_uri.IsLoopback;
+			return (in_uri.Scheme == Uri.UriSchemeHttp || in_uri.Scheme == Uri.UriSchemeHttps) && in_uri.IsLoopback && Application.internetReachability != NetworkReachability.NotReachable;
 		}
 
 		internal static string NoHostMessage(Uri in_uri)

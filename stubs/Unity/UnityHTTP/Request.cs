@@ -1,6 +1,7 @@
-// Stand-in for UnityHTTP's HTTP.Request, Response and Headers (HTTP plug-in): real HTTP with HttpClient in the background, to loopback addresses only; other hosts fail at once.
+// Stand-in for UnityHTTP's HTTP.Request, Response and Headers (HTTP plug-in): real HTTP with HttpClient in the background, to loopback addresses only, and local files (file://); other hosts fail at once.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -67,6 +68,11 @@ namespace HTTP
 			isDone = false;
 			exception = null;
 			response = null;
+			if (uri.IsFile)
+			{
+				LocalNetwork.Start(() => ReadFile(uri.LocalPath));
+				return;
+			}
 			if (!LocalNetwork.IsReachable(uri))
 			{
 				exception = new HttpRequestException(LocalNetwork.NoHostMessage(uri));
@@ -83,6 +89,25 @@ namespace HTTP
 			}
 			TimeSpan limit = timeout > 0f ? TimeSpan.FromSeconds(timeout) : Timeout.InfiniteTimeSpan;
 			LocalNetwork.Start(() => Run(message, limit));
+		}
+
+		private async Task ReadFile(string in_path)
+		{
+			try
+			{
+				Response result = new Response();
+				result.bytes = await File.ReadAllBytesAsync(in_path);
+				result.status = 200;
+				response = result;
+			}
+			catch (Exception e)
+			{
+				exception = e;
+			}
+			finally
+			{
+				isDone = true;
+			}
 		}
 
 		private async Task Run(HttpRequestMessage in_message, TimeSpan in_timeout)

@@ -135,7 +135,7 @@ public class HandHoldingTutorial : MonoBehaviour {
     }
 
     public bool IsEraseTutorial() {
-        return steps[currentStepIndex].erasablePartName != string.Empty;
+        return isDone || steps[currentStepIndex].erasablePartName != string.Empty;
     }
 
     void Update(){

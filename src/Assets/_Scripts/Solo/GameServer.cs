@@ -560,9 +560,9 @@ public class GameServer : IgnoreTimeScale
 		simulateOffline = false;
 		simulateLongQueries = false;
 		
+		FacebookManager.sessionOpenedEvent += SessionOpenedEvent;
+		FacebookManager.loginFailedEvent += LoginFailedEvent;
 		if(Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.IPhonePlayer) {
-			FacebookManager.sessionOpenedEvent += SessionOpenedEvent;
-			FacebookManager.loginFailedEvent += LoginFailedEvent;
 			MinorityFacebook.init(true);
 			}
 		

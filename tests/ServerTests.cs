@@ -1,0 +1,207 @@
+extern alias backend;
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using BackendState = backend::Backend.BackendState;
+
+// Jobs 1 and 12 online, through the host's start and commands, against the game's server stand-in (tests/TestServer.cs).
+public class ServerTests
+{
+	private static BackendState Server
+	{
+		get { return backend::Backend.BackendServer.State(TestServer.app); }
+	}
+
+	private static void Run(params string[] in_lines)
+	{
+		foreach (string line in in_lines)
+			Assert.True(Program.Execute(line), line);
+	}
+
+	// The coin gauge's count, as the lobby shows it.
+	private static string Gauge()
+	{
+		return UnityEngine.Object.FindObjectOfType<CoinGenerator>().coinValueLabel.text;
+	}
+
+	// A new player online: the splash connects and creates a guest, who is taken into the first level.
+	private static string StartNewPlayer()
+	{
+		string folder = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
+		TestServer.Online();
+		Commands.realTime = false;
+		Commands.output = new StringWriter();
+		Program.Start(folder);
+		Run("wait 5");
+		return folder;
+	}
+
+	// The player has finished the first level and starts again: the lobby online (its first time asks for Facebook).
+	private static void StartInLobby(string in_folder)
+	{
+		LevelsManager.Instance.UnlockLevel(0, 1);
+		Minority.SerializeToFile.PlayerPrefs.Save();
+		Program.Start(in_folder);
+		Run("wait 5", "tap Button_SkipForNow", "wait 1");
+		Assert.Equal(MainMenuManager.instance.mainMenuPanel, MainMenuManager.instance.currentPanel);
+		Assert.True(GameServer.Instance.IsOnline());
+	}
+
+	private static string StartOnlineInLobby()
+	{
+		string folder = StartNewPlayer();
+		StartInLobby(folder);
+		return folder;
+	}
+
+	// The currency as the server has it now.
+	private static int ServerCoins()
+	{
+		GameServer.Instance.RequestRefreshCurrency();
+		Run("wait 0.1");
+		return GameServer.Instance.availableCoins;
+	}
+
+	private static void OpenLevel(string in_levelButton)
+	{
+		Run("tap Button_StoryMode", "tap Chapter 1 - Chapter_01", "tap " + in_levelButton, "wait 0.5");
+	}
+
+	[Fact]
+	public void TheSplashCreatesAGuestAndASecondStartResumesIt()
+	{
+		string folder = StartNewPlayer();
+		GameUser guest = GameServer.Instance.CurrentUser;
+		Assert.True(guest.profile.isGuest);
+		Assert.True(GameServer.Instance.IsOnline());
+		Assert.Equal(MainMenuManager.instance.interfacePanel, MainMenuManager.instance.currentPanel);
+
+		StartInLobby(folder);
+		Assert.Equal(guest.id, GameServer.Instance.CurrentUser.id);
+		Assert.Contains("Guest" + guest.id, Program.Screen());
+	}
+
+	[Fact]
+	public void TheSynchronisationBringsSettingsStoreItemsCoinsAndOfflineBestTimesAndTheLobbyShowsTheGauge()
+	{
+		string folder = StartNewPlayer();
+		GameManager.Instance.SetBestTimeForLevel(StartupScene.LevelName(0, 0), 12.5f);
+		lock (Server)
+			Server.settings["COINS_PER_STORY"] = 7;
+		try
+		{
+			StartInLobby(folder);
+		}
+		finally
+		{
+			lock (Server)
+				Server.settings["COINS_PER_STORY"] = 10;
+		}
+		Run("wait 1");
+		Assert.Equal(7, GameServer.Instance.CoinsPerStory);
+		Assert.Equal(Server.storeItems.Select(x => x.guid), GameServer.Instance.storeItemDefinitions.Select(x => x.guid));
+		Assert.Equal(100, GameServer.Instance.availableCoins);
+		Assert.Equal("100", Gauge());
+		Assert.Contains("panel CurrencyPanel\n  100", Program.Screen());
+
+		// The offline best time was sent: the level's leaderboard has it.
+		OpenLevel("1. Level_Chapter_01_Level_01");
+		Assert.Contains("7 | Guest" + GameServer.Instance.CurrentUser.id + " | 12.500s", Program.Screen());
+	}
+
+	[Fact]
+	public void CoinsSpentOfflineReachTheServerWithTheNextSynchronisationAndASpendBeyondThemOpensTheStore()
+	{
+		// The network goes: skipping a level fails, and the player goes offline.
+		StartOnlineInLobby();
+		Application.internetReachability = NetworkReachability.NotReachable;
+		OpenLevel("3. Level_Chapter_01_Level_03");
+		Run("tap Label_Yes", "wait 3", "tap Button_GoOffline");
+		Assert.True(GameServer.Instance.IsOffline());
+
+		// Offline, the skip's 100 coins are spent on the device; a play beyond them is refused.
+		Run("tap 3. Level_Chapter_01_Level_03", "tap Label_Yes", "wait 1");
+		Assert.Equal(0, GameServer.Instance.availableCoins);
+		Run("tap PlayLevelButton");
+		Assert.Contains("Popup_OfflineNoCoins", Program.Screen());
+
+		// The network is back: going online synchronises, and the server takes the offline spending.
+		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+		Run("tap Label_Ok", "tap BackButton", "tap BackButton", "tap MainMenuButton", "tap Button_GoOnline", "wait 5");
+		Assert.True(GameServer.Instance.IsOnline());
+		Assert.Equal("0", Gauge());
+		Assert.Equal(0, ServerCoins());
+
+		// Online, a play beyond the coins opens the store; with coins come back on the server, it is paid there.
+		OpenLevel("1. Level_Chapter_01_Level_01");
+		Run("tap PlayLevelButton", "wait 1");
+		Assert.Contains("popup PopupStore (Store, front)", Program.Screen());
+		Server.clockOffset += TimeSpan.FromSeconds(15 * GameServer.Instance.SecondsPerCoin);
+		Run("tap Popup_Cancel", "tap PlayLevelButton", "wait 3");
+		Assert.Equal(MainMenuManager.instance.interfacePanel, MainMenuManager.instance.currentPanel);
+		Assert.Equal(5, GameServer.Instance.availableCoins);
+		Assert.Equal(5, ServerCoins());
+	}
+
+	[Fact]
+	public void TheFreeCoinTimerCountsDownAndEachPeriodOnTheServerGivesACoinUpToTheMaximum()
+	{
+		StartOnlineInLobby();
+		OpenLevel("3. Level_Chapter_01_Level_03");
+		Run("tap Label_Yes", "wait 1", "tap BackButton");
+		UILabel timer = UnityEngine.Object.FindObjectOfType<CoinGenerator>().nextCoinLabel;
+		Assert.Equal("0", Gauge());
+		Assert.Equal("14:59", timer.text);
+		Run("wait 10");
+		Assert.Equal("14:49", timer.text);
+
+		// The server's clock moves on a period: the lobby asks for the currency and gets a coin.
+		Server.clockOffset += TimeSpan.FromSeconds(GameServer.Instance.SecondsPerCoin);
+		Run("tap BackButton", "tap MainMenuButton", "wait 1");
+		Assert.Equal("1", Gauge());
+		Assert.StartsWith("14:", timer.text);
+
+		// Many periods later, the coins stop at the maximum and the timer is gone.
+		Server.clockOffset += TimeSpan.FromSeconds(200 * GameServer.Instance.SecondsPerCoin);
+		Run("tap Button_StoryMode", "tap MainMenuButton", "wait 1");
+		Assert.Equal(GameServer.Instance.MaximumCoins.ToString(), Gauge());
+		Assert.Equal(string.Empty, timer.text);
+	}
+
+	[Fact]
+	public void TheStoreListsTheServersPacksAtTheBillingPricesAndAPurchaseAnsweredUnpaidGivesNoCoin()
+	{
+		StartOnlineInLobby();
+		Run("tap addCoinsObject", "wait 1");
+		StoreItem[] items = UnityEngine.Object.FindObjectsOfType<StoreItem>();
+		Assert.Equal(new string[] { "$0.99 100", "$1.99 300", "$3.99 650", "$6.99 1500" },
+			items.Select(x => x.storeItemPrice.text + " " + x.itemData.consumableValue).OrderBy(x => x));
+		Assert.All(items, x => Assert.Contains(x.itemContents.Id, Server.storeItems.Select(y => y.guid)));
+		Assert.Contains("Label_StoreCoinAmount 1500", Program.Screen());
+
+		Run("tap $0.99", "wait 1");
+		Assert.DoesNotContain("PopupWaiting", Program.Screen());
+		Assert.Contains("popup PopupStore (Store, front)", Program.Screen());
+		Assert.Equal(100, GameServer.Instance.availableCoins);
+		Assert.Equal(100, ServerCoins());
+	}
+
+	[Fact]
+	public void AServerErrorOffersToRetryOrGoOfflineAndRetryTriesAgain()
+	{
+		StartOnlineInLobby();
+		Application.internetReachability = NetworkReachability.NotReachable;
+		OpenLevel("3. Level_Chapter_01_Level_03");
+		Run("tap Label_Yes", "wait 3");
+		Assert.Contains("Popup_ConnectionError_Message | Button_Retry | Button_GoOffline", Program.Screen());
+		Assert.Equal(100, GameServer.Instance.availableCoins);
+
+		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+		Run("tap Button_Retry", "wait 1");
+		Assert.True(GameServer.Instance.IsOnline());
+		Assert.Equal(0, GameServer.Instance.availableCoins);
+		Assert.True(LevelsManager.Instance.IsLevelUnlocked(StartupScene.LevelName(0, 2)));
+	}
+}
