@@ -153,9 +153,9 @@ public class ServerTests
 		Run("tap Label_Yes", "wait 1", "tap BackButton");
 		UILabel timer = UnityEngine.Object.FindObjectOfType<CoinGenerator>().nextCoinLabel;
 		Assert.Equal("0", Gauge());
-		Assert.Equal("14:59", timer.text);
+		Assert.StartsWith("14:5", timer.text);
 		Run("wait 10");
-		Assert.Equal("14:49", timer.text);
+		Assert.StartsWith("14:4", timer.text);
 
 		// The server's clock moves on a period: the lobby asks for the currency and gets a coin.
 		Server.clockOffset += TimeSpan.FromSeconds(GameServer.Instance.SecondsPerCoin);

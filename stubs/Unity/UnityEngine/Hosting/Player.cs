@@ -68,14 +68,33 @@ namespace UnityEngine.Hosting
 			PlayerPrefs.Reload();
 		}
 
-		// The plug-in stand-ins' static state (events, sessions, banks...) starts anew, as in a new process.
+		// The plug-in stand-ins' static state (events, sessions, banks...) starts anew, as in a new process: the first reset
+		// notes each static field's first value, later ones put it back (a collection comes back new and empty).
+		private static Dictionary<FieldInfo, object> plugInStatics;
+
 		private static void ResetPlugIns()
 		{
-			foreach (Type type in typeof(Player).Assembly.GetTypes())
+			if (plugInStatics == null)
 			{
-				if (type.Namespace != null && type.Namespace.StartsWith("UnityEngine") || type.IsGenericTypeDefinition || type.TypeInitializer == null)
-					continue;
-				type.TypeInitializer.Invoke(null, null);
+				plugInStatics = new Dictionary<FieldInfo, object>();
+				foreach (Type type in typeof(Player).Assembly.GetTypes())
+				{
+					if (type.Namespace != null && type.Namespace.StartsWith("UnityEngine") || type.IsGenericTypeDefinition)
+						continue;
+					foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					{
+						if (!field.IsLiteral && !field.IsInitOnly)
+							plugInStatics[field] = field.GetValue(null);
+					}
+				}
+				return;
+			}
+			foreach (KeyValuePair<FieldInfo, object> pair in plugInStatics)
+			{
+				object value = pair.Value;
+				if (value is IList || value is IDictionary)
+					value = Activator.CreateInstance(value.GetType());
+				pair.Key.SetValue(null, value);
 			}
 		}
 
