@@ -85,7 +85,7 @@ public static class Prefabs
 
 		StoryLevelPopup storyLevel = PopupPrefab<StoryLevelPopup>(in_scene, "Prefabs/UI/PopupStoryLevel", Popup.PopupPriorities.MenuGeneric, null, null);
 		storyLevel.androidBackPressedHandler = "OnBackButton";
-		in_scene.Buttons(storyLevel, "OnPlayLevelButton", "OnBackButton", "OnFriendsButton", "OnGlobalButton", "OnMyReplayButton", "OnOtherReplayButton");
+		in_scene.Buttons(storyLevel, "OnPlayLevelButton", "OnBackButton", "OnFriendsButton", "OnGlobalButton", "OnMyReplayButton");
 		LevelButton levelButton = in_scene.Prefab<LevelButton>("LevelButton");
 		Clickable(levelButton.gameObject, null, "OnLevelButton");
 		levelButton.message = levelButton.GetComponent<UIButtonMessage>();
@@ -136,6 +136,10 @@ public static class Prefabs
 		sendStoryChallenge.androidBackPressedHandler = "OnCancel";
 		StoryChallengeOpponentSelectionPanel friends = in_scene.Add<StoryChallengeOpponentSelectionPanel>("StoryChallengeOpponentSelectionPanel", sendStoryChallenge.transform);
 		friends.createNewChallenge = false;
+		friends.infiniteGridBoundsTarget = in_scene.Child("infiniteGridBoundsTarget", friends.transform);
+		friends.infiniteGridBoundsTarget.AddComponent<MeshRenderer>();
+		friends.infiniteGridBoundsTarget.transform.localScale = new Vector3(1600f, 1200f, 1f);
+		friends.friendButtonPrefab = FriendButton(in_scene, popupLayer);
 
 		SuccessPopup success = PopupPrefab<SuccessPopup>(in_scene, "Prefabs/UI/PopupSuccess", Popup.PopupPriorities.MenuGeneric, "Label_Ok", null);
 		success.androidBackPressedHandler = "OnAccept";
@@ -206,6 +210,21 @@ public static class Prefabs
 		message.target = in_target;
 		message.functionName = in_handler;
 		return message;
+	}
+
+	// A friend's row: the name, the wins, the picture (a blank one until the friend's own comes, and when it can't be
+	// fetched) and the action button.
+	public static GameObject FriendButton(SceneBuilder in_scene, int in_layer)
+	{
+		FriendButton button = in_scene.Prefab<FriendButton>("FriendButton");
+		button.gameObject.layer = in_layer;
+		button.actionButton = in_scene.Child("actionButton", button.transform);
+		button.friendButtonMessage = Clickable(button.actionButton, null, null);
+		button.actionButtonLabel = in_scene.Add<UILabel>("actionButtonLabel", button.actionButton.transform);
+		button.friendPicture = in_scene.Add<UITexture>("friendPicture", button.transform);
+		button.friendPicture.mainTexture = (Texture)Load("Textures/UI/UnknownFriend", typeof(Texture));
+		in_scene.Add<UISprite>("Background", button.transform);
+		return button.gameObject;
 	}
 
 	// A leaderboard of a level's times, in a list that recycles its rows; each row's button plays its replay.

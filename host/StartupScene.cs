@@ -126,11 +126,11 @@ public static class StartupScene
 				level.levelDatabaseId = levelCount + 1;
 				level.levelName = LevelName(chapterIndex, levelIndex);
 				level.autoTutorialIndex = levelCount < 2 ? levelCount + 1 : 0;
-				foreach (ObjectiveTypes objective in new ObjectiveTypes[] { ObjectiveTypes.FastestTime, ObjectiveTypes.HeaviestVehicle, ObjectiveTypes.LightestVehicle, ObjectiveTypes.LeastEnergyConsumed, ObjectiveTypes.MostCollectibles, ObjectiveTypes.HighestTopSpeed })
+				for (ObjectiveTypes objective = ObjectiveTypes.FastestTime; objective < ObjectiveTypes.StayAlive; objective++)
 				{
 					AllowedObjectiveData allowed = new AllowedObjectiveData();
 					allowed.objectiveName = objective.ToString();
-					allowed.allowed = objective != ObjectiveTypes.MostCollectibles || levelIndex > 0;
+					allowed.allowed = (objective != ObjectiveTypes.MostCollectibles && objective != ObjectiveTypes.LeastCollectibles) || levelIndex > 0;
 					level.allowedObjectives.Add(allowed);
 				}
 				level.partUnlock = new PartToUnlock();
@@ -246,7 +246,18 @@ public static class StartupScene
 		splash.nextPanel = lobby;
 		lobby.infiniteGrid = in_scene.Add<UIGrid>("infiniteGrid", lobby.transform);
 		lobby.infiniteGrid.arrangement = UIGrid.Arrangement.Vertical;
-		lobby.infiniteGridBoundsTarget = ListBounds(in_scene, lobby);
+		// The list's view: a camera that the rows drag, carrying the area its rows are kept in.
+		lobby.infiniteGridDraggableCamera = in_scene.Add<UIDraggableCamera>("infiniteGridDraggableCamera", lobby.transform);
+		lobby.infiniteGridBoundsTarget = ListBounds(in_scene, lobby.infiniteGridDraggableCamera);
+		// Pulled down past the mark near the area's bottom edge and let go, the list asks the server again.
+		CheckForListRefresh refresh = in_scene.Add<CheckForListRefresh>("CheckForListRefresh", lobby.transform);
+		refresh.refreshIcon.Add(in_scene.Add<UISprite>("refreshIcon", refresh.transform));
+		refresh.draggedTargetCamera = lobby.infiniteGridDraggableCamera;
+		refresh.targetForRefresh = lobby.gameObject;
+		refresh.boundsNotifier = in_scene.Add<NotifyOnExitBounds>("pullMark", lobby.transform);
+		refresh.boundsNotifier.transform.localPosition = new Vector3(0f, -450f, 0f);
+		refresh.boundsNotifier.boundsToMonitor = lobby.infiniteGridBoundsTarget.transform;
+		refresh.boundsNotifier.objectToNotify = refresh.gameObject;
 		in_scene.Buttons(lobby, "OnOptionsButton");
 		in_scene.Button("replaysButton", lobby, "OnReplaysButton");
 		lobby.storyModeSpriteName = "icon_story_mode";
@@ -311,6 +322,10 @@ public static class StartupScene
 		hud.titleHolderTweener = in_scene.Add<TweenPosition>("titleHolder", hud.transform);
 		hud.titleHolderTweener.gameObject.AddComponent<BoxCollider>();
 		hud.title = in_scene.Add<UILabel>("title", hud.titleHolderTweener.transform);
+		// The mark shown over a replay.
+		UILabel replayMark = in_scene.Add<UILabel>("showingReplay", hud.transform);
+		replayMark.text = "Replay";
+		hud.showingReplay = replayMark.gameObject;
 		hud.accumulatableCollectibleObject = in_scene.Child("accumulatableCollectibleObject", hud.transform);
 		hud.accumulatableCollectiblesLabel = in_scene.Add<UILabel>("accumulatableCollectiblesLabel", hud.accumulatableCollectibleObject.transform);
 		// The energy left and the warning when it is out, the gears and gift of the run, the retry's cost.
@@ -338,23 +353,34 @@ public static class StartupScene
 
 		OpponentSelectionPanel opponents = Panel<OpponentSelectionPanel>(in_scene, in_mainMenu, "OpponentSelectionPanel");
 		opponents.infiniteGridBoundsTarget = ListBounds(in_scene, opponents);
-		opponents.friendButtonPrefab = FriendButton(in_scene);
+		opponents.friendButtonPrefab = Prefabs.FriendButton(in_scene, uiLayer);
 		in_scene.Buttons(opponents, "OnBackButton");
 
 		ChallengeLevelSelectionPanel challengeLevels = Panel<ChallengeLevelSelectionPanel>(in_scene, in_mainMenu, "ChallengeLevelSelectionPanel");
 		challengeLevels.levelsParent = in_scene.Add<UIGrid>("levelsParent", challengeLevels.transform).gameObject;
 		LevelButton challengeLevelButton = in_scene.Prefab<LevelButton>("LevelButton");
 		challengeLevelButton.gameObject.layer = uiLayer;
-		challengeLevelButton.message = Clickable(challengeLevelButton.gameObject, "OnLevelButton");
+		// A level with its objective: touched, the challenge is sent on it.
+		challengeLevelButton.message = Clickable(challengeLevelButton.gameObject, "OnSendChallengeButton");
 		challengeLevels.levelButtonPrefab = challengeLevelButton.gameObject;
 		challengeLevels.defaultTexture = (Texture2D)Texture("UI/DefaultFace");
-		in_scene.Buttons(challengeLevels, "OnBackButton", "OnRandomizeButton", "OnSendChallengeButton");
+		in_scene.Buttons(challengeLevels, "OnBackButton", "OnRandomizeButton");
+		challengeLevels.coinValueObject = CostLabel(in_scene, "randomizeCostLabel", challengeLevels.transform.Find("RandomizeButton"), UpdateLabelWithValue.LabelValueTypes.coinsForRandomize).transform.parent.gameObject;
 
 		ChallengeRoundResult roundResults = Panel<ChallengeRoundResult>(in_scene, in_mainMenu, "ChallengeRoundResult");
 		roundResults.gameObject.AddComponent<ShakeObject>();
 		in_scene.Button("rematchButton", roundResults, "OnRematchButton");
 		in_scene.Button("giveUpButton", roundResults, "OnGiveUpButton");
 		in_scene.Buttons(roundResults, "OnBackButton");
+		// Accepting pays for the turn and plays it, as the retry does once it is accepted; the winner's continue leaves.
+		GameObject accept = in_scene.Button("acceptChallengeButton", roundResults, "OnRetryButton");
+		roundResults.coinValueObjectAcceptCost = CostLabel(in_scene, "acceptCostLabel", accept.transform, UpdateLabelWithValue.LabelValueTypes.coinsForChallenge).transform.parent.gameObject;
+		roundResults.retryButtonLabel = in_scene.Add<UILabel>("retryButtonLabel", in_scene.Button("retryButton", roundResults, "OnRetryButton").transform);
+		in_scene.Button("editorButton", roundResults, "OnEditorButton");
+		in_scene.Button("continueButton", roundResults, "OnBackButton");
+		in_scene.Button("bragButtonObject", roundResults, "OnBragButton");
+		in_scene.Button("seeReplayButton", roundResults, "OnMyReplayButton");
+		in_scene.Button("seeOpponentReplayButton", roundResults, "OnOpponentReplayButton");
 		roundResults.resultLabel = in_scene.Add<UILabel>("resultLabel", roundResults.transform);
 		roundResults.resultLabel.gameObject.AddComponent<CollectibleAnimation>();
 
@@ -411,7 +437,7 @@ public static class StartupScene
 
 		FacebookFriendInvitePanel invites = Panel<FacebookFriendInvitePanel>(in_scene, in_mainMenu, "FacebookFriendInvitePanel");
 		invites.infiniteGridBoundsTarget = ListBounds(in_scene, invites);
-		invites.friendButtonPrefab = FriendButton(in_scene);
+		invites.friendButtonPrefab = Prefabs.FriendButton(in_scene, uiLayer);
 		in_scene.Buttons(invites, "OnBackButton");
 
 		CreditsPanel credits = Panel<CreditsPanel>(in_scene, in_mainMenu, "CreditsPanel");
@@ -606,20 +632,6 @@ public static class StartupScene
 		ChapterButton button = in_scene.Prefab<ChapterButton>(in_name);
 		button.gameObject.layer = uiLayer;
 		button.message = Clickable(button.gameObject, "OnChapterButton");
-		return button.gameObject;
-	}
-
-	private static GameObject FriendButton(SceneBuilder in_scene)
-	{
-		FriendButton button = in_scene.Prefab<FriendButton>("FriendButton");
-		button.gameObject.layer = uiLayer;
-		button.actionButton = in_scene.Child("actionButton", button.transform);
-		button.friendButtonMessage = Clickable(button.actionButton, null);
-		button.actionButtonLabel = in_scene.Add<UILabel>("actionButtonLabel", button.actionButton.transform);
-		// The picture shown until the friend's own comes (it stays when it can't be fetched).
-		button.friendPicture = in_scene.Add<UITexture>("friendPicture", button.transform);
-		button.friendPicture.mainTexture = Texture("UI/UnknownFriend");
-		in_scene.Add<UISprite>("Background", button.transform);
 		return button.gameObject;
 	}
 

@@ -14,9 +14,9 @@ public class SocialAndOptionsTests
 	}
 
 	// A player who has finished the first level, back in the lobby (online: the log-in question skipped).
-	private static string StartInLobby(bool in_online, string in_folder = null)
+	private static string StartInLobby(bool in_online)
 	{
-		string folder = in_folder ?? Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
+		string folder = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
 		if (in_online)
 			TestServer.Online();
 		else
@@ -49,7 +49,6 @@ public class SocialAndOptionsTests
 			StartInLobby(true);
 			Run("tap Button_Login", "wait 2");
 			Assert.Equal("g" + id, GameServer.Instance.CurrentUser.facebookId);
-			FacebookAndroid.logout();
 
 			// The player logs in from the lobby: the guest becomes the Facebook user, with his friends.
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", "a" + id + ":Ada Lovelace,g" + id + ":Grace Hopper,m" + id + ":Mary Somerville");
@@ -86,7 +85,6 @@ public class SocialAndOptionsTests
 		}
 		finally
 		{
-			FacebookAndroid.logout();
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
 		}
 	}
@@ -114,13 +112,22 @@ public class SocialAndOptionsTests
 	}
 
 	[Fact]
-	public void SwitchingTheLanguageRelocalisesTheLabels()
+	public void SwitchingTheLanguageRelocalisesTheLabelsAndTheHelp()
 	{
 		string folder = StartInLobby(false);
 		Run("tap OptionsButton", "wait 0.5");
 		Assert.Contains("facebookButton \"Button_GoOnline\", BackButton \"Button_Back\", CreditsButton \"Button_Credits\"", Program.Screen());
 		Run("tap languageFrench", "wait 0.5");
 		Assert.Contains("facebookButton \"Jouer en ligne\", BackButton \"Retour\", CreditsButton \"Crédits\"", Program.Screen());
+
+		// The help page of the language, or its error text when it can't be loaded.
+		Run("tap Aide", "wait 0.5");
+		Assert.Contains("Aide  Construisez un véhicule", Program.Screen());
+		GameServer.Instance.simulateOffline = true;
+		Run("tap Annuler", "wait 0.5", "tap Aide", "wait 0.5");
+		Assert.Contains("La page d'aide n'a pas pu être chargée.", Program.Screen());
+		GameServer.Instance.simulateOffline = false;
+		Run("tap Annuler", "wait 0.5");
 		Run("tap Retour", "wait 0.5");
 		Assert.Contains("ActionButton \"Mode histoire\"", Program.Screen());
 
@@ -163,6 +170,7 @@ public class SocialAndOptionsTests
 		Assert.Equal(1, tutorial.currentStepIndex);
 		Assert.Contains("HandHoldingTutorial_OpenWheels", Program.Screen());
 		BuildWheels(GameManager.Instance.vehicle);
+		Commands.output = new StringWriter();
 		Run("tap eraseButton");
 		Assert.Contains("can't be touched", Commands.output.ToString());
 		Run("tap 3PartButton/subListArrow", "wait 0.5");

@@ -496,11 +496,13 @@ namespace Backend
 			return ManyUsers(found);
 		}
 
+		// the player seen last of those who play challenges (with story scores on the levels that unlock them), else a random user
 		public UsersRequest GetRandomUser(Call in_call)
 		{
 			List<int> excluded = in_call.IntList("excludeIds");
 			List<UserRecord> candidates = users.Values.Where(x => !excluded.Contains(x.user.id)).OrderBy(x => x.user.id).ToList();
-			UsersRequest result = ManyUsers(candidates.Count == 0 ? candidates : new List<UserRecord> { candidates[random.Next(candidates.Count)] });
+			UserRecord player = candidates.Where(x => storyScores.Keys.Count(k => k.user == x.user.id) >= Setting("LEVELS_FOR_CHALLENGE_MODE_UNLOCKED")).OrderBy(x => x.stats.last_connection).LastOrDefault();
+			UsersRequest result = ManyUsers(candidates.Count == 0 ? candidates : new List<UserRecord> { player ?? candidates[random.Next(candidates.Count)] });
 			result.excludeIds = excluded;
 			return result;
 		}

@@ -59,14 +59,6 @@ public static class FacebookManager
 	public static event Action<string> loginFailedEvent;
 	public static event Action<string> dialogCompletedWithUrlEvent;
 
-	// A new player starts with no listener (the stand-ins' type initializers run again on Player.Reset).
-	static FacebookManager()
-	{
-		sessionOpenedEvent = null;
-		loginFailedEvent = null;
-		dialogCompletedWithUrlEvent = null;
-	}
-
 	internal static void OnSessionOpened()
 	{
 		if (sessionOpenedEvent != null)
@@ -103,12 +95,6 @@ public static class FacebookAndroid
 	private static Person sessionUser;
 	private static List<Person> sessionFriends = new List<Person>();
 	private static int nextDialogId = 1;
-
-	// A new player starts with no session.
-	static FacebookAndroid()
-	{
-		sessionUser = null;
-	}
 
 	public static void init(bool printKeyHash)
 	{
