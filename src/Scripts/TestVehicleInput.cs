@@ -34,7 +34,6 @@ public class TestVehicleInput : MonoBehaviour
 	private const string ObjectiveTag = "Objective";
 	private const string TopLeftWorldLimitName = "TopLeftWorldLimit";
 	private const string BottomRightWorldLimitName = "BottomRightWorldLimit";
-	private const int MaximumReplayFrames = 3600;
 	private const float StoppedSpeed = 0.2f;
 
 	public static bool showCollisionHelperDebugLines = false;
@@ -1034,7 +1033,7 @@ public class TestVehicleInput : MonoBehaviour
 				gameManager.SetBestTimeForLevel(levelName, finishTime);
 				gameManager.SetBestTimeDirty(levelName, true);
 				replayVehicleData = launchVehicleData;
-				gameManager.SetBestDataForLevel(levelName, launchVehicleData.ToBase64String(), replayManager.replayData.ToBase64String(MaximumReplayFrames));
+				gameManager.SetBestDataForLevel(levelName, launchVehicleData.ToBase64String(), replayManager.replayData.ToBase64String(GameServer.MaxReplayFramesForDatabase));
 			}
 			bestTime = gameManager.GetBestTimeForLevel(levelName);
 
@@ -1145,7 +1144,7 @@ public class TestVehicleInput : MonoBehaviour
 				bestTime = finishTime;
 				replayVehicleData = launchVehicleData;
 
-				string replayString = replayManager.replayData.ToBase64String(MaximumReplayFrames);
+				string replayString = replayManager.replayData.ToBase64String(GameServer.MaxReplayFramesForDatabase);
 				StartCoroutine(SendChallengeResult(challenge, localPlayerIndex, best, launchVehicleData, replayString));
 			}
 		}
@@ -1256,7 +1255,6 @@ public class TestVehicleInput : MonoBehaviour
 		if (GameManager.Instance.gameType == GameType.Challenge)
 		{
 			EndChallengeTurn();
-			MainMenuManager.instance.ShowPanel(MainMenuManager.instance.mainMenuPanel);
 			return;
 		}
 
@@ -1275,6 +1273,7 @@ public class TestVehicleInput : MonoBehaviour
 		if (GameManager.Instance.gameType == GameType.Challenge)
 		{
 			EndChallengeTurn();
+			return;
 		}
 		MainMenuManager.instance.ShowPanel(MainMenuManager.instance.mainMenuPanel);
 	}
@@ -1288,12 +1287,14 @@ public class TestVehicleInput : MonoBehaviour
 		}
 	}
 
-	// The local turn ends when the player leaves the challenge after sending a result in it.
+	// The local turn ends when the player leaves the challenge after sending a result in it; the lobby comes once the
+	// server has ended it, so that its list shows the turn over.
 	private void EndChallengeTurn()
 	{
 		OnlineChallenge challenge = GameManager.Instance.currentChallenge;
 		if (!sentResultThisTurn || challenge == null || !challenge.IsLocalTurn() || !GameServer.Instance.IsOnline())
 		{
+			MainMenuManager.instance.ShowPanel(MainMenuManager.instance.mainMenuPanel);
 			return;
 		}
 
@@ -1304,6 +1305,7 @@ public class TestVehicleInput : MonoBehaviour
 			{
 				challenge.data = x.challenge;
 			}
+			MainMenuManager.instance.ShowPanel(MainMenuManager.instance.mainMenuPanel);
 		}));
 	}
 
