@@ -1,4 +1,5 @@
 extern alias backend;
+using static TestPlayer;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -55,22 +56,12 @@ public class ChallengeTests : IDisposable
 		get { return MainMenuManager.instance.roundResultsPanel; }
 	}
 
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-		{
-			Assert.True(Program.Execute(line), line);
-		}
-	}
-
 	// A guest who has finished the first level of each chapter and the second of the first one offline; their best
 	// times (slow ones, behind the other tests' players in the leaderboards) go to the server with the first connection,
 	// so that it knows the levels they can be challenged on.
 	private static string NewPlayer()
 	{
-		string folder = Path.Combine(Path.GetTempPath(), "challenge-tests-" + Guid.NewGuid().ToString("N"));
-		Commands.realTime = false;
-		Commands.output = new StringWriter();
+		string folder = NewFolder();
 		TestServer.Unreachable();
 		Program.Start(folder);
 		string[] levels = { StartupScene.LevelName(0, 0), StartupScene.LevelName(0, 1), StartupScene.LevelName(1, 0) };
@@ -85,17 +76,10 @@ public class ChallengeTests : IDisposable
 		return folder;
 	}
 
-	// The player starts again, online, and is taken to the lobby (a guest is asked whether to log in to Facebook).
+	// The player starts again, online, and is taken to the lobby.
 	private static void Play(string in_folder)
 	{
-		TestServer.Online();
-		Program.Start(in_folder);
-		Run("wait 5");
-		for (int i = 0; i < 2 && PopupManager.instance.HasPopup(); i++)
-		{
-			Run("tap CancelButton", "wait 1");
-		}
-		Assert.Equal(MainMenuManager.instance.mainMenuPanel, MainMenuManager.instance.currentPanel);
+		Restart(in_folder, true);
 	}
 
 	// Accepted from the round results, the level loads; after its intro the vehicle is built in the

@@ -1,3 +1,4 @@
+using static TestPlayer;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,12 +10,6 @@ using Xunit;
 public class EditorTests
 {
 	private static string folder;
-
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-			Assert.True(Program.Execute(line), line);
-	}
 
 	// The screen point "X,Y" where the camera shows that place of the editor's plane.
 	private static string At(float in_x, float in_y)

@@ -1,3 +1,4 @@
+using static TestPlayer;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,14 +12,6 @@ using Xunit;
 public class LevelMechanicsTests
 {
 	private const string LevelName = "Chapter_01_Level_02";
-
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-		{
-			Assert.True(Program.Execute(line), line);
-		}
-	}
 
 	// The host's scene, the level loaded, and the vehicle built, played as the editor's Play does and launched (the rope
 	// pulled and let go).

@@ -1,3 +1,4 @@
+using static TestPlayer;
 using System;
 using System.Collections;
 using System.Globalization;
@@ -15,14 +16,6 @@ public class ReplayTests
 	// The chapter's third level, whose leaderboard no other test reads.
 	private static readonly string levelName = StartupScene.LevelName(0, 2);
 
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-		{
-			Assert.True(Program.Execute(line), line);
-		}
-	}
-
 	private static TestVehicleInput Vehicle
 	{
 		get { return GameManager.Instance.vehicle; }
@@ -32,39 +25,16 @@ public class ReplayTests
 	// offline.
 	private static string StartInLobby(bool in_online, string in_folder = null)
 	{
-		string folder = in_folder ?? Path.Combine(Path.GetTempPath(), "replay-tests-" + Guid.NewGuid().ToString("N"));
-		Commands.realTime = false;
-		Commands.output = new StringWriter();
-		TestServer.Unreachable();
 		if (in_folder == null)
-		{
-			Program.Start(folder);
-			LevelsManager.Instance.UnlockLevel(0, 1);
-			LevelsManager.Instance.UnlockLevel(0, 2);
-			Minority.SerializeToFile.PlayerPrefs.Save();
-		}
-		if (in_online)
-		{
-			TestServer.Online();
-		}
-		Program.Start(folder);
-		Run("wait 5");
-		if (!in_online)
-		{
-			Run("tap Button_GoOffline", "wait 1");
-		}
-		for (int i = 0; i < 2 && PopupManager.instance.HasPopup(); i++)
-		{
-			Run("tap CancelButton", "wait 1");
-		}
-		Assert.Equal(MainMenuManager.instance.mainMenuPanel, MainMenuManager.instance.currentPanel);
-		return folder;
+			return TestPlayer.StartInLobby(in_online, 2);
+		Restart(in_folder, in_online);
+		return in_folder;
 	}
 
 	// The level's story popup.
 	private static void OpenLevel()
 	{
-		Run("tap Button_StoryMode", "wait 0.5", "tap Chapter 1 - Chapter_01", "wait 0.5", "tap 3. Level_" + levelName, "wait 1");
+		TestPlayer.OpenLevel(2);
 	}
 
 	// Paid from the popup (or accepted from the round results), built in the editor and launched.

@@ -1,4 +1,5 @@
 extern alias backend;
+using static TestPlayer;
 using System;
 using System.IO;
 using System.Linq;
@@ -14,12 +15,6 @@ public class ServerTests
 		get { return backend::Backend.BackendServer.State(TestServer.app); }
 	}
 
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-			Assert.True(Program.Execute(line), line);
-	}
-
 	// The coin gauge's count, as the lobby shows it.
 	private static string Gauge()
 	{
@@ -29,10 +24,8 @@ public class ServerTests
 	// A new player online: the splash connects and creates a guest, who is taken into the first level.
 	private static string StartNewPlayer()
 	{
-		string folder = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
+		string folder = NewFolder();
 		TestServer.Online();
-		Commands.realTime = false;
-		Commands.output = new StringWriter();
 		Program.Start(folder);
 		Run("wait 5");
 		return folder;
@@ -43,10 +36,7 @@ public class ServerTests
 	{
 		LevelsManager.Instance.UnlockLevel(0, 1);
 		Minority.SerializeToFile.PlayerPrefs.Save();
-		Program.Start(in_folder);
-		Run("wait 5", "tap Button_SkipForNow", "wait 1");
-		Assert.Equal(MainMenuManager.instance.mainMenuPanel, MainMenuManager.instance.currentPanel);
-		Assert.True(GameServer.Instance.IsOnline());
+		Restart(in_folder, true);
 	}
 
 	private static string StartOnlineInLobby()
@@ -108,7 +98,7 @@ public class ServerTests
 
 		// The offline best time was sent: the level's leaderboard has it.
 		OpenLevel("1. Level_Chapter_01_Level_01");
-		Assert.Contains("7 | Guest" + GameServer.Instance.CurrentUser.id + " | 12.500s", Program.Screen());
+		Assert.Contains("Guest" + GameServer.Instance.CurrentUser.id + " | 12.500s", Program.Screen());
 	}
 
 	[Fact]

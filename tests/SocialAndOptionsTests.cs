@@ -1,3 +1,4 @@
+using static TestPlayer;
 using System;
 using System.IO;
 using UnityEngine;
@@ -7,37 +8,6 @@ using Xunit;
 // options' volumes and language; the editor's hand-holding tutorial.
 public class SocialAndOptionsTests
 {
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-			Assert.True(Program.Execute(line), line);
-	}
-
-	// A player who has finished the first level, back in the lobby (online: the log-in question skipped).
-	private static string StartInLobby(bool in_online)
-	{
-		string folder = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
-		if (in_online)
-			TestServer.Online();
-		else
-			TestServer.Unreachable();
-		Commands.realTime = false;
-		Commands.output = new StringWriter();
-		Program.Start(folder);
-		Run("wait 5");
-		LevelsManager.Instance.UnlockLevel(0, 1);
-		Minority.SerializeToFile.PlayerPrefs.Save();
-		Restart(folder, in_online);
-		return folder;
-	}
-
-	private static void Restart(string in_folder, bool in_online)
-	{
-		Program.Start(in_folder);
-		Run("wait 5", in_online ? "tap Button_SkipForNow" : "tap Button_GoOffline", "wait 1");
-		Assert.Equal(MainMenuManager.instance.mainMenuPanel, MainMenuManager.instance.currentPanel);
-	}
-
 	[Fact]
 	public void LoggingInShowsTheFriendsAndLoggingOutGoesBackToAGuest()
 	{

@@ -1,3 +1,4 @@
+using static TestPlayer;
 using System;
 using System.IO;
 using UnityEngine.Hosting;
@@ -8,17 +9,8 @@ public class StartTests
 {
 	private static string NewDataFolder()
 	{
-		string folder = Path.Combine(Path.GetTempPath(), "start-tests-" + Guid.NewGuid().ToString("N"));
 		TestServer.Unreachable();
-		Commands.realTime = false;
-		Commands.output = new StringWriter();
-		return folder;
-	}
-
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-			Assert.True(Program.Execute(line), line);
+		return NewFolder();
 	}
 
 	private static string Output()
@@ -35,18 +27,6 @@ public class StartTests
 		Assert.Contains("Popup_ServerConnectionError_Message", Program.Screen());
 		Run("tap Button_GoOffline", "wait 1");
 		Assert.True(GameServer.Instance.IsOffline());
-	}
-
-	// A player who has finished the first level (a first start saved it) is back in the lobby, offline.
-	private static void StartInLobby()
-	{
-		string folder = NewDataFolder();
-		Program.Start(folder);
-		LevelsManager.Instance.UnlockLevel(0, 1);
-		Minority.SerializeToFile.PlayerPrefs.Save();
-		Program.Start(folder);
-		GoOffline();
-		Assert.Equal(MainMenuManager.instance.mainMenuPanel, MainMenuManager.instance.currentPanel);
 	}
 
 	[Fact]
@@ -72,7 +52,7 @@ public class StartTests
 	[Fact]
 	public void LobbyOpensChapterSelectionAndOptionsAndComesBack()
 	{
-		StartInLobby();
+		StartInLobby(false);
 		Run("tap Button_StoryMode");
 		Assert.Equal(MainMenuManager.instance.chapterSelectionPanel, MainMenuManager.instance.currentPanel);
 		Assert.Equal(3, MainMenuManager.instance.chapterSelectionPanel.chapterButtonsParent.transform.childCount);
@@ -87,7 +67,7 @@ public class StartTests
 	[Fact]
 	public void YesNoPopupAcceptsAndCancels()
 	{
-		StartInLobby();
+		StartInLobby(false);
 		int accepted = 0;
 		int cancelled = 0;
 		PopupManager.instance.InsertYesNoPopup("Body", "Title", "Yes", "No", () => accepted++, () => cancelled++);
@@ -109,7 +89,7 @@ public class StartTests
 	[Fact]
 	public void BackKeyOnTheLobbyAsksToQuit()
 	{
-		StartInLobby();
+		StartInLobby(false);
 		Run("key Escape");
 		Assert.Contains("Popup_QuitGame", Program.Screen());
 		Run("tap Label_No", "wait 0.1");

@@ -1,4 +1,5 @@
 extern alias backend;
+using static TestPlayer;
 using System;
 using System.IO;
 using UnityEngine;
@@ -16,57 +17,15 @@ public class StoryTests
 		get { return backend::Backend.BackendServer.State(TestServer.app); }
 	}
 
-	private static void Run(params string[] in_lines)
-	{
-		foreach (string line in in_lines)
-		{
-			Assert.True(Program.Execute(line), line);
-		}
-	}
-
 	// A player who has finished the first level (a first start saved it) starts again, online as a guest or offline.
 	private static void StartInLobby(bool in_online)
 	{
-		folder = Path.Combine(Path.GetTempPath(), "story-tests-" + Guid.NewGuid().ToString("N"));
-		Commands.realTime = false;
-		Commands.output = new StringWriter();
-		TestServer.Unreachable();
-		Program.Start(folder);
-		LevelsManager.Instance.UnlockLevel(0, 1);
-		Minority.SerializeToFile.PlayerPrefs.Save();
-		Restart(in_online);
+		folder = TestPlayer.StartInLobby(in_online);
 	}
 
 	private static void Restart(bool in_online)
 	{
-		if (in_online)
-		{
-			TestServer.Online();
-		}
-		else
-		{
-			TestServer.Unreachable();
-		}
-		Program.Start(folder);
-		Run("wait 5");
-		if (!in_online)
-		{
-			Run("tap Button_GoOffline", "wait 1");
-		}
-		// A guest is asked, at the start and in the lobby, whether to log in to Facebook.
-		for (int i = 0; i < 2 && PopupManager.instance.HasPopup(); i++)
-		{
-			Run("tap CancelButton", "wait 1");
-		}
-		Assert.Equal(in_online, GameServer.Instance.IsOnline());
-		Assert.Equal(MainMenuManager.instance.mainMenuPanel, MainMenuManager.instance.currentPanel);
-	}
-
-	// From the lobby to the chapter's levels, then the popup of one of them.
-	private static void OpenLevel(int in_levelIndex)
-	{
-		Run("tap Button_StoryMode", "wait 0.5", "tap Chapter 1 - Chapter_01", "wait 0.5");
-		Run("tap " + (in_levelIndex + 1) + ". Level_" + StartupScene.LevelName(0, in_levelIndex), "wait 1");
+		TestPlayer.Restart(folder, in_online);
 	}
 
 	// A vehicle as the editor builds it: a chassis line between two connectors, and on it a cockpit, an engine, a tank
