@@ -114,10 +114,7 @@ public class SocialAndOptionsTests
 	{
 		Vector3 start = new Vector3(-2f, 1f, 0f);
 		Vector3 end = new Vector3(2f, 1f, 0f);
-		Connector first = (Connector)VehicleData.NewObject(in_vehicle, "Connector", "Connectors", 0, start);
-		Connector second = (Connector)VehicleData.NewObject(in_vehicle, "Connector", "Connectors", 0, end);
-		ChassisPart chassis = (ChassisPart)VehicleData.NewObject(in_vehicle, "Chassis", "Chassis", 0, start);
-		chassis.AssignConnectors(first, second);
+		ChassisPart chassis = TestPlayer.BuildChassis(in_vehicle, start, end);
 		foreach (float ratio in new float[] { 0.1f, 0.9f })
 		{
 			Vector3 joint = Vector3.Lerp(start, end, ratio);

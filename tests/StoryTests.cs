@@ -34,10 +34,7 @@ public class StoryTests
 	{
 		Vector3 start = new Vector3(-2f, 1f, 0f);
 		Vector3 end = new Vector3(2f, 1f, 0f);
-		Connector first = (Connector)VehicleData.NewObject(in_vehicle, "Connector", "Connectors", 0, start);
-		Connector second = (Connector)VehicleData.NewObject(in_vehicle, "Connector", "Connectors", 0, end);
-		ChassisPart chassis = (ChassisPart)VehicleData.NewObject(in_vehicle, "Chassis", "Chassis", 0, start);
-		chassis.AssignConnectors(first, second);
+		ChassisPart chassis = TestPlayer.BuildChassis(in_vehicle, start, end);
 		string[,] parts = { { "Cockpit_Racer", "Cockpits" }, { "GoodEngine", "Engines" }, { "HugeGasTank", "Energy" }, { "Wheel", "Wheels" } };
 		for (int i = 0; i < parts.GetLength(0); i++)
 		{

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using UnityEngine;
 using Xunit;
 
 // A player of the tests, through the host's own start and commands.
@@ -48,6 +49,16 @@ internal static class TestPlayer
 		Minority.SerializeToFile.PlayerPrefs.Save();
 		Restart(folder, in_online);
 		return folder;
+	}
+
+	// A chassis line between two connectors, put by the game's own calls as the editor puts them.
+	internal static ChassisPart BuildChassis(TestVehicleInput in_vehicle, Vector3 in_start, Vector3 in_end)
+	{
+		Connector first = (Connector)VehicleData.NewObject(in_vehicle, "Connector", "Connectors", 0, in_start);
+		Connector second = (Connector)VehicleData.NewObject(in_vehicle, "Connector", "Connectors", 0, in_end);
+		ChassisPart chassis = (ChassisPart)VehicleData.NewObject(in_vehicle, "Chassis", "Chassis", 0, in_start);
+		chassis.AssignConnectors(first, second);
+		return chassis;
 	}
 
 	// From the lobby to the story popup of a level of chapter 1.
