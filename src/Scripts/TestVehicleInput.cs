@@ -457,6 +457,8 @@ public class TestVehicleInput : MonoBehaviour
 				allParts.RemoveAt(allParts.Count - 1);
 				continue;
 			}
+			// no update until it is destroyed at the end of the frame: its connections are gone
+			part.enabled = false;
 			part.DestroyPart();
 			UnregisterPart(part);
 		}

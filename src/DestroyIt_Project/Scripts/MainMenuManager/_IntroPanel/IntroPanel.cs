@@ -71,6 +71,8 @@ public class IntroPanel : BasePanel
                 GameManager.Instance.TrackStoryLevelStarted(levelName, "From Intro");
                 StartCoroutine(LevelsManager.Instance.LoadLevel(levelName));
             }           
+            else
+                ExitIntro();
         }
     }
 
