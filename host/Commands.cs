@@ -471,7 +471,8 @@ public static class Commands
 		return false;
 	}
 
-	// The button a text is on: the only one in the smallest group holding the text, up to its panel or popup.
+	// The button a text is on: the only one in the smallest group holding the text, up to its panel or popup, or none
+	// when that group's own button is hidden.
 	private static GameObject ButtonOf(UILabel in_label)
 	{
 		for (Transform node = in_label.transform; node != null; node = node.parent)
@@ -479,7 +480,7 @@ public static class Commands
 			List<GameObject> buttons = Buttons(node);
 			if (buttons.Count == 1)
 				return buttons[0];
-			if (buttons.Count > 1 || node.GetComponent<BasePanel>() != null || node.GetComponent<Popup>() != null)
+			if (buttons.Count > 1 || node.GetComponentsInChildren<Collider>(true).Length > 0 || node.GetComponent<BasePanel>() != null || node.GetComponent<Popup>() != null)
 				return null;
 		}
 		return null;

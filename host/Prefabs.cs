@@ -155,7 +155,7 @@ public static class Prefabs
 		tutorials.tutorialSelectionButtonPrefab = tutorialButton.gameObject;
 		foreach (string tutorial in new string[] { "1", "2", "ChallengesUnlocked", "Rope" })
 		{
-			PopupPrefab<Popup>(in_scene, "Prefabs/UI/Tutorials/TutorialPopup_" + tutorial, Popup.PopupPriorities.MenuGeneric, "Label_Ok", null).androidBackPressedHandler = "OnAccept";
+			PopupPrefab<Popup>(in_scene, "Prefabs/UI/Tutorials/TutorialPopup_" + tutorial, Popup.PopupPriorities.MenuConfirmation, "Label_Ok", null).androidBackPressedHandler = "OnAccept";
 		}
 		// The coins tutorial: its reward is claimed, then the end of the level comes back.
 		Popup coins = PopupPrefab<Popup>(in_scene, "Prefabs/UI/Tutorials/TutorialPopup_Coins", Popup.PopupPriorities.MenuGeneric, null, null);

@@ -28,13 +28,16 @@ public static class Program
 		return 0;
 	}
 
-	// The player's quit: the scene's objects hear it.
+	// The player's quit: as on a phone, the scene's objects hear the game go to the background, then the quit.
 	public static void Quit()
 	{
-		foreach (GameObject gameObject in Player.LiveGameObjects())
+		foreach (string message in new[] { "OnApplicationPause", "OnApplicationQuit" })
 		{
-			if (gameObject.activeInHierarchy)
-				gameObject.SendMessage("OnApplicationQuit", null, SendMessageOptions.DontRequireReceiver);
+			foreach (GameObject gameObject in Player.LiveGameObjects())
+			{
+				if (gameObject.activeInHierarchy)
+					gameObject.SendMessage(message, message == "OnApplicationPause" ? true : null, SendMessageOptions.DontRequireReceiver);
+			}
 		}
 	}
 

@@ -279,6 +279,7 @@ public static class StartupScene
 		levels.grid = ScrollList(in_scene, levels, out levels.draggablePanel);
 		levels.levelButtonsParent = levels.grid.gameObject;
 		LevelSelectionButton levelButton = in_scene.Prefab<LevelSelectionButton>("LevelSelectionButton");
+		levelButton.title = levelButton.label; // one label: the level's name, or the locked text
 		levelButton.gameObject.layer = uiLayer;
 		levelButton.playButton = in_scene.Child("playButton", levelButton.transform);
 		levelButton.message = Clickable(levelButton.playButton, "OnLevelButton");
@@ -383,6 +384,8 @@ public static class StartupScene
 		in_scene.Button("seeOpponentReplayButton", roundResults, "OnOpponentReplayButton");
 		roundResults.resultLabel = in_scene.Add<UILabel>("resultLabel", roundResults.transform);
 		roundResults.resultLabel.gameObject.AddComponent<CollectibleAnimation>();
+		roundResults.opponentWinnerObject = in_scene.Child("opponentWinnerObject", roundResults.transform);
+		roundResults.opponentWinnerLabel = in_scene.Add<UILabel>("opponentWinnerLabel", roundResults.opponentWinnerObject.transform);
 
 		NotificationCenterPanel notifications = Panel<NotificationCenterPanel>(in_scene, in_mainMenu, "NotificationCenterPanel");
 		notifications.bannerObject = in_scene.Child("bannerObject", notifications.transform);

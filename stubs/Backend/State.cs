@@ -918,7 +918,7 @@ namespace Backend
 			int start = rank < 0 ? 0 : Math.Max(0, Math.Min(rank - maximum / 2, scores.Count - maximum));
 			StoryScoresRequest result = new StoryScoresRequest();
 			result.storyscores = scores.Skip(start).Take(maximum).ToList();
-			result.success = true;
+			NoScoreYet(result);
 			return result;
 		}
 
@@ -927,8 +927,16 @@ namespace Backend
 			List<int> userIds = in_call.IntList("userIds");
 			StoryScoresRequest result = new StoryScoresRequest();
 			result.storyscores = LevelScores(in_call.Int("levelId")).Where(x => userIds.Contains(x.user)).ToList();
-			result.success = true;
+			NoScoreYet(result);
 			return result;
+		}
+
+		// The game shows "no score yet" for this error, not for an empty list.
+		private static void NoScoreYet(StoryScoresRequest in_result)
+		{
+			if (in_result.storyscores.Count == 0)
+				throw new Refusal(RequestErrorDetails.ServerError_NoStoryResultYet);
+			in_result.success = true;
 		}
 
 		private StoryRecord FindStory(Call in_call)

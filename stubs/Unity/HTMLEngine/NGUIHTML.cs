@@ -45,6 +45,7 @@ public class NGUIHTML : MonoBehaviour
 			linkObject.transform.localRotation = Quaternion.identity;
 			linkObject.transform.localScale = Vector3.one;
 			linkObject.AddComponent<UILabel>().text = text;
+			linkObject.AddComponent<BoxCollider>();
 			linkObject.AddComponent<NGUILinkText>().linkText = url;
 			linkObjects.Add(linkObject);
 		}
