@@ -110,7 +110,7 @@ public class StoryTests
 		Assert.True(hud.collectibleEasy.isChecked && hud.gift.isChecked && !hud.collectibleHard.isChecked);
 		Assert.True(MainMenuManager.instance.partUnlockedPanel.bannerObject.activeSelf);
 		Run("contact Wheel LevelEnd", "wait 1");
-		EndOfLevel("Label_TryAgain");
+		EndOfLevel("Label_Success");
 
 		TestVehicleInput vehicle = GameManager.Instance.vehicle;
 		EndOfLevelStoryPanel endOfLevel = MainMenuManager.instance.endOfLevelStoryPanel;
@@ -191,7 +191,7 @@ public class StoryTests
 		OpenLevel(1);
 		PlayAndLaunch();
 		Run("contact Wheel LevelEnd", "wait 1");
-		EndOfLevel("Label_TryAgain");
+		EndOfLevel("Label_Success");
 		string levelName = StartupScene.LevelName(0, 1);
 		string time = GameManager.Instance.vehicle.finishTime.ToString("0.000s");
 		Assert.True(GameManager.Instance.IsBestTimeDirty(levelName));

@@ -3,6 +3,7 @@ public enum GameType
 	Story,
 	Challenge,
 	Arcade,
-	Campaign,
-	Pro
+	// older names of story mode, still compared with by the success popup and the editor
+	Campaign = Story,
+	Pro = Story
 }
