@@ -1121,13 +1121,14 @@ public class TestVehicleInput : MonoBehaviour
 
 		if (in_success && objective != null)
 		{
-			bool wasWinning = objective.IsWinner(localPlayerIndex);
+			OnlineChallengeResult previous = challenge.LocalResult();
+			bool wasWinning = GameManager.Instance.ComparePlayer(localPlayerIndex, previous, challenge.OpponentResult()) == PlayerComparison.Winner;
 
 			SubmitObjectiveValues(localPlayerIndex, true);
 			objective.FinalizeValue(localPlayerIndex);
 
-			improvedScore = objective.WasUpdated();
-			justBeatOpponent = challenge.OpponentResult() != null && !wasWinning && objective.IsWinner(localPlayerIndex);
+			// the same score in less time is a better result too: the time breaks ties
+			improvedScore = objective.WasUpdated() || (previous != null && objective.GetCurrentValueAsFloat() == objective.GetBestValueAsFloat(localPlayerIndex) && finishTime < previous.time);
 
 			lastResult = new OnlineChallengeResult();
 			lastResult.score = objective.GetCurrentValueAsFloat();
@@ -1149,6 +1150,7 @@ public class TestVehicleInput : MonoBehaviour
 				string replayString = replayManager.replayData.ToBase64String(GameServer.MaxReplayFramesForDatabase);
 				StartCoroutine(SendChallengeResult(challenge, localPlayerIndex, best, launchVehicleData, replayString));
 			}
+			justBeatOpponent = !wasWinning && GameManager.Instance.ComparePlayer(localPlayerIndex, challenge.LocalResult(), challenge.OpponentResult()) == PlayerComparison.Winner;
 		}
 
 		ChallengeRoundResult roundResults = MainMenuManager.instance.roundResultsPanel;
@@ -2444,7 +2446,12 @@ public class TestVehicleInput : MonoBehaviour
 			return;
 		}
 
-		if (rigidbodies.Count > 0 && !rigidbodies[0].levelBody && rigidbodies[0].gameObject != null)
+		if (GameManager.Instance.gameStatus == GameStatus.Editor)
+		{
+			// the editor's view stays put while the parts are moved under the finger
+			cameraFollower.target = gameObject;
+		}
+		else if (rigidbodies.Count > 0 && !rigidbodies[0].levelBody && rigidbodies[0].gameObject != null)
 		{
 			cameraFollower.target = rigidbodies[0].gameObject;
 		}

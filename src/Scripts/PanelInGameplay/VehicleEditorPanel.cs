@@ -925,6 +925,7 @@ public class VehicleEditorPanel : BasePanel
             if (vehicle.levelData.autoTutorialIndex > 0 && !LevelsManager.Instance.IsLevelTutorialDone(vehicle.levelData.autoTutorialIndex))
             {
                 PopupManager.instance.InsertTutorialPopup(vehicle.levelData.autoTutorialIndex);
+                LevelsManager.Instance.SetLevelTutorialDone(vehicle.levelData.autoTutorialIndex);
             }
         }
 

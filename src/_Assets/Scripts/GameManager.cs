@@ -176,6 +176,7 @@ public class GameManager : MonoBehaviour
 	{
 		challengedFacebookIds = new List<string>();
 		nonChallengedBeatenUserIds = new List<int>();
+		friendsWithScoreOnLevel = new List<int>();
 		if (GameServer.Instance.playingFriendsUserIds.Count > 0)
 		{
 			foreach (StoryScoreData storyScoreData in vehicle.storyScores)

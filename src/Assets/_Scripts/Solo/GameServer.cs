@@ -645,11 +645,6 @@ public class GameServer : IgnoreTimeScale
 				return Comparer<int>.Default.Compare(x.time, y.time);
 			});
 
-            if (storyLevelToScoresListMap.ContainsKey(in_levelId))
-            {
-                storyLevelToScoresListMap.Remove(in_levelId);
-            }
-            storyLevelToScoresListMap.Add(in_levelId, result.storyscores);
 			
 			// gather a list of the distinct user ids
 			List<int> userIds = new List<int>();
@@ -685,6 +680,12 @@ public class GameServer : IgnoreTimeScale
 					result.success = false;
 					}
 				}
+            // kept once the users are merged: another request for this level may be waiting for its own meanwhile
+            if (storyLevelToScoresListMap.ContainsKey(in_levelId))
+            {
+                storyLevelToScoresListMap.Remove(in_levelId);
+            }
+            storyLevelToScoresListMap.Add(in_levelId, result.storyscores);
 			}
 		
 		in_delegate(in_requestId, result);

@@ -120,6 +120,7 @@ public class OptionsPanel : BasePanel
 		base.Refresh();
 		MinorityFacebook.setSessionLoginBehavior(FacebookSessionLoginBehavior.UseSystemAccountIfPresent);
 		
+		UpdatePlayerIdLabel();
 		UpdateFacebookOption();
 	}
 	
@@ -147,9 +148,9 @@ public class OptionsPanel : BasePanel
 	void OnSFXSliderChange(float in_value) {
 		if (readyToAcceptSliderInput) {
 			int currentSFXVolume = Mathf.FloorToInt(in_value*10);
+			sfxVolumeLabel.text = currentSFXVolume.ToString();
 			if(currentSFXVolume != Minority.SerializeToFile.PlayerPrefs.GetInt("SFXVolume", 10, "PlayerPrefs")) {
 				Minority.SerializeToFile.PlayerPrefs.SetInt("SFXVolume", currentSFXVolume, "PlayerPrefs");
-				sfxVolumeLabel.text = currentSFXVolume.ToString();
 				GameManager.Instance.vehicle.ApplySoundSettings();
 				if (AkSoundEngine.IsInitialized())
 				AkSoundEngine.PostEvent(AK.EVENTS.UI_SLIDER_TICK, this.gameObject);
