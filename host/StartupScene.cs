@@ -279,7 +279,7 @@ public static class StartupScene
 		levels.grid = ScrollList(in_scene, levels, out levels.draggablePanel);
 		levels.levelButtonsParent = levels.grid.gameObject;
 		LevelSelectionButton levelButton = in_scene.Prefab<LevelSelectionButton>("LevelSelectionButton");
-		levelButton.title = levelButton.label; // one label: the level's name, or the locked text
+		levelButton.title = levelButton.label = in_scene.Add<UILabel>("label", levelButton.transform); // the name, or the locked text
 		levelButton.gameObject.layer = uiLayer;
 		levelButton.playButton = in_scene.Child("playButton", levelButton.transform);
 		levelButton.message = Clickable(levelButton.playButton, "OnLevelButton");

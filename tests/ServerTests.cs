@@ -54,11 +54,6 @@ public class ServerTests
 		return GameServer.Instance.availableCoins;
 	}
 
-	private static void OpenLevel(string in_levelButton)
-	{
-		Run("tap Button_StoryMode", "tap Chapter 1 - Chapter_01", "tap " + in_levelButton, "wait 0.5");
-	}
-
 	[Fact]
 	public void TheSplashCreatesAGuestAndASecondStartResumesIt()
 	{
@@ -97,7 +92,7 @@ public class ServerTests
 		Assert.Contains("panel CurrencyPanel\n  100", Program.Screen());
 
 		// The offline best time was sent: the level's leaderboard has it.
-		OpenLevel("1. Level_Chapter_01_Level_01");
+		OpenLevel(0);
 		Assert.Contains("Guest" + GameServer.Instance.CurrentUser.id + " | 12.500s", Program.Screen());
 	}
 
@@ -107,12 +102,12 @@ public class ServerTests
 		// The network goes: skipping a level fails, and the player goes offline.
 		StartOnlineInLobby();
 		Application.internetReachability = NetworkReachability.NotReachable;
-		OpenLevel("3. Level_Chapter_01_Level_03");
+		OpenLevel(2);
 		Run("tap Label_Yes", "wait 3", "tap Button_GoOffline");
 		Assert.True(GameServer.Instance.IsOffline());
 
 		// Offline, the skip's 100 coins are spent on the device; a play beyond them is refused.
-		Run("tap 3. Level_Chapter_01_Level_03", "tap Label_Yes", "wait 1");
+		Run("tap 3. Label_LevelLocked", "tap Label_Yes", "wait 1");
 		Assert.Equal(0, GameServer.Instance.availableCoins);
 		Run("tap PlayLevelButton");
 		Assert.Contains("Popup_OfflineNoCoins", Program.Screen());
@@ -125,7 +120,7 @@ public class ServerTests
 		Assert.Equal(0, ServerCoins());
 
 		// Online, a play beyond the coins opens the store; with coins come back on the server, it is paid there.
-		OpenLevel("1. Level_Chapter_01_Level_01");
+		OpenLevel(0);
 		Run("tap PlayLevelButton", "wait 1");
 		Assert.Contains("popup PopupStore (Store, front)", Program.Screen());
 		Server.clockOffset += TimeSpan.FromSeconds(15 * GameServer.Instance.SecondsPerCoin);
@@ -139,7 +134,7 @@ public class ServerTests
 	public void TheFreeCoinTimerCountsDownAndEachPeriodOnTheServerGivesACoinUpToTheMaximum()
 	{
 		StartOnlineInLobby();
-		OpenLevel("3. Level_Chapter_01_Level_03");
+		OpenLevel(2);
 		Run("tap Label_Yes", "wait 1", "tap BackButton");
 		UILabel timer = UnityEngine.Object.FindObjectOfType<CoinGenerator>().nextCoinLabel;
 		Assert.Equal("0", Gauge());
@@ -183,7 +178,7 @@ public class ServerTests
 	{
 		StartOnlineInLobby();
 		Application.internetReachability = NetworkReachability.NotReachable;
-		OpenLevel("3. Level_Chapter_01_Level_03");
+		OpenLevel(2);
 		Run("tap Label_Yes", "wait 3");
 		Assert.Contains("Popup_ConnectionError_Message | Button_Retry | Button_GoOffline", Program.Screen());
 		Assert.Equal(100, GameServer.Instance.availableCoins);

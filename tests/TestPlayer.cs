@@ -65,6 +65,7 @@ internal static class TestPlayer
 	internal static void OpenLevel(int in_levelIndex)
 	{
 		Run("tap Button_StoryMode", "wait 0.5", "tap Chapter 1 - Chapter_01", "wait 0.5");
-		Run("tap " + (in_levelIndex + 1) + ". Level_" + StartupScene.LevelName(0, in_levelIndex), "wait 1");
+		string text = LevelsManager.Instance.IsLevelUnlocked(0, in_levelIndex) ? "Level_" + StartupScene.LevelName(0, in_levelIndex) : "Label_LevelLocked";
+		Run("tap " + (in_levelIndex + 1) + ". " + text, "wait 1");
 	}
 }
