@@ -413,8 +413,11 @@ public static class StartupScene
 		in_scene.Button("inviteFriendsButton", endOfLevel, "OnInviteFriendsButton");
 		in_scene.Button("facebookLoginObject", endOfLevel, "OnFacebookLoginButton");
 		in_scene.Buttons(endOfLevel, "OnRecordReplayButton", "OnGoOnlineButton", "OnGoOfflineButton");
-		endOfLevel.friendsButton = Checkbox(in_scene, endOfLevel, "friendsButton", "OnFriendsButton", endOfLevel.transform);
-		endOfLevel.globalButton = Checkbox(in_scene, endOfLevel, "globalButton", "OnGlobalButton", endOfLevel.transform);
+		// These two ask for their list when clicked, not when the panel sets which one is checked.
+		endOfLevel.friendsButton = Checkbox(in_scene, endOfLevel, "friendsButton", null, endOfLevel.transform);
+		endOfLevel.globalButton = Checkbox(in_scene, endOfLevel, "globalButton", null, endOfLevel.transform);
+		in_scene.Buttons(endOfLevel, "OnFriendsButton", "OnGlobalButton");
+		endOfLevel.friendsButton.radioButtonRoot = endOfLevel.globalButton.radioButtonRoot = endOfLevel.transform;
 
 		OptionsPanel options = Panel<OptionsPanel>(in_scene, in_mainMenu, "OptionsPanel");
 		options.isNewUI = true;
