@@ -1,5 +1,6 @@
 extern alias backend;
 using static TestPlayer;
+using static TestServer;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,7 +8,6 @@ using System.IO;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
-using BackendState = backend::Backend.BackendState;
 using Call = backend::Backend.Call;
 using ServerChallenge = backend::OnlineChallengeData;
 using ServerTurn = backend::OnlineChallengeResult;
@@ -39,11 +39,6 @@ public class ChallengeTests : IDisposable
 				Server.settings[settings[i]] = in_values[i];
 			}
 		}
-	}
-
-	private static BackendState Server
-	{
-		get { return backend::Backend.BackendServer.State(TestServer.app); }
 	}
 
 	private static OnlineChallenge Challenge

@@ -1,20 +1,14 @@
-extern alias backend;
 using static TestPlayer;
+using static TestServer;
 using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using BackendState = backend::Backend.BackendState;
 
 // Jobs 1 and 12 online, through the host's start and commands, against the game's server stand-in (tests/TestServer.cs).
 public class ServerTests
 {
-	private static BackendState Server
-	{
-		get { return backend::Backend.BackendServer.State(TestServer.app); }
-	}
-
 	// The coin gauge's count, as the lobby shows it.
 	private static string Gauge()
 	{
@@ -73,17 +67,7 @@ public class ServerTests
 	{
 		string folder = StartNewPlayer();
 		GameManager.Instance.SetBestTimeForLevel(StartupScene.LevelName(0, 0), 12.5f);
-		lock (Server)
-			Server.settings["COINS_PER_STORY"] = 7;
-		try
-		{
-			StartInLobby(folder);
-		}
-		finally
-		{
-			lock (Server)
-				Server.settings["COINS_PER_STORY"] = 10;
-		}
+		StartWithSetting("COINS_PER_STORY", 7, () => StartInLobby(folder));
 		Run("wait 1");
 		Assert.Equal(7, GameServer.Instance.CoinsPerStory);
 		Assert.Equal(Server.storeItems.Select(x => x.guid), GameServer.Instance.storeItemDefinitions.Select(x => x.guid));

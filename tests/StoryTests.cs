@@ -1,21 +1,15 @@
-extern alias backend;
 using static TestPlayer;
+using static TestServer;
 using System;
 using System.IO;
 using UnityEngine;
 using Xunit;
-using BackendState = backend::Backend.BackendState;
 
 // Jobs 3, 4, 7 and 8 through the host's scene and commands: a level chosen and paid for, run, won or lost, and the end
 // of the level; online against the server stand-in, or offline.
 public class StoryTests
 {
 	private static string folder;
-
-	private static BackendState Server
-	{
-		get { return backend::Backend.BackendServer.State(TestServer.app); }
-	}
 
 	// A player who has finished the first level (a first start saved it) starts again, online as a guest or offline.
 	private static void StartInLobby(bool in_online)
@@ -136,21 +130,7 @@ public class StoryTests
 	public void AFailedRunKeepsNoBestTimeAndUnlocksNothingButTheSkip()
 	{
 		// The server asks half the usual price for a skip, within what is left after paying for the level.
-		lock (Server)
-		{
-			Server.settings["SKIP_LEVEL_COST"] = 50;
-		}
-		try
-		{
-			StartInLobby(true);
-		}
-		finally
-		{
-			lock (Server)
-			{
-				Server.settings["SKIP_LEVEL_COST"] = 100;
-			}
-		}
+		StartWithSetting("SKIP_LEVEL_COST", 50, () => StartInLobby(true));
 		OpenLevel(1);
 		PlayAndLaunch();
 		Run("wait 61");

@@ -27,4 +27,30 @@ internal static class TestServer
 	{
 		Environment.SetEnvironmentVariable("GAME_SERVER_URL", "http://127.0.0.1:9");
 	}
+
+	// The stand-in's state, which the tests read and set.
+	internal static backend::Backend.BackendState Server
+	{
+		get { return backend::Backend.BackendServer.State(app); }
+	}
+
+	// Starts the game while one of the server's settings has another value, then puts it back.
+	internal static void StartWithSetting(string in_name, int in_value, Action in_start)
+	{
+		int previous;
+		lock (Server)
+		{
+			previous = Server.settings[in_name];
+			Server.settings[in_name] = in_value;
+		}
+		try
+		{
+			in_start();
+		}
+		finally
+		{
+			lock (Server)
+				Server.settings[in_name] = previous;
+		}
+	}
 }

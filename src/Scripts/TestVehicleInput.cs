@@ -950,34 +950,15 @@ public class TestVehicleInput : MonoBehaviour
 
 	public void OnSuccess()
 	{
-		if (GameManager.Instance.gameStatus != GameStatus.Simulation)
-		{
-			return;
-		}
-
-		bool showingReplay = replayManager.showingReplay;
-		finishTime = showingReplay ? replayManager.replayData.finishTime : MathUtil.Round(Time.time - startTime, ObjectiveManager.FloatDecimalPlaces);
-		failedBecauseTooLong = false;
-		SetGameStatus(GameStatus.Win);
-		replayManager.OnSimulationEnd(true);
-		EndRun(PartAnimationState.Win, AK.EVENTS.SUCCESS);
-
-		if (!showingReplay)
-		{
-			if (GameManager.Instance.gameType == GameType.Challenge)
-			{
-				OnChallengeRunEnded(true);
-			}
-			else
-			{
-				OnStoryRunEnded(true);
-			}
-		}
-
-		ShowEndPopup();
+		EndSimulation(true, false);
 	}
 
 	public void OnFailure(bool in_tooLong)
+	{
+		EndSimulation(false, in_tooLong);
+	}
+
+	private void EndSimulation(bool in_success, bool in_tooLong)
 	{
 		if (GameManager.Instance.gameStatus != GameStatus.Simulation)
 		{
@@ -987,19 +968,19 @@ public class TestVehicleInput : MonoBehaviour
 		bool showingReplay = replayManager.showingReplay;
 		finishTime = showingReplay ? replayManager.replayData.finishTime : MathUtil.Round(Time.time - startTime, ObjectiveManager.FloatDecimalPlaces);
 		failedBecauseTooLong = in_tooLong;
-		SetGameStatus(GameStatus.Fail);
-		replayManager.OnSimulationEnd(false);
-		EndRun(PartAnimationState.Fail, AK.EVENTS.FAIL);
+		SetGameStatus(in_success ? GameStatus.Win : GameStatus.Fail);
+		replayManager.OnSimulationEnd(in_success);
+		EndRun(in_success ? PartAnimationState.Win : PartAnimationState.Fail, in_success ? AK.EVENTS.SUCCESS : AK.EVENTS.FAIL);
 
 		if (!showingReplay)
 		{
 			if (GameManager.Instance.gameType == GameType.Challenge)
 			{
-				OnChallengeRunEnded(false);
+				OnChallengeRunEnded(in_success);
 			}
 			else
 			{
-				OnStoryRunEnded(false);
+				OnStoryRunEnded(in_success);
 			}
 		}
 
