@@ -340,7 +340,7 @@ public static class Prefabs
 		string[] engines = { "GoodEngine", "TractorEngine" };
 		for (int i = 0; i < engines.Length; i++)
 		{
-			Engine engine = Part<Engine>(in_scene, "Engines", engines[i], new Vector3(0.5f, 0.4f, 1f), 2f + i);
+			Engine engine = Part<Engine>(in_scene, "Engines", engines[i], new Vector3(0.5f, 0.4f, 1.2f), 2f + i);
 			engine.engineSoundType = i == 0 ? EngineSoundType.Racer : EngineSoundType.Tractor;
 			engine.maxForce = 30f - 10f * i;
 			engine.maxSpeed = 15f - 5f * i;
@@ -353,7 +353,7 @@ public static class Prefabs
 		string[] tanks = { "HugeGasTank", "SmallGasTank" };
 		for (int i = 0; i < tanks.Length; i++)
 		{
-			EnergySource tank = Part<EnergySource>(in_scene, "Energy", tanks[i], new Vector3(0.4f, 0.4f, 1f) * (i == 0 ? 1.5f : 1f), i == 0 ? 1.5f : 0.5f);
+			EnergySource tank = Part<EnergySource>(in_scene, "Energy", tanks[i], i == 0 ? new Vector3(0.6f, 0.6f, 1.5f) : new Vector3(0.4f, 0.4f, 1.2f), i == 0 ? 1.5f : 0.5f);
 			tank.initialEnergy = i == 0 ? 30f : 10f;
 			tank.sortIndex = i == 0 ? 2 : 0;
 		}
@@ -361,7 +361,7 @@ public static class Prefabs
 		string[] cockpits = { "Cockpit_Racer", "Cockpit_Truck" };
 		for (int i = 0; i < cockpits.Length; i++)
 		{
-			SimpleVehiclePart cockpit = Part<SimpleVehiclePart>(in_scene, "Cockpits", cockpits[i], new Vector3(0.6f, 0.6f, 1f), 1f + 0.5f * i);
+			SimpleVehiclePart cockpit = Part<SimpleVehiclePart>(in_scene, "Cockpits", cockpits[i], new Vector3(0.6f, 0.6f, 1.2f), 1f + 0.5f * i);
 			cockpit.categoryName = "Cockpits";
 			cockpit.sortIndex = i;
 			Animation animation = in_scene.Add<Animation>("Model", cockpit.transform);
@@ -376,8 +376,8 @@ public static class Prefabs
 		}
 	}
 
-	// A part of a category: its mass, its collider (a box of that size, none for a size of zero), its renderer and the
-	// glow shown while it is valid; the first of each category is unlocked from the start, the others are gifts.
+	// A part of a category: its mass, its collider (a box of that size, none for a size of zero; a part mounted on a beam is
+	// deeper than the beam, so that a touch finds it first), its renderer and the glow shown while it is valid; the first of each category is unlocked from the start, the others are gifts.
 	private static T Part<T>(SceneBuilder in_scene, string in_category, string in_name, Vector3 in_size, float in_mass) where T : BaseVehiclePart
 	{
 		T part = Resource<T>(in_scene, "Prefabs/CarParts/" + in_category + "/" + in_name);

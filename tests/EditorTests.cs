@@ -167,14 +167,26 @@ public class EditorTests
 		BuildVehicle(true);
 		List<string> built = Parts();
 
-		// A part erased by a tap, then one moved along its beam: each undone.
-		Run("tap eraseButton", "tap HugeGasTank", "wait 0.5");
-		Assert.Equal(0, Count<EnergySource>());
+		// A part on a beam erased by a tap (the beam stays), then one moved along its beam: each undone.
+		Run("tap eraseButton", "tap GoodEngine", "wait 0.5");
+		Assert.Equal(0, Count<Engine>());
+		Assert.Equal(3, Count<ChassisPart>());
 		Run("tap undoButton", "wait 0.5");
 		Assert.Equal(built, Parts());
 		Run("tap moveButton", "drag GoodEngine 40 0", "wait 0.5");
 		Assert.NotEqual(built, Parts());
 		Run("tap undoButton", "wait 0.5");
 		Assert.Equal(built, Parts());
+	}
+
+	[Fact]
+	public void APartMovedBesideADiagonalBeamLeavesItInPlace()
+	{
+		OpenEditor(true);
+		Run("drag " + At(-1.5f, 1f) + " " + At(1.5f, 1f), "wait 0.5", "drag " + At(1.5f, 1f) + " " + At(0.5f, 2f), "wait 0.5");
+		Run("drag 1PartButton " + At(0f, 1f), "wait 0.5", "tap moveButton", "drag GoodEngine " + At(0.8f, 1f), "wait 0.5");
+		// The engine's box and the diagonal's are apart, though the boxes around them overlap.
+		Assert.Equal(2, Count<ChassisPart>());
+		Assert.True(GameManager.Instance.vehicle.parts[typeof(Engine)][0].transform.position.x > 0.6f);
 	}
 }

@@ -301,23 +301,60 @@ namespace UnityEngine
 		{
 			return BoundsMath.OrientedBox(transform, Vector3.zero, Vector3.one);
 		}
+
+		// The collider's own box in the world, rotated with it: its centre, then its three half-axes.
+		internal virtual Vector3[] ComputeBox()
+		{
+			return BoundsMath.Box(transform, Vector3.zero, Vector3.one);
+		}
 	}
 
 	internal static class BoundsMath
 	{
-		// The axis-aligned box around a box of this local centre and size under the transform.
-		internal static Bounds OrientedBox(Transform in_transform, Vector3 in_center, Vector3 in_size)
+		// A box of this local centre and size under the transform: its world centre, then its three half-axes.
+		internal static Vector3[] Box(Transform in_transform, Vector3 in_center, Vector3 in_size)
 		{
 			Vector3 scale = in_transform.lossyScale;
 			Quaternion rotation = in_transform.rotation;
-			Vector3 axisX = rotation * new Vector3(Math.Abs(in_size.x * scale.x) * 0.5f, 0f, 0f);
-			Vector3 axisY = rotation * new Vector3(0f, Math.Abs(in_size.y * scale.y) * 0.5f, 0f);
-			Vector3 axisZ = rotation * new Vector3(0f, 0f, Math.Abs(in_size.z * scale.z) * 0.5f);
-			Vector3 extents = new Vector3(
-				Math.Abs(axisX.x) + Math.Abs(axisY.x) + Math.Abs(axisZ.x),
-				Math.Abs(axisX.y) + Math.Abs(axisY.y) + Math.Abs(axisZ.y),
-				Math.Abs(axisX.z) + Math.Abs(axisY.z) + Math.Abs(axisZ.z));
-			return new Bounds(in_transform.TransformPoint(in_center), extents * 2f);
+			return new Vector3[] {
+				in_transform.TransformPoint(in_center),
+				rotation * new Vector3(Math.Abs(in_size.x * scale.x) * 0.5f, 0f, 0f),
+				rotation * new Vector3(0f, Math.Abs(in_size.y * scale.y) * 0.5f, 0f),
+				rotation * new Vector3(0f, 0f, Math.Abs(in_size.z * scale.z) * 0.5f) };
+		}
+
+		// The axis-aligned box around a box of this local centre and size under the transform.
+		internal static Bounds OrientedBox(Transform in_transform, Vector3 in_center, Vector3 in_size)
+		{
+			Vector3[] box = Box(in_transform, in_center, in_size);
+			Vector3 extents = Vector3.zero;
+			for (int i = 1; i < 4; i++)
+				extents += new Vector3(Math.Abs(box[i].x), Math.Abs(box[i].y), Math.Abs(box[i].z));
+			return new Bounds(box[0], extents * 2f);
+		}
+
+		// Whether two such boxes overlap: no axis among their own and the cross products of theirs separates them.
+		internal static bool BoxesOverlap(Vector3[] in_a, Vector3[] in_b)
+		{
+			List<Vector3> axes = new List<Vector3>();
+			for (int i = 1; i < 4; i++)
+			{
+				axes.Add(in_a[i]);
+				axes.Add(in_b[i]);
+				for (int j = 1; j < 4; j++)
+					axes.Add(Vector3.Cross(in_a[i], in_b[j]));
+			}
+			foreach (Vector3 axis in axes)
+			{
+				if (axis.sqrMagnitude < 1e-12f)
+					continue;
+				float reach = 0f;
+				for (int i = 1; i < 4; i++)
+					reach += Math.Abs(Vector3.Dot(in_a[i], axis)) + Math.Abs(Vector3.Dot(in_b[i], axis));
+				if (Math.Abs(Vector3.Dot(in_b[0] - in_a[0], axis)) >= reach)
+					return false;
+			}
+			return true;
 		}
 
 		internal static float MaxAbs(float in_a, float in_b)
@@ -341,6 +378,11 @@ namespace UnityEngine
 		{
 			return BoundsMath.OrientedBox(transform, center, size);
 		}
+
+		internal override Vector3[] ComputeBox()
+		{
+			return BoundsMath.Box(transform, center, size);
+		}
 	}
 
 	public class SphereCollider : Collider
@@ -353,6 +395,12 @@ namespace UnityEngine
 			Vector3 scale = transform.lossyScale;
 			float worldRadius = Math.Abs(radius) * Math.Max(BoundsMath.MaxAbs(scale.x, scale.y), Math.Abs(scale.z));
 			return new Bounds(transform.TransformPoint(center), Vector3.one * (worldRadius * 2f));
+		}
+
+		internal override Vector3[] ComputeBox()
+		{
+			Bounds around = ComputeBounds();
+			return new Vector3[] { around.center, new Vector3(around.extents.x, 0f, 0f), new Vector3(0f, around.extents.y, 0f), new Vector3(0f, 0f, around.extents.z) };
 		}
 	}
 
@@ -379,6 +427,15 @@ namespace UnityEngine
 			result.extents += Vector3.one * worldRadius;
 			return result;
 		}
+
+		// Along its axis, its height (at least its width); across, its width.
+		internal override Vector3[] ComputeBox()
+		{
+			float width = radius * 2f;
+			float length = Math.Max(height, width);
+			Vector3 size = new Vector3(direction == 0 ? length : width, direction == 1 ? length : width, direction == 2 ? length : width);
+			return BoundsMath.Box(transform, center, size);
+		}
 	}
 
 	public class MeshCollider : Collider
@@ -391,6 +448,11 @@ namespace UnityEngine
 				return base.ComputeBounds();
 			Bounds local = sharedMesh.bounds;
 			return BoundsMath.OrientedBox(transform, local.center, local.size);
+		}
+
+		internal override Vector3[] ComputeBox()
+		{
+			return sharedMesh == null ? base.ComputeBox() : BoundsMath.Box(transform, sharedMesh.bounds.center, sharedMesh.bounds.size);
 		}
 	}
 
@@ -514,13 +576,13 @@ namespace UnityEngine.Hosting
 	{
 		private static Dictionary<long, Collider[]> overlapping = new Dictionary<long, Collider[]>();
 
-		// As the physics engine does after its step: OnTriggerEnter for a pair whose bounds begin to overlap, OnTriggerStay
+		// As the physics engine does after its step: OnTriggerEnter for a pair whose boxes begin to overlap, OnTriggerStay
 		// while they do, OnTriggerExit when they part. A pair needs a trigger, a rigid body on either side (not the same
 		// one), layers that collide and no ignore; a collider disabled, deactivated or destroyed leaves with no message.
 		internal static void ReportTriggers()
 		{
 			List<Collider> colliders = new List<Collider>();
-			List<Bounds> bounds = new List<Bounds>();
+			List<Vector3[]> boxes = new List<Vector3[]>();
 			List<Rigidbody> bodies = new List<Rigidbody>();
 			foreach (Object found in Player.FindLive(typeof(Collider), false))
 			{
@@ -528,7 +590,7 @@ namespace UnityEngine.Hosting
 				if (!collider.enabled || Physics.IsUILayer(collider.gameObject.layer))
 					continue;
 				colliders.Add(collider);
-				bounds.Add(collider.bounds);
+				boxes.Add(collider.ComputeBox());
 				bodies.Add(collider.attachedRigidbody);
 			}
 			Dictionary<long, Collider[]> previous = overlapping;
@@ -541,7 +603,7 @@ namespace UnityEngine.Hosting
 					Collider b = colliders[j];
 					if (!a.isTrigger && !b.isTrigger || bodies[i] == null && bodies[j] == null || bodies[i] == bodies[j])
 						continue;
-					if (!Physics.LayersCollide(a.gameObject.layer, b.gameObject.layer) || Physics.IsIgnored(a, b) || !Overlap(bounds[i], bounds[j]))
+					if (!Physics.LayersCollide(a.gameObject.layer, b.gameObject.layer) || Physics.IsIgnored(a, b) || !BoundsMath.BoxesOverlap(boxes[i], boxes[j]))
 						continue;
 					long key = a.GetInstanceID() < b.GetInstanceID() ? Physics.PairKey(a, b) : Physics.PairKey(b, a);
 					overlapping[key] = new Collider[] { a, b };
@@ -550,15 +612,6 @@ namespace UnityEngine.Hosting
 			}
 			foreach (Collider[] pair in previous.Values)
 				Report(pair[0], pair[1], "OnTriggerExit", false);
-		}
-
-		private static bool Overlap(Bounds in_a, Bounds in_b)
-		{
-			Vector3 minA = in_a.min;
-			Vector3 maxA = in_a.max;
-			Vector3 minB = in_b.min;
-			Vector3 maxB = in_b.max;
-			return minA.x < maxB.x && minB.x < maxA.x && minA.y < maxB.y && minB.y < maxA.y && minA.z < maxB.z && minB.z < maxA.z;
 		}
 
 		public static void TriggerEnter(Collider in_a, Collider in_b)
