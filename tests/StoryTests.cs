@@ -151,6 +151,24 @@ public class StoryTests
 	}
 
 	[Fact]
+	public void ARetryOfflineRebuildsTheVehicleAtOnce()
+	{
+		StartInLobby(false);
+		OpenLevel(1);
+		PlayAndLaunch();
+		int parts = GameManager.Instance.vehicle.allParts.Count;
+		// The coins are spent in the same frame: the parts replaced stop updating until they are gone.
+		int exceptions = 0;
+		Action<string, string> listener = delegate(string in_type, string in_text) { exceptions += in_type == "Exception" ? 1 : 0; };
+		Debug.logged += listener;
+		Run("tap retryButton", "wait 0.5");
+		Debug.logged -= listener;
+		Assert.Equal(0, exceptions);
+		Assert.Equal(GameStatus.Start, GameManager.Instance.gameStatus);
+		Assert.Equal(parts, GameManager.Instance.vehicle.allParts.Count);
+	}
+
+	[Fact]
 	public void ALockedLevelIsUnlockedWithCoins()
 	{
 		StartInLobby(true);

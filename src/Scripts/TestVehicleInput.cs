@@ -464,6 +464,20 @@ public class TestVehicleInput : MonoBehaviour
 		}
 	}
 
+	// The editor's load destroys the parts it replaces: they no longer update until they are gone at the end of the frame.
+	private void LoadSavedVehicle()
+	{
+		List<BaseVehiclePart> previousParts = new List<BaseVehiclePart>(allParts);
+		editor.LoadVehicleForLevel();
+		foreach (BaseVehiclePart part in previousParts)
+		{
+			if (part != null && part.partWasDestroyed)
+			{
+				part.enabled = false;
+			}
+		}
+	}
+
 	private void LoadVehicleFromData(VehicleData in_data)
 	{
 		DestroyAllParts();
@@ -762,7 +776,7 @@ public class TestVehicleInput : MonoBehaviour
 		StopSimulation();
 		if (!in_fromEditor)
 		{
-			editor.LoadVehicleForLevel();
+			LoadSavedVehicle();
 		}
 
 		launchVehicleData = new VehicleData();
@@ -1365,7 +1379,7 @@ public class TestVehicleInput : MonoBehaviour
 		}
 		else
 		{
-			editor.LoadVehicleForLevel();
+			LoadSavedVehicle();
 		}
 		PlayLoadedReplay(in_record);
 	}
