@@ -411,6 +411,8 @@ public static class StartupScene
 		in_scene.Button("bragButton", endOfLevel, "OnBragButton");
 		in_scene.Button("seeReplayButton", endOfLevel, "OnReplayButton");
 		in_scene.Button("inviteFriendsButton", endOfLevel, "OnInviteFriendsButton");
+		// The handler only sets where the invites return to: the button also opens the invite popup, as the lobby's does.
+		in_scene.Button("inviteFriendsButton", GameObject.Find("PopupManager").GetComponent<PopupManager>(), "InsertInvitePopup", endOfLevel.transform);
 		in_scene.Button("facebookLoginObject", endOfLevel, "OnFacebookLoginButton");
 		in_scene.Buttons(endOfLevel, "OnRecordReplayButton", "OnGoOnlineButton", "OnGoOfflineButton");
 		// These two ask for their list when clicked, not when the panel sets which one is checked.
