@@ -382,6 +382,14 @@ public static class StartupScene
 		in_scene.Button("bragButtonObject", roundResults, "OnBragButton");
 		in_scene.Button("seeReplayButton", roundResults, "OnMyReplayButton");
 		in_scene.Button("seeOpponentReplayButton", roundResults, "OnOpponentReplayButton");
+		// The objective's icon follows its label, measured in a holder of its own; the panel turns the following on.
+		roundResults.objectiveLabel = in_scene.Add<UILabel>("objectiveLabel", in_scene.Child("objective", roundResults.transform).transform);
+		roundResults.objectiveIcon = in_scene.Add<UISprite>("objectiveIcon", roundResults.transform);
+		OffsetTransformOnWidgetSize iconFollower = roundResults.objectiveIcon.gameObject.AddComponent<OffsetTransformOnWidgetSize>();
+		iconFollower.enabled = false;
+		iconFollower.labelTarget = roundResults.objectiveLabel;
+		iconFollower.offsetPosition = new Vector2(10f, 0f);
+		iconFollower.multiplierDirection = new Vector3(1f, 0f, 0f);
 		roundResults.resultLabel = in_scene.Add<UILabel>("resultLabel", roundResults.transform);
 		roundResults.resultLabel.gameObject.AddComponent<CollectibleAnimation>();
 		roundResults.opponentWinnerObject = in_scene.Child("opponentWinnerObject", roundResults.transform);
