@@ -1,4 +1,4 @@
-// The player's hands and eyes: the commands read by the host (tap, send, drag, key, contact, wait, screen, quit), each
+// The player's hands and eyes: the commands read by the host (tap, send, drag, key, contact, leave, wait, screen, quit), each
 // printing what it did, and the screen as the renderer would show it (the menus' panels and the popups, with their
 // visible labels and their buttons).
 using System;
@@ -46,7 +46,10 @@ public static class Commands
 					Key(words[1]);
 					break;
 				case "contact":
-					Contact(words[1], words[2]);
+					Contact(words[1], words[2], true);
+					break;
+				case "leave":
+					Contact(words[1], words[2], false);
 					break;
 				case "wait":
 					Wait(Number(words[1]));
@@ -57,7 +60,7 @@ public static class Commands
 				case "quit":
 					return false;
 				default:
-					output.WriteLine("unknown command: " + words[0] + " (tap, send, drag, key, contact, wait, screen, quit)");
+					output.WriteLine("unknown command: " + words[0] + " (tap, send, drag, key, contact, leave, wait, screen, quit)");
 					break;
 			}
 		}
@@ -338,14 +341,16 @@ public static class Commands
 		output.WriteLine("key: " + key + (key == KeyCode.Escape ? " (the back key)" : string.Empty));
 	}
 
-	private static void Contact(string in_a, string in_b)
+	// A's collider enters B's trigger, or leaves it; in a Box2D level, A's body begins touching B's.
+	private static void Contact(string in_a, string in_b, bool in_enter)
 	{
+		string command = in_enter ? "contact: " : "leave: ";
 		string noteA, noteB;
 		GameObject a = Find(in_a, false, out noteA);
 		GameObject b = Find(in_b, false, out noteB);
 		if (a == null || b == null)
 		{
-			output.WriteLine("contact: " + (a == null ? noteA : noteB));
+			output.WriteLine(command + (a == null ? noteA : noteB));
 			return;
 		}
 		Collider colliderA = a.GetComponentInChildren<Collider>();
@@ -355,18 +360,21 @@ public static class Commands
 			// A level in Box2D physics has bodies in place of its colliders: the two bodies begin touching.
 			B2DBody bodyA = a.GetComponentInParent<B2DBody>();
 			B2DBody bodyB = b.GetComponentInParent<B2DBody>();
-			if (bodyA != null && bodyB != null)
+			if (bodyA != null && bodyB != null && in_enter)
 			{
-				B2DWorld.BeginContact(bodyA, bodyB);
-				output.WriteLine("contact: " + Path(bodyA.gameObject) + " touches " + Path(bodyB.gameObject) + noteA + noteB);
+				bool touching = B2DWorld.BeginContact(bodyA, bodyB);
+				output.WriteLine(command + Path(bodyA.gameObject) + (touching ? " touches " : " can't touch (a body is off) ") + Path(bodyB.gameObject) + noteA + noteB);
 				Player.Frame();
 				return;
 			}
-			output.WriteLine("contact: " + Path(colliderA == null ? a : b) + " has no collider");
+			output.WriteLine(command + Path(colliderA == null ? a : b) + " has no collider");
 			return;
 		}
-		Contacts.TriggerEnter(colliderA, colliderB);
-		output.WriteLine("contact: " + Path(colliderA.gameObject) + " enters " + Path(colliderB.gameObject) + noteA + noteB);
+		if (in_enter)
+			Contacts.TriggerEnter(colliderA, colliderB);
+		else
+			Contacts.TriggerExit(colliderA, colliderB);
+		output.WriteLine(command + Path(colliderA.gameObject) + (in_enter ? " enters " : " leaves ") + Path(colliderB.gameObject) + noteA + noteB);
 		Player.Frame();
 	}
 

@@ -24,12 +24,16 @@ public class B2DWorld : MonoBehaviour
 	// The game's contact listener: told when two bodies begin touching.
 	public Action<B2DBody, B2DBody> beginContact;
 
-	// A contact, as the solver would find it at its step (reported by the host or a test).
-	public static void BeginContact(B2DBody in_a, B2DBody in_b)
+	// A contact, as the solver would find it at its step (reported by the host or a test); a body that is off touches
+	// nothing. False when there is no contact.
+	public static bool BeginContact(B2DBody in_a, B2DBody in_b)
 	{
+		if (!in_a.IsActive() || !in_b.IsActive())
+			return false;
 		B2DWorld world = FindObjectOfType<B2DWorld>();
 		if (world != null && world.beginContact != null)
 			world.beginContact(in_a, in_b);
+		return true;
 	}
 }
 
