@@ -165,6 +165,7 @@ public class UpdateLabelWithValue : MonoBehaviour
 	{
 		if (framerateMonitor != null && floatValue != framerateMonitor.fps)
 		{
+			floatValue = framerateMonitor.fps;
 			if (in_detailed)
 			{
 				label.text = string.Format("{0:F2} FPS (Max {1}) | {2:F2} | {3:F2} ms | {4:F2} fupf",
@@ -190,8 +191,6 @@ public class UpdateLabelWithValue : MonoBehaviour
 			{
 				label.color = Color.green;
 			}
-
-			floatValue = framerateMonitor.fps;
 		}
 	}
 
