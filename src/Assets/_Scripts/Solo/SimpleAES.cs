@@ -36,15 +36,6 @@ public class SimpleAES
 		aes.Padding = PaddingMode.PKCS7;
 	}
 
-	public string EncryptString(string in_text)
-	{
-		byte[] textBytes = Encoding.UTF8.GetBytes(in_text);
-		using (ICryptoTransform encryptor = aes.CreateEncryptor())
-		{
-			return Convert.ToBase64String(encryptor.TransformFinalBlock(textBytes, 0, textBytes.Length));
-		}
-	}
-
 	// Text that is not cipher text of this key (a token kept in clear) is returned as it is.
 	public string DecryptString(string in_encryptedText)
 	{
