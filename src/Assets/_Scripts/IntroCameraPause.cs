@@ -1,7 +1,7 @@
 public enum IntroCameraPause
 {
-	None,
-	Short,
-	Medium,
-	Long
+    None,
+    Short,
+    Medium,
+    Long
 }

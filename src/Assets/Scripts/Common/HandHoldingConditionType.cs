@@ -1,8 +1,8 @@
 public enum HandHoldingConditionType
 {
-	Editor_Mode,
-	EditorPartSelected_Name,
-	EditorPartListOpened_Name,
-	VehicleHasPart_Name,
-	NoTouch
+    Editor_Mode,
+    EditorPartSelected_Name,
+    EditorPartListOpened_Name,
+    VehicleHasPart_Name,
+    NoTouch
 }

@@ -1,6 +1,6 @@
 public enum ParentSide
 {
-	Unknown,
-	Left,
-	Right
+    Unknown,
+    Left,
+    Right
 }

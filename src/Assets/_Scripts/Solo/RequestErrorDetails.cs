@@ -24,10 +24,10 @@ public enum RequestErrorDetails {
 	ServerError_ReceiptVerificationError,
 	ServerError_ReceiptAlreadyVerified,
 	ServerError_InvalidTime,
-    ServerError_VersionMismatch,
-    ServerError_MaintenanceMode,
-    ServerError_UnknownGooglePayload,
-    ServerError_InvalidBundleIdentifier,
-    ServerError_NoStoryResultYet,
-    ServerError_InvalidUser
+	ServerError_VersionMismatch,
+	ServerError_MaintenanceMode,
+	ServerError_UnknownGooglePayload,
+	ServerError_InvalidBundleIdentifier,
+	ServerError_NoStoryResultYet,
+	ServerError_InvalidUser
 }

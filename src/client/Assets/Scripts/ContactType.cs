@@ -1,5 +1,5 @@
 public enum ContactType
 {
-	Grinding,
-	Squealing
+    Grinding,
+    Squealing
 }

@@ -1,15 +1,15 @@
 public enum ObjectiveTypes
 {
-	FastestTime,
-	HeaviestVehicle,
-	LightestVehicle,
-	LeastEnergyConsumed,
-	MostCollectibles,
-	LeastCollectibles,
-	HighestTopSpeed,
-	MostAirTime,
-	LeastAirTime,
-	MostFlips,
-	LeastNumberOfWheels,
-	StayAlive
+    FastestTime,
+    HeaviestVehicle,
+    LightestVehicle,
+    LeastEnergyConsumed,
+    MostCollectibles,
+    LeastCollectibles,
+    HighestTopSpeed,
+    MostAirTime,
+    LeastAirTime,
+    MostFlips,
+    LeastNumberOfWheels,
+    StayAlive
 }

@@ -1,6 +1,6 @@
 public enum ObjectiveValueTypes
 {
-	ObjectiveTypeInt,
-	ObjectiveTypeFloat,
-	ObjectiveTypeBool
+    ObjectiveTypeInt,
+    ObjectiveTypeFloat,
+    ObjectiveTypeBool
 }

@@ -1,6 +1,6 @@
 public enum CollectibleType
 {
-	Accumulatable,
-	ReachTheEnd,
-	PartUnlock
+    Accumulatable,
+    ReachTheEnd,
+    PartUnlock
 }

@@ -1,11 +1,11 @@
 public enum ReplayEventType
 {
-	CollectibleGrabbed,
-	EngineStateChanged,
-	ActivateTrigger,
-	VehicleImpact,
-	EngineSoundEvent,
-	WheelGroundedChanged,
-	VehicleSoundEvent,
-	LevelScriptSoundEvent
+    CollectibleGrabbed,
+    EngineStateChanged,
+    ActivateTrigger,
+    VehicleImpact,
+    EngineSoundEvent,
+    WheelGroundedChanged,
+    VehicleSoundEvent,
+    LevelScriptSoundEvent
 }
