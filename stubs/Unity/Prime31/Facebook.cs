@@ -11,10 +11,7 @@ namespace Prime31
 {
 	public enum HTTPVerb
 	{
-		GET,
-		POST,
-		PUT,
-		DELETE
+		GET
 	}
 
 	public class Facebook
@@ -34,7 +31,7 @@ namespace Prime31
 		public void graphRequest(string graphPath, HTTPVerb httpMethod, Action<string, object> completionHandler)
 		{
 			string error;
-			object result = FacebookAndroid.AnswerGraph(graphPath, httpMethod, out error);
+			object result = FacebookAndroid.AnswerGraph(graphPath, out error);
 			Player.RunOnMainThread(() =>
 			{
 				if (completionHandler != null)
@@ -46,9 +43,6 @@ namespace Prime31
 
 public enum FacebookSessionLoginBehavior
 {
-	SSOWithFallback,
-	SSOOnly,
-	SuppressSSO,
 	UseSystemAccountIfPresent,
 	ForcingWebView
 }
@@ -148,7 +142,7 @@ public static class FacebookAndroid
 	}
 
 	// The graph's answer, as the plug-in hands it on: JSON objects as Hashtable, arrays as ArrayList.
-	internal static object AnswerGraph(string in_path, Prime31.HTTPVerb in_verb, out string out_error)
+	internal static object AnswerGraph(string in_path, out string out_error)
 	{
 		out_error = null;
 		if (sessionUser == null)
@@ -160,9 +154,9 @@ public static class FacebookAndroid
 		int query = path.IndexOf('?');
 		if (query >= 0)
 			path = path.Substring(0, query);
-		if (in_verb == Prime31.HTTPVerb.GET && path == "me")
+		if (path == "me")
 			return ToHashtable(sessionUser);
-		if (in_verb == Prime31.HTTPVerb.GET && path == "me/friends")
+		if (path == "me/friends")
 		{
 			ArrayList data = new ArrayList();
 			foreach (Person friend in sessionFriends)
@@ -171,15 +165,12 @@ public static class FacebookAndroid
 			result["data"] = data;
 			return result;
 		}
-		if (in_verb == Prime31.HTTPVerb.GET)
+		foreach (Person friend in sessionFriends)
 		{
-			foreach (Person friend in sessionFriends)
-			{
-				if (friend.id == path)
-					return ToHashtable(friend);
-			}
+			if (friend.id == path)
+				return ToHashtable(friend);
 		}
-		out_error = "Unsupported " + in_verb + " request: " + in_path;
+		out_error = "Unsupported request: " + in_path;
 		return null;
 	}
 

@@ -129,10 +129,5 @@ namespace UnityEngine
 				Player.EnabledChanged(this);
 			}
 		}
-
-		public bool isActiveAndEnabled
-		{
-			get { return enabledValue && gameObjectValue != null && gameObjectValue.activeInHierarchy; }
-		}
 	}
 }

@@ -89,13 +89,6 @@ namespace UnityEngine
 			Player.ActiveChanged(this, wasActive);
 		}
 
-		public void SetActiveRecursively(bool in_value)
-		{
-			foreach (Transform child in transformComponent.children.ToArray())
-				child.gameObject.SetActiveRecursively(in_value);
-			SetActive(in_value);
-		}
-
 		public bool CompareTag(string in_tag)
 		{
 			return tag == in_tag;
@@ -293,28 +286,6 @@ namespace UnityEngine
 		public static GameObject Find(string in_name)
 		{
 			return Player.FindGameObject(in_name);
-		}
-
-		public static GameObject FindWithTag(string in_tag)
-		{
-			GameObject[] found = FindGameObjectsWithTag(in_tag);
-			return found.Length > 0 ? found[0] : null;
-		}
-
-		public static GameObject FindGameObjectWithTag(string in_tag)
-		{
-			return FindWithTag(in_tag);
-		}
-
-		public static GameObject[] FindGameObjectsWithTag(string in_tag)
-		{
-			List<GameObject> found = new List<GameObject>();
-			foreach (GameObject gameObject in Player.LiveGameObjects())
-			{
-				if (gameObject.tag == in_tag && gameObject.activeInHierarchy)
-					found.Add(gameObject);
-			}
-			return found.ToArray();
 		}
 	}
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
 	{
 		public int fingerId { get; internal set; }
 		public Vector2 position { get; internal set; }
-		public Vector2 deltaPosition { get; internal set; }
 		public TouchPhase phase { get; internal set; }
 	}
 
@@ -50,7 +49,6 @@ namespace UnityEngine
 		private static bool mouseUp;
 
 		public static Vector3 mousePosition { get; private set; }
-		public static bool multiTouchEnabled = true;
 
 		public static int touchCount
 		{

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.MonoBehaviour and the yield instructions (Unity engine): coroutines, Invoke and
 // InvokeRepeating, run by the frame loop of UnityEngine.Hosting.Player.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.Hosting;
@@ -49,17 +48,15 @@ namespace UnityEngine
 	{
 		internal readonly MonoBehaviour owner;
 		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-		internal readonly string methodName;
 		internal object waitingOn;
 		internal float resumeTime;
 		internal int yieldFrame;
 		internal bool done;
 
-		internal Coroutine(MonoBehaviour in_owner, IEnumerator in_routine, string in_methodName)
+		internal Coroutine(MonoBehaviour in_owner, IEnumerator in_routine)
 		{
 			owner = in_owner;
 			stack.Push(in_routine);
-			methodName = in_methodName;
 		}
 	}
 
@@ -77,21 +74,9 @@ namespace UnityEngine
 		internal bool started;
 		internal bool enableNotified;
 
-		public bool useGUILayout = true;
-
-		public static void print(object in_message)
-		{
-			Debug.Log(in_message);
-		}
-
 		public Coroutine StartCoroutine(IEnumerator in_routine)
 		{
-			return StartCoroutine(in_routine, null);
-		}
-
-		private Coroutine StartCoroutine(IEnumerator in_routine, string in_methodName)
-		{
-			Coroutine coroutine = new Coroutine(this, in_routine, in_methodName);
+			Coroutine coroutine = new Coroutine(this, in_routine);
 			if (gameObjectValue == null || !gameObjectValue.activeInHierarchy)
 			{
 				Debug.LogWarning("Coroutine couldn't be started because the game object '" + name + "' is inactive");
@@ -115,27 +100,12 @@ namespace UnityEngine
 				Debug.LogError("Coroutine '" + in_methodName + "' couldn't be started on " + name);
 				return null;
 			}
-			return StartCoroutine(routine, in_methodName);
-		}
-
-		public void StopCoroutine(string in_methodName)
-		{
-			Player.StopCoroutines(this, (x) => x.methodName == in_methodName);
-		}
-
-		public void StopCoroutine(IEnumerator in_routine)
-		{
-			Player.StopCoroutines(this, (x) => x.stack.Contains(in_routine));
-		}
-
-		public void StopCoroutine(Coroutine in_coroutine)
-		{
-			Player.StopCoroutines(this, (x) => x == in_coroutine);
+			return StartCoroutine(routine);
 		}
 
 		public void StopAllCoroutines()
 		{
-			Player.StopCoroutines(this, (x) => true);
+			Player.StopCoroutines(this);
 		}
 
 		public void Invoke(string in_methodName, float in_time)

@@ -39,22 +39,6 @@ namespace UnityEngine
 			}
 		}
 
-		public void SetParent(Transform in_parent, bool in_worldPositionStays = true)
-		{
-			if (in_worldPositionStays)
-			{
-				parent = in_parent;
-				return;
-			}
-			Vector3 keptPosition = localPosition;
-			Quaternion keptRotation = localRotation;
-			Vector3 keptScale = localScale;
-			parent = in_parent;
-			localPosition = keptPosition;
-			localRotation = keptRotation;
-			localScale = keptScale;
-		}
-
 		private static float Divide(float in_value, float in_by)
 		{
 			return in_by == 0f ? in_value : in_value / in_by;
@@ -86,11 +70,6 @@ namespace UnityEngine
 			return children.ToArray().GetEnumerator();
 		}
 
-		public int GetSiblingIndex()
-		{
-			return parentValue != null ? parentValue.children.IndexOf(this) : 0;
-		}
-
 		public bool IsChildOf(Transform in_parent)
 		{
 			for (Transform t = this; t != null; t = t.parentValue)
@@ -99,12 +78,6 @@ namespace UnityEngine
 					return true;
 			}
 			return false;
-		}
-
-		public void DetachChildren()
-		{
-			foreach (Transform child in children.ToArray())
-				child.parent = null;
 		}
 
 		public Transform Find(string in_name)
@@ -207,16 +180,6 @@ namespace UnityEngine
 		public Vector3 TransformDirection(Vector3 in_direction)
 		{
 			return rotation * in_direction;
-		}
-
-		public Vector3 InverseTransformDirection(Vector3 in_direction)
-		{
-			return Quaternion.Inverse(rotation) * in_direction;
-		}
-
-		public void Translate(Vector3 in_translation)
-		{
-			position += rotation * in_translation;
 		}
 
 		public void Rotate(Vector3 in_eulerAngles)

@@ -282,7 +282,7 @@ namespace UnityEngine.Hosting
 		private static void Deactivate(MonoBehaviour in_behaviour, bool in_stopCoroutines)
 		{
 			if (in_stopCoroutines)
-				StopCoroutines(in_behaviour, (x) => true);
+				StopCoroutines(in_behaviour);
 			if (!in_behaviour.enableNotified)
 				return;
 			in_behaviour.enableNotified = false;
@@ -399,11 +399,6 @@ namespace UnityEngine.Hosting
 			return found;
 		}
 
-		internal static bool HasMethod(Component in_component, string in_methodName)
-		{
-			return FindMethod(in_component.GetType(), in_methodName, false) != null;
-		}
-
 		// Calls a method by name like Unity's messages; an exception is logged and the frame goes on.
 		internal static object Invoke(Component in_target, string in_methodName, object in_value, bool in_withArgument)
 		{
@@ -477,11 +472,11 @@ namespace UnityEngine.Hosting
 			Advance(in_coroutine);
 		}
 
-		internal static void StopCoroutines(MonoBehaviour in_owner, Predicate<Coroutine> in_match)
+		internal static void StopCoroutines(MonoBehaviour in_owner)
 		{
 			foreach (Coroutine coroutine in coroutines.ToArray())
 			{
-				if (coroutine.owner == (object)in_owner && in_match(coroutine))
+				if (coroutine.owner == (object)in_owner)
 				{
 					coroutine.done = true;
 					coroutines.Remove(coroutine);
@@ -667,7 +662,7 @@ namespace UnityEngine.Hosting
 			MonoBehaviour behaviour = in_component as MonoBehaviour;
 			if (behaviour != null)
 			{
-				StopCoroutines(behaviour, (x) => true);
+				StopCoroutines(behaviour);
 				CancelInvocations(behaviour, null);
 				Deactivate(behaviour, false);
 				if (behaviour.awoken)
