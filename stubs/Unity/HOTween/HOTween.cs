@@ -9,19 +9,9 @@ namespace Holoville.HOTween
 {
 	public enum EaseType
 	{
-		Linear,
-		EaseInSine,
-		EaseOutSine,
 		EaseInOutSine,
-		EaseInQuad,
 		EaseOutQuad,
-		EaseInOutQuad,
-		EaseInCubic,
-		EaseOutCubic,
-		EaseInOutCubic,
-		EaseInElastic,
-		EaseOutElastic,
-		EaseInOutElastic
+		EaseOutElastic
 	}
 
 	public enum LoopType
@@ -253,49 +243,26 @@ namespace Holoville.HOTween
 
 	internal static class Eases
 	{
-		internal static float Evaluate(EaseType in_type, float t)
+		internal static float Evaluate(EaseType in_type, float in_t)
 		{
-			const float pi = (float)Math.PI;
 			switch (in_type)
 			{
-				case EaseType.Linear:
-					return t;
-				case EaseType.EaseInSine:
-					return 1f - (float)Math.Cos(t * pi / 2f);
-				case EaseType.EaseOutSine:
-					return (float)Math.Sin(t * pi / 2f);
 				case EaseType.EaseInOutSine:
-					return -0.5f * ((float)Math.Cos(pi * t) - 1f);
-				case EaseType.EaseInQuad:
-					return t * t;
-				case EaseType.EaseOutQuad:
-					return -t * (t - 2f);
-				case EaseType.EaseInOutQuad:
-					return t < 0.5f ? 2f * t * t : -1f + (4f - 2f * t) * t;
-				case EaseType.EaseInCubic:
-					return t * t * t;
-				case EaseType.EaseOutCubic:
-					return (t - 1f) * (t - 1f) * (t - 1f) + 1f;
-				case EaseType.EaseInOutCubic:
-					return t < 0.5f ? 4f * t * t * t : (t - 1f) * (2f * t - 2f) * (2f * t - 2f) + 1f;
-				case EaseType.EaseInElastic:
-					return 1f - OutElastic(1f - t);
+					return -0.5f * ((float)Math.Cos(Math.PI * in_t) - 1f);
 				case EaseType.EaseOutElastic:
-					return OutElastic(t);
-				case EaseType.EaseInOutElastic:
-					return t < 0.5f ? 0.5f * (1f - OutElastic(1f - 2f * t)) : 0.5f * OutElastic(2f * t - 1f) + 0.5f;
+					return OutElastic(in_t);
 			}
-			return t;
+			return -in_t * (in_t - 2f);
 		}
 
-		private static float OutElastic(float t)
+		private static float OutElastic(float in_t)
 		{
-			if (t <= 0f)
+			if (in_t <= 0f)
 				return 0f;
-			if (t >= 1f)
+			if (in_t >= 1f)
 				return 1f;
 			const float period = 0.3f;
-			return (float)(Math.Pow(2, -10 * t) * Math.Sin((t - period / 4f) * (2 * Math.PI) / period) + 1);
+			return (float)(Math.Pow(2, -10 * in_t) * Math.Sin((in_t - period / 4f) * (2 * Math.PI) / period) + 1);
 		}
 	}
 
