@@ -303,9 +303,7 @@ public class UIButtonMessage : MonoBehaviour
 public class UICheckbox : MonoBehaviour
 {
 	public UISprite checkSprite;
-	public bool startsChecked = true;
 	public Transform radioButtonRoot;
-	public bool optionCanBeNone;
 	public GameObject eventReceiver;
 	public string functionName = "OnActivate";
 
@@ -317,25 +315,25 @@ public class UICheckbox : MonoBehaviour
 		get { return mChecked; }
 		set
 		{
-			if (radioButtonRoot == null || value || optionCanBeNone || !mStarted)
+			if (radioButtonRoot == null || value || !mStarted)
 				Set(value);
 		}
 	}
 
 	void Awake()
 	{
-		mChecked = startsChecked;
 		if (checkSprite != null)
-			checkSprite.alpha = startsChecked ? 1f : 0f;
+			checkSprite.alpha = mChecked ? 1f : 0f;
 	}
 
 	void Start()
 	{
 		if (eventReceiver == null)
 			eventReceiver = gameObject;
-		mChecked = !startsChecked;
+		bool state = mChecked;
+		mChecked = !state;
 		mStarted = true;
-		Set(startsChecked);
+		Set(state);
 	}
 
 	void OnClick()
@@ -344,19 +342,18 @@ public class UICheckbox : MonoBehaviour
 			isChecked = !isChecked;
 	}
 
-	void Set(bool state)
+	void Set(bool in_state)
 	{
 		if (!mStarted)
 		{
-			mChecked = state;
-			startsChecked = state;
+			mChecked = in_state;
 			if (checkSprite != null)
-				checkSprite.alpha = state ? 1f : 0f;
+				checkSprite.alpha = in_state ? 1f : 0f;
 			return;
 		}
-		if (mChecked == state)
+		if (mChecked == in_state)
 			return;
-		if (radioButtonRoot != null && state)
+		if (radioButtonRoot != null && in_state)
 		{
 			foreach (UICheckbox other in radioButtonRoot.GetComponentsInChildren<UICheckbox>(true))
 			{
@@ -364,9 +361,9 @@ public class UICheckbox : MonoBehaviour
 					other.Set(false);
 			}
 		}
-		mChecked = state;
+		mChecked = in_state;
 		if (checkSprite != null)
-			TweenAlpha.Begin(checkSprite.gameObject, 0.15f, state ? 1f : 0f);
+			TweenAlpha.Begin(checkSprite.gameObject, 0.15f, in_state ? 1f : 0f);
 		if (eventReceiver != null && !string.IsNullOrEmpty(functionName))
 			eventReceiver.SendMessage(functionName, mChecked, SendMessageOptions.DontRequireReceiver);
 	}

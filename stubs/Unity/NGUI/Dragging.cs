@@ -5,7 +5,6 @@ using UnityEngine;
 public class UIDragObject : IgnoreTimeScale
 {
 	public Transform target;
-	public Vector3 scale = new Vector3(1f, 1f, 0f);
 
 	bool mPressed;
 
@@ -29,7 +28,8 @@ public class UIDragObject : IgnoreTimeScale
 		if (UICamera.currentTouch != null)
 			UICamera.currentTouch.clickNotification = UICamera.ClickNotification.BasedOnDelta;
 		Vector3 offset = UICamera.WorldDelta(delta, target.position, gameObject);
-		target.position += Vector3.Scale(offset, scale);
+		offset.z = 0f;
+		target.position += offset;
 	}
 
 	protected virtual void LateUpdate()
@@ -39,14 +39,10 @@ public class UIDragObject : IgnoreTimeScale
 }
 
 // Drags the contents of the clipped panel on its object (its transform moves, its clip range the other way), kept
-// within the clipped area on release when restrictWithinPanel.
+// within the clipped area on release.
 [RequireComponent(typeof(UIPanel))]
 public class UIDraggablePanel : IgnoreTimeScale
 {
-	public bool restrictWithinPanel = true;
-	public Vector3 scale = new Vector3(1f, 1f, 0f);
-	public Vector2 relativePositionOnReset = Vector2.zero;
-
 	bool mPressed;
 
 	internal UIPanel panel
@@ -68,7 +64,7 @@ public class UIDraggablePanel : IgnoreTimeScale
 		if (!enabled || !gameObject.activeInHierarchy)
 			return;
 		mPressed = pressed;
-		if (!pressed && restrictWithinPanel)
+		if (!pressed)
 			RestrictWithinBounds();
 	}
 
@@ -82,7 +78,7 @@ public class UIDraggablePanel : IgnoreTimeScale
 		Vector3 world = UICamera.WorldDelta(delta, point, gameObject);
 		Transform parent = transform.parent;
 		Vector3 local = parent != null ? parent.InverseTransformPoint(point + world) - parent.InverseTransformPoint(point) : world;
-		MoveRelative(Vector3.Scale(local, scale));
+		MoveRelative(new Vector3(local.x, local.y, 0f));
 	}
 
 	internal void MoveRelative(Vector3 relative)
@@ -98,23 +94,14 @@ public class UIDraggablePanel : IgnoreTimeScale
 		}
 	}
 
-	// Shows the part of the contents at the relative place (0, 0: top left; 1, 1: bottom right) in the clipped area.
-	internal void SetDragAmount(float x, float y)
+	// Shows the top left of the contents in the clipped area.
+	public void ResetPosition()
 	{
 		if (!isClipped)
 			return;
 		Bounds bounds = NGUIMath.CalculateRelativeWidgetBounds(transform);
 		Vector4 range = panel.clipRange;
-		float left = bounds.min.x + (bounds.max.x - range.z - bounds.min.x) * x;
-		float top = bounds.max.y + (bounds.min.y + range.w - bounds.max.y) * y;
-		float centerX = left + range.z * 0.5f;
-		float centerY = top - range.w * 0.5f;
-		MoveRelative(new Vector3(scale.x != 0f ? range.x - centerX : 0f, scale.y != 0f ? range.y - centerY : 0f, 0f));
-	}
-
-	public void ResetPosition()
-	{
-		SetDragAmount(relativePositionOnReset.x, relativePositionOnReset.y);
+		MoveRelative(new Vector3(range.x - bounds.min.x - range.z * 0.5f, range.y - bounds.max.y + range.w * 0.5f, 0f));
 	}
 
 	// Contents larger than the clipped area are kept covering it; smaller ones go to its top left.
@@ -149,10 +136,6 @@ public class UIDraggablePanel : IgnoreTimeScale
 		{
 			offset.y = clipMax.y - bounds.max.y;
 		}
-		if (scale.x == 0f)
-			offset.x = 0f;
-		if (scale.y == 0f)
-			offset.y = 0f;
 		if (offset != Vector3.zero)
 			MoveRelative(offset);
 	}
@@ -195,7 +178,7 @@ public class UICenterOnChild : MonoBehaviour
 		UIPanel panel = drag.panel;
 		Vector3 center = panel != null ? new Vector3(panel.clipRange.x, panel.clipRange.y, 0f) : Vector3.zero;
 		Vector3 offset = center - drag.transform.InverseTransformPoint(go.transform.position);
-		drag.MoveRelative(new Vector3(drag.scale.x != 0f ? offset.x : 0f, drag.scale.y != 0f ? offset.y : 0f, 0f));
+		drag.MoveRelative(new Vector3(offset.x, offset.y, 0f));
 	}
 }
 

@@ -15,7 +15,6 @@ public class UIPanel : MonoBehaviour
 	public Clipping clipping = Clipping.None;
 	// Centre x, y and size z, w of the clipped area, in the panel's space.
 	public Vector4 clipRange = new Vector4(0f, 0f, 0f, 0f);
-	public Vector2 clipSoftness = new Vector2(40f, 40f);
 	[SerializeField]
 	float mAlpha = 1f;
 
@@ -49,7 +48,7 @@ public class UIPanel : MonoBehaviour
 	}
 }
 
-// Lays its children out in cells along the arrangement, maxPerLine to a line (0 for one line).
+// Lays its active children out in one line of cells along the arrangement.
 public class UIGrid : MonoBehaviour
 {
 	public enum Arrangement
@@ -59,27 +58,15 @@ public class UIGrid : MonoBehaviour
 	}
 
 	public Arrangement arrangement = Arrangement.Horizontal;
-	public int maxPerLine;
 	public float cellWidth = 200f;
 	public float cellHeight = 200f;
-	public bool repositionNow;
 	public bool sorted;
-	public bool hideInactive = true;
 	// Modified NGUI: the order when sorted (by name when there is none).
 	public System.Comparison<Transform> sortComparison;
 
 	void Start()
 	{
 		Reposition();
-	}
-
-	void Update()
-	{
-		if (repositionNow)
-		{
-			repositionNow = false;
-			Reposition();
-		}
 	}
 
 	public void Reposition()
@@ -90,18 +77,13 @@ public class UIGrid : MonoBehaviour
 		if (sorted)
 			children.Sort(sortComparison ?? SortByName);
 		int x = 0;
-		int y = 0;
 		foreach (Transform child in children)
 		{
-			if (hideInactive && !child.gameObject.activeSelf)
+			if (!child.gameObject.activeSelf)
 				continue;
 			float depth = child.localPosition.z;
-			child.localPosition = arrangement == Arrangement.Horizontal ? new Vector3(cellWidth * x, -cellHeight * y, depth) : new Vector3(cellWidth * y, -cellHeight * x, depth);
-			if (++x >= maxPerLine && maxPerLine > 0)
-			{
-				x = 0;
-				++y;
-			}
+			child.localPosition = arrangement == Arrangement.Horizontal ? new Vector3(cellWidth * x, 0f, depth) : new Vector3(0f, -cellHeight * x, depth);
+			x++;
 		}
 	}
 
@@ -114,36 +96,15 @@ public class UIGrid : MonoBehaviour
 // The UI's root: scaled so that one unit is one pixel of a screen activeHeight pixels high (for a UI camera of size 1).
 public class UIRoot : MonoBehaviour
 {
-	public enum Scaling
-	{
-		PixelPerfect,
-		FixedSize,
-		FixedSizeOnMobiles
-	}
-
 	// The game's UI is laid out for a fixed height of 1536 pixels.
-	public Scaling scalingStyle = Scaling.FixedSize;
-	public int manualHeight = 1536;
-	public int minimumHeight = 320;
-	public int maximumHeight = 1536;
-
-	// This player is a desktop one: FixedSizeOnMobiles is pixel perfect here.
 	public int activeHeight
 	{
-		get
-		{
-			if (scalingStyle == Scaling.FixedSize)
-				return manualHeight;
-			return Mathf.Clamp(Screen.height, minimumHeight, maximumHeight);
-		}
+		get { return 1536; }
 	}
 
 	void Update()
 	{
-		float height = activeHeight;
-		if (height <= 0f)
-			return;
-		float size = 2f / height;
+		float size = 2f / activeHeight;
 		Vector3 scale = transform.localScale;
 		if (scale.x != size || scale.y != size || scale.z != size)
 			transform.localScale = new Vector3(size, size, size);
@@ -178,14 +139,11 @@ public class UIAnchor : MonoBehaviour
 	public Camera uiCamera;
 	public UIWidget widgetContainer;
 	public Side side = Side.Center;
-	public Vector2 relativeOffset = Vector2.zero;
 
 	void Update()
 	{
 		float h = (side == Side.BottomLeft || side == Side.Left || side == Side.TopLeft) ? 0f : (side == Side.BottomRight || side == Side.Right || side == Side.TopRight) ? 1f : 0.5f;
 		float v = (side == Side.BottomLeft || side == Side.Bottom || side == Side.BottomRight) ? 0f : (side == Side.TopLeft || side == Side.Top || side == Side.TopRight) ? 1f : 0.5f;
-		h += relativeOffset.x;
-		v += relativeOffset.y;
 		Vector3 target;
 		if (widgetContainer != null)
 		{

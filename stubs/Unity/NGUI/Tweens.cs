@@ -35,31 +35,10 @@ public class IgnoreTimeScale : MonoBehaviour
 
 public abstract class UITweener : IgnoreTimeScale
 {
-	public enum Method
-	{
-		Linear,
-		EaseIn,
-		EaseOut,
-		EaseInOut,
-		BounceIn,
-		BounceOut
-	}
-
-	public enum Style
-	{
-		Once,
-		Loop,
-		PingPong
-	}
-
 	public delegate void OnFinished(UITweener tween);
 
-	public Method method = Method.Linear;
-	public Style style = Style.Once;
-	public bool ignoreTimeScale = true;
 	public float delay;
 	public float duration = 1f;
-	public bool steeperCurves;
 	public GameObject eventReceiver;
 	public string callWhenFinished;
 	public OnFinished onFinished;
@@ -68,12 +47,6 @@ public abstract class UITweener : IgnoreTimeScale
 
 	float mStartTime;
 	float mFactor;
-	bool mReverse;
-
-	float amountPerDelta
-	{
-		get { return (duration > 0f ? 1f / duration : 1000f) * (mReverse ? -1f : 1f); }
-	}
 
 	void Start()
 	{
@@ -82,8 +55,8 @@ public abstract class UITweener : IgnoreTimeScale
 
 	void Update()
 	{
-		float delta = ignoreTimeScale ? UpdateRealTimeDelta() : Time.deltaTime;
-		float time = ignoreTimeScale ? Time.realtimeSinceStartup : Time.time;
+		float delta = UpdateRealTimeDelta();
+		float time = Time.realtimeSinceStartup;
 		if (!mStarted)
 		{
 			mStarted = true;
@@ -92,112 +65,39 @@ public abstract class UITweener : IgnoreTimeScale
 		if (time < mStartTime)
 			return;
 
-		mFactor += amountPerDelta * delta;
-		if (style == Style.Loop)
-		{
-			if (mFactor > 1f || mFactor < 0f)
-				mFactor -= Mathf.FloorToInt(mFactor);
-		}
-		else if (style == Style.PingPong)
-		{
-			if (mFactor > 1f)
-			{
-				mFactor = 1f - (mFactor - Mathf.FloorToInt(mFactor));
-				mReverse = !mReverse;
-			}
-			else if (mFactor < 0f)
-			{
-				mFactor = -mFactor;
-				mFactor -= Mathf.FloorToInt(mFactor);
-				mReverse = !mReverse;
-			}
-		}
-
-		if (style == Style.Once && (mFactor > 1f || mFactor < 0f))
-		{
-			mFactor = Mathf.Clamp01(mFactor);
-			Sample(mFactor, true);
-			if (onFinished != null)
-				onFinished(this);
-			if (eventReceiver != null && !string.IsNullOrEmpty(callWhenFinished))
-				eventReceiver.SendMessage(callWhenFinished, this, SendMessageOptions.DontRequireReceiver);
-			// Stops unless a callback sent it on again.
-			if ((mFactor == 1f && !mReverse) || (mFactor == 0f && mReverse))
-				enabled = false;
-		}
-		else
+		mFactor += (duration > 0f ? 1f / duration : 1000f) * delta;
+		if (mFactor <= 1f)
 		{
 			Sample(mFactor, false);
+			return;
 		}
+		mFactor = 1f;
+		Sample(mFactor, true);
+		if (onFinished != null)
+			onFinished(this);
+		if (eventReceiver != null && !string.IsNullOrEmpty(callWhenFinished))
+			eventReceiver.SendMessage(callWhenFinished, this, SendMessageOptions.DontRequireReceiver);
+		// Stops unless a callback sent it on again.
+		if (mFactor == 1f)
+			enabled = false;
 	}
 
-	public void Sample(float factor, bool isFinished)
+	public void Sample(float in_factor, bool in_isFinished)
 	{
-		float val = Mathf.Clamp01(factor);
-		switch (method)
-		{
-		case Method.EaseIn:
-			val = 1f - (float)System.Math.Sin(0.5 * System.Math.PI * (1f - val));
-			if (steeperCurves)
-				val *= val;
-			break;
-		case Method.EaseOut:
-			val = (float)System.Math.Sin(0.5 * System.Math.PI * val);
-			if (steeperCurves)
-			{
-				val = 1f - val;
-				val = 1f - val * val;
-			}
-			break;
-		case Method.EaseInOut:
-			val = val - (float)(System.Math.Sin(2.0 * System.Math.PI * val) / (2.0 * System.Math.PI));
-			break;
-		case Method.BounceIn:
-			val = 1f - Bounce(1f - val);
-			break;
-		case Method.BounceOut:
-			val = Bounce(val);
-			break;
-		}
-		OnUpdate(val, isFinished);
+		OnUpdate(Mathf.Clamp01(in_factor), in_isFinished);
 	}
 
-	// A ball falling to 1 and bouncing three times, each bounce lower.
-	static float Bounce(float val)
+	// Forward only: no caller plays a tween in reverse.
+	public void Play(bool in_forward)
 	{
-		if (val < 0.363636f)
-			return 7.5625f * val * val;
-		if (val < 0.727272f)
-		{
-			val -= 0.545454f;
-			return 7.5625f * val * val + 0.75f;
-		}
-		if (val < 0.909090f)
-		{
-			val -= 0.818181f;
-			return 7.5625f * val * val + 0.9375f;
-		}
-		val -= 0.9545454f;
-		return 7.5625f * val * val + 0.984375f;
-	}
-
-	public void Play(bool forward)
-	{
-		mReverse = !forward;
 		enabled = true;
 	}
 
-	public void Toggle()
-	{
-		mReverse = mFactor > 0f ? !mReverse : false;
-		enabled = true;
-	}
-
-	// Back to the start of the current direction (the end when playing in reverse), restarting the delay.
+	// Back to the start, restarting the delay.
 	public void Reset()
 	{
 		mStarted = false;
-		mFactor = mReverse ? 1f : 0f;
+		mFactor = 0f;
 		Sample(mFactor, false);
 	}
 
@@ -211,8 +111,6 @@ public abstract class UITweener : IgnoreTimeScale
 		comp.mStarted = false;
 		comp.duration = duration;
 		comp.mFactor = 0f;
-		comp.mReverse = false;
-		comp.style = Style.Once;
 		comp.eventReceiver = null;
 		comp.callWhenFinished = null;
 		comp.onFinished = null;
