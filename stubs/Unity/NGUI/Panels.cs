@@ -120,35 +120,19 @@ public class UIRoot : MonoBehaviour
 	}
 }
 
-// Keeps its object on a side of the screen (through the camera that draws its layer) or of a widget.
+// Keeps its object at the centre of the screen (through the camera that draws its layer) or of a widget.
 public class UIAnchor : MonoBehaviour
 {
-	public enum Side
-	{
-		BottomLeft,
-		Left,
-		TopLeft,
-		Top,
-		TopRight,
-		Right,
-		BottomRight,
-		Bottom,
-		Center
-	}
-
 	public Camera uiCamera;
 	public UIWidget widgetContainer;
-	public Side side = Side.Center;
 
 	void Update()
 	{
-		float h = (side == Side.BottomLeft || side == Side.Left || side == Side.TopLeft) ? 0f : (side == Side.BottomRight || side == Side.Right || side == Side.TopRight) ? 1f : 0.5f;
-		float v = (side == Side.BottomLeft || side == Side.Bottom || side == Side.BottomRight) ? 0f : (side == Side.TopLeft || side == Side.Top || side == Side.TopRight) ? 1f : 0.5f;
 		Vector3 target;
 		if (widgetContainer != null)
 		{
 			Vector3[] corners = widgetContainer.worldCorners;
-			target = new Vector3(corners[0].x + (corners[2].x - corners[0].x) * h, corners[0].y + (corners[2].y - corners[0].y) * v, transform.position.z);
+			target = new Vector3((corners[0].x + corners[2].x) * 0.5f, (corners[0].y + corners[2].y) * 0.5f, transform.position.z);
 		}
 		else
 		{
@@ -157,58 +141,17 @@ public class UIAnchor : MonoBehaviour
 			if (uiCamera == null)
 				return;
 			float depth = uiCamera.WorldToScreenPoint(transform.position).z;
-			target = uiCamera.ScreenToWorldPoint(new Vector3(Screen.width * h, Screen.height * v, depth));
+			target = uiCamera.ScreenToWorldPoint(new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, depth));
 		}
 		if (transform.position != target)
 			transform.position = target;
 	}
 }
 
-// Scales its object to the screen's size in UI units, or to a widget's size, by the style.
+// Scales its object to the screen or to a widget by a style that nothing here sets: it keeps its scale.
 public class UIStretch : MonoBehaviour
 {
-	public enum Style
-	{
-		None,
-		Horizontal,
-		Vertical,
-		Both,
-		BasedOnHeight
-	}
-
-	public UIWidget widgetContainer;
-	public Style style = Style.None;
-	public Vector2 relativeSize = new Vector2(1f, 1f);
-
 	public void Update()
 	{
-		if (style == Style.None)
-			return;
-		float width;
-		float height;
-		if (widgetContainer != null)
-		{
-			Bounds bounds = NGUIMath.CalculateRelativeWidgetBounds(transform.parent, widgetContainer.transform);
-			width = bounds.size.x;
-			height = bounds.size.y;
-		}
-		else
-		{
-			float adjustment = UIRoot.GetPixelSizeAdjustment(gameObject);
-			width = Screen.width * adjustment;
-			height = Screen.height * adjustment;
-		}
-		Vector3 scale = transform.localScale;
-		if (style == Style.Horizontal || style == Style.Both)
-			scale.x = relativeSize.x * width;
-		if (style == Style.Vertical || style == Style.Both)
-			scale.y = relativeSize.y * height;
-		if (style == Style.BasedOnHeight)
-		{
-			scale.x = relativeSize.x * height;
-			scale.y = relativeSize.y * height;
-		}
-		if (transform.localScale != scale)
-			transform.localScale = scale;
 	}
 }
