@@ -140,7 +140,7 @@ public class ServerTests
 	}
 
 	[Fact]
-	public void TheStoreListsTheServersPacksAtTheBillingPricesAndAPurchaseAnsweredUnpaidGivesNoCoin()
+	public void TheStoreListsTheServersPacksAtTheBillingPricesAndAPurchaseGivesThePacksCoinsOnlyWhenPaid()
 	{
 		StartOnlineInLobby();
 		Run("tap addCoinsObject", "wait 1");
@@ -155,6 +155,20 @@ public class ServerTests
 		Assert.Contains("popup PopupStore (Store, front)", Program.Screen());
 		Assert.Equal(100, GameServer.Instance.availableCoins);
 		Assert.Equal(100, ServerCoins());
+
+		// Answered paid, the purchase gives the pack's coins through the server.
+		Unibiller.AnswerPaidForTests(true);
+		try
+		{
+			Run("tap $0.99", "wait 1");
+		}
+		finally
+		{
+			Unibiller.AnswerPaidForTests(false);
+		}
+		Assert.Contains("Label_GotCoins", Program.Screen());
+		Assert.Equal(200, GameServer.Instance.availableCoins);
+		Assert.Equal(200, ServerCoins());
 	}
 
 	[Fact]
