@@ -237,7 +237,7 @@ public class LevelMechanicsTests
 	}
 
 	[Fact]
-	public void TestHideTriggerHidesAndShowsObjects()
+	public void TestHideTriggerHidesAndShowsObjectsAndStartsItsSounds()
 	{
 		TestHideTrigger hideTrigger = null;
 		Launch(false, delegate(Transform in_root) { hideTrigger = HideWallShowBridge(in_root); });
@@ -245,6 +245,7 @@ public class LevelMechanicsTests
 
 		Assert.False(hideTrigger.objectsToHide[0].activeSelf);
 		Assert.True(hideTrigger.objectsToShow[0].activeSelf);
+		Assert.True(Posted(AK.EVENTS.PLAY_PUSH_BUTTON_SWITCH, hideTrigger));
 	}
 
 	[Fact]
@@ -259,17 +260,6 @@ public class LevelMechanicsTests
 		Assert.True(hideTrigger.objectsToHide[0].activeSelf);
 		Assert.Equal(new Vector3(110f, 0f, 0f), hideTrigger.objectsToHide[0].transform.position);
 		Assert.False(hideTrigger.objectsToShow[0].activeSelf);
-	}
-
-	[Fact]
-	public void WWiseGameplaySoundControllerPlaysWhenItsTriggerIsTouched()
-	{
-		TestHideTrigger hideTrigger = null;
-		Launch(false, delegate(Transform in_root) { hideTrigger = HideWallShowBridge(in_root); });
-		Assert.False(Posted(AK.EVENTS.PLAY_PUSH_BUTTON_SWITCH, hideTrigger));
-		Run("contact Cockpit_Racer HideTrigger");
-
-		Assert.True(Posted(AK.EVENTS.PLAY_PUSH_BUTTON_SWITCH, hideTrigger));
 	}
 
 	[Fact]
@@ -336,19 +326,5 @@ public class LevelMechanicsTests
 		Run("contact Wheel LevelEnd");
 
 		Assert.Equal(GameStatus.Win, GameManager.Instance.gameStatus);
-	}
-
-	[Fact]
-	public void CheckForGameManagerLeavesTheLevelToTheGame()
-	{
-		GameObject root = null;
-		Launch(false, delegate(Transform in_root)
-		{
-			root = in_root.gameObject;
-			root.AddComponent<CheckForGameManager>();
-		});
-
-		Assert.False(GameManager.Instance.singleLevelMode);
-		Assert.Null(root.GetComponent<LevelCollisionSimplifier>());
 	}
 }

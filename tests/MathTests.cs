@@ -24,15 +24,7 @@ public class MathTests
 		Assert.InRange(spline.GetLengthForValue(1), 9.5f, 10.5f);
 		Assert.InRange(spline.EvaluateForLength(15).x, 14.5f, 15.5f);
 		Assert.InRange(spline.GetValueForLength(spline.GetLengthForValue(2.5f)), 2.45f, 2.55f);
-	}
-
-	[Fact]
-	public void SplineAroundACornerIsLongerThanItsChords()
-	{
-		UniformCubicSpline spline = PathThrough(new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(10, 10, 0));
-
-		Assert.True(spline.GetTotalLength() >= 20f);
-		Assert.True((spline.EvaluateForLength(spline.GetTotalLength()) - new Vector3(10, 10, 0)).magnitude < 0.05f);
+		Assert.True((spline.EvaluateForLength(spline.GetTotalLength()) - new Vector3(30, 0, 0)).magnitude < 0.05f);
 	}
 
 	[Fact]

@@ -164,18 +164,19 @@ public class ReplayTests
 	}
 
 	[Fact]
-	public void AReplayDownloadedFromTheServerEndsAsTheRecordedRunEnded()
+	public void ReplaysAreWatchedFromTheEndOfTheLevelAndFromThePopupAndATapSkipsThem()
 	{
+		// A first player reaches the end in a second: the wheel lands and turns, then the easy gear is grabbed.
 		StartInLobby(true);
 		OpenLevel();
 		Launch();
-		// The wheel lands and turns, then the easy gear is grabbed.
 		Run("wait 0.2");
 		Contacts.CollisionEnter(Vehicle.parts[typeof(Wheel)][0].GetComponentInChildren<Collider>(), GameObject.Find("Ground").GetComponent<Collider>());
 		Run("wait 0.3", "contact Wheel GearEasy", "wait 0.5");
 		ReachTheEnd();
 		ReplayData recorded = Vehicle.replayManager.replayData;
 		float finishTime = Vehicle.finishTime;
+		string name = GameServer.Instance.CurrentUser.NameToDisplay();
 		// Sent with the score, the best run is no longer kept on the device.
 		Assert.False(GameManager.Instance.HasBestDataForLevel(levelName));
 
@@ -186,59 +187,30 @@ public class ReplayTests
 		AssertEndedAs(finishTime);
 		Assert.Equal(MainMenuManager.instance.endOfLevelStoryPanel, MainMenuManager.instance.currentPanel);
 
-		// Back in the lobby, the player watches his best run from the level's popup: it comes from the server.
-		Run("tap MenuButton", "wait 0.5", "tap AcceptButton", "wait 1");
-		OpenLevel();
-		int posted = AkSoundEngine.postedEvents.Count;
-		Run("tap MyReplayButton", "wait 0.1");
-		Assert.True(Vehicle.replayManager.showingReplay);
-		Assert.Equal(Dump(recorded), Dump(Vehicle.replayManager.replayData));
-		Assert.Contains("| Replay |", Program.Screen());
-		Collectible gear = GameManager.Instance.allGearsInLevel[0];
-		Assert.False(gear.IsGrabbed());
-
-		// The frames move the vehicle and turn its wheel; the events land it and grab the gear again.
-		Run("wait 0.6");
-		AssertOnTrack(recorded);
-		Assert.NotEqual(0f, ((Wheel)Vehicle.parts[typeof(Wheel)][0]).rotationSpeed);
-		Assert.Contains(AkSoundEngine.postedEvents.GetRange(posted, AkSoundEngine.postedEvents.Count - posted), x => x.eventId == AK.EVENTS.IMPACT_WHEEL);
-		Assert.True(gear.IsGrabbed());
-		Run("wait 1");
-		AssertEndedAs(finishTime);
-		// Its end leads back to the popup.
-		Assert.Equal(MainMenuManager.instance.levelSelectionPanel, MainMenuManager.instance.currentPanel);
-		Assert.Contains("popup PopupStoryLevel", Program.Screen());
-		Assert.False(Vehicle.replayManager.ArePhysicsControlledByReplay());
-	}
-
-	[Fact]
-	public void AnotherPlayersReplayIsWatchedFromTheEndOfTheLevelAndFromThePopupAndATapSkipsIt()
-	{
-		// A first player reaches the end in a second.
-		StartInLobby(true);
-		OpenLevel();
-		Launch();
-		Run("wait 1");
-		ReachTheEnd();
-		ReplayData recorded = Vehicle.replayManager.replayData;
-		float finishTime = Vehicle.finishTime;
-		string name = GameServer.Instance.CurrentUser.NameToDisplay();
-
-		// A second one, faster, finds him in the leaderboard of the end of the level, and watches him to the end.
+		// A second one, faster, finds him in the leaderboard of the end of the level, and watches him to the end: the
+		// frames move the vehicle and turn its wheel; the events land it and grab the gear again.
 		StartInLobby(true);
 		OpenLevel();
 		Launch();
 		Run("wait 0.3");
 		ReachTheEnd();
 		Assert.True(Vehicle.finishTime < finishTime);
-		Run("tap " + name, "wait 0.3");
+		int posted = AkSoundEngine.postedEvents.Count;
+		Run("tap " + name, "wait 0.1");
 		Assert.True(Vehicle.replayManager.ArePhysicsControlledByReplay());
+		Collectible gear = GameManager.Instance.allGearsInLevel[0];
+		Assert.False(gear.IsGrabbed());
+		Run("wait 0.6");
+		Assert.Contains("| Replay |", Program.Screen());
 		AssertOnTrack(recorded);
+		Assert.NotEqual(0f, ((Wheel)Vehicle.parts[typeof(Wheel)][0]).rotationSpeed);
+		Assert.Contains(AkSoundEngine.postedEvents.GetRange(posted, AkSoundEngine.postedEvents.Count - posted), x => x.eventId == AK.EVENTS.IMPACT_WHEEL);
+		Assert.True(gear.IsGrabbed());
 		Run("wait 1");
 		AssertEndedAs(finishTime);
 		Assert.Equal(MainMenuManager.instance.endOfLevelStoryPanel, MainMenuManager.instance.currentPanel);
 
-		// Then from the level's popup, where a tap ends it at once.
+		// Then from the level's popup, where a tap ends it at once and leads back to the popup.
 		Run("tap MenuButton", "wait 0.5", "tap AcceptButton", "wait 1");
 		OpenLevel();
 		Run("tap " + name, "wait 0.3");
@@ -247,6 +219,7 @@ public class ReplayTests
 		AssertEndedAs(finishTime);
 		Assert.Equal(MainMenuManager.instance.levelSelectionPanel, MainMenuManager.instance.currentPanel);
 		Assert.Contains("popup PopupStoryLevel", Program.Screen());
+		Assert.False(Vehicle.replayManager.ArePhysicsControlledByReplay());
 	}
 
 	// A guest who has finished the first level of each chapter and the second of the first one offline, online in the

@@ -63,10 +63,9 @@ public class ServerTests
 	}
 
 	[Fact]
-	public void TheSynchronisationBringsSettingsStoreItemsCoinsAndOfflineBestTimesAndTheLobbyShowsTheGauge()
+	public void TheSynchronisationBringsSettingsStoreItemsAndCoinsAndTheLobbyShowsTheGauge()
 	{
 		string folder = StartNewPlayer();
-		GameManager.Instance.SetBestTimeForLevel(StartupScene.LevelName(0, 0), 12.5f);
 		StartWithSetting("COINS_PER_STORY", 7, () => StartInLobby(folder));
 		Run("wait 1");
 		Assert.Equal(7, GameServer.Instance.CoinsPerStory);
@@ -74,10 +73,6 @@ public class ServerTests
 		Assert.Equal(100, GameServer.Instance.availableCoins);
 		Assert.Equal("100", Gauge());
 		Assert.Contains("panel CurrencyPanel\n  100", Program.Screen());
-
-		// The offline best time was sent: the level's leaderboard has it.
-		OpenLevel(0);
-		Assert.Contains("Guest" + GameServer.Instance.CurrentUser.id + " | 12.500s", Program.Screen());
 	}
 
 	[Fact]

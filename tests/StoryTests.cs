@@ -110,6 +110,7 @@ public class StoryTests
 		EndOfLevelStoryPanel endOfLevel = MainMenuManager.instance.endOfLevelStoryPanel;
 		string levelName = StartupScene.LevelName(0, 1);
 		Assert.True(vehicle.newBest);
+		Assert.Equal(-1f, vehicle.previousBestTime);
 		Assert.True(endOfLevel.newBestLabelObject.activeSelf);
 		Assert.Equal(vehicle.finishTime, GameManager.Instance.GetBestTimeForLevel(levelName), 3);
 		Assert.True(LevelsManager.Instance.IsLevelUnlocked(0, 2));
@@ -121,6 +122,14 @@ public class StoryTests
 		Assert.Equal(GameServer.Instance.CurrentUser.id, score.scoreData.user);
 		Assert.True(score.scoreData.hasReplay);
 		Assert.Contains(vehicle.finishTime.ToString("0.000s"), score.playerTime.text);
+
+		// A slower run, retried from there, wins again, but the first time stays the best.
+		float firstTime = vehicle.finishTime;
+		Run("tap retryButton", "wait 1", "drag RopeSlider 300 0", "wait 2", "contact Wheel LevelEnd", "wait 1");
+		EndOfLevel("Label_Success");
+		Assert.False(vehicle.newBest);
+		Assert.Equal(firstTime, vehicle.previousBestTime, 3);
+		Assert.Equal(firstTime, GameManager.Instance.GetBestTimeForLevel(levelName), 3);
 
 		Run("tap NextLevelButton", "wait 1");
 		Assert.Contains("3. Level_Chapter_01_Level_03", Program.Screen());

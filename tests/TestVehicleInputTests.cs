@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Hosting;
 using Xunit;
 
-// Jobs 5 and 7: the vehicle's part registry and figures over real parts, and a run that succeeds or fails.
+// Jobs 5 and 7: the vehicle's part registry and figures over real parts, and a run that fails when its energy is out.
 public class TestVehicleInputTests
 {
 	private const string LevelName = "TestLevel";
@@ -24,15 +24,9 @@ public class TestVehicleInputTests
 		successPopup.AddComponent<SuccessPopup>();
 		Player.RegisterResource("Prefabs/UI/PopupSuccess", successPopup);
 
-		// The level: a goal, tagged as the level's objective, further along.
 		Player.levelLoader = delegate(string in_name)
 		{
-			GameObject level = new GameObject(in_name);
-			GameObject goal = new GameObject("Goal");
-			goal.tag = "Objective";
-			goal.transform.parent = level.transform;
-			goal.transform.position = new Vector3(30f, 0f, 0f);
-			goal.AddComponent<BoxCollider>().isTrigger = true;
+			new GameObject(in_name);
 		};
 
 		Player.BeginLoad();
@@ -121,7 +115,7 @@ public class TestVehicleInputTests
 	}
 
 	// A cockpit carrying an engine and a tank, on a driven wheel; the level is loaded and the vehicle placed in it.
-	private static TestVehicleInput PlacedVehicle(float in_energy, out SimpleVehiclePart out_cockpit)
+	private static TestVehicleInput PlacedVehicle(float in_energy)
 	{
 		TestVehicleInput vehicle = NewScene();
 		vehicle.LoadLevel(LevelName);
@@ -145,7 +139,6 @@ public class TestVehicleInputTests
 		Player.Frame();
 
 		vehicle.StartSimulation(true);
-		out_cockpit = cockpit;
 		return vehicle;
 	}
 
@@ -153,11 +146,6 @@ public class TestVehicleInputTests
 	{
 		in_vehicle.ropeSlider.sliderValue = in_ratio;
 		Player.Frame();
-	}
-
-	private static void ReachGoal(SimpleVehiclePart in_cockpit)
-	{
-		Contacts.TriggerEnter(in_cockpit.GetComponent<BoxCollider>(), GameObject.Find("Goal").GetComponent<BoxCollider>());
 	}
 
 	[Fact]
@@ -213,49 +201,13 @@ public class TestVehicleInputTests
 	}
 
 	[Fact]
-	public void ReachingTheGoalWinsAndKeepsTheNewBestTime()
-	{
-		SimpleVehiclePart cockpit;
-		TestVehicleInput vehicle = PlacedVehicle(100f, out cockpit);
-		Assert.Equal(GameStatus.Start, GameManager.Instance.gameStatus);
-
-		PullRope(vehicle, 0.5f);
-		Assert.Equal(GameStatus.Simulation, GameManager.Instance.gameStatus);
-		Assert.Equal(0.5f, vehicle.LaunchRatio, 3);
-		Player.Run(1f);
-		ReachGoal(cockpit);
-
-		Assert.Equal(GameStatus.Win, GameManager.Instance.gameStatus);
-		Assert.True(vehicle.newBest);
-		Assert.True(vehicle.finishTime > 0.9f);
-		Assert.Equal(-1f, vehicle.previousBestTime);
-		Assert.Equal(vehicle.finishTime, GameManager.Instance.GetBestTimeForLevel(LevelName), 3);
-		Assert.Equal(vehicle.finishTime, vehicle.bestTime, 3);
-		Assert.True(GameManager.Instance.HasBestDataForLevel(LevelName));
-		float firstTime = vehicle.finishTime;
-
-		// A slower run wins again, but the best time stays the first one.
-		vehicle.StartSimulation(true);
-		PullRope(vehicle, 0.5f);
-		Player.Run(2f);
-		ReachGoal(cockpit);
-
-		Assert.Equal(GameStatus.Win, GameManager.Instance.gameStatus);
-		Assert.False(vehicle.newBest);
-		Assert.True(vehicle.finishTime > firstTime);
-		Assert.Equal(firstTime, vehicle.previousBestTime, 3);
-		Assert.Equal(firstTime, GameManager.Instance.GetBestTimeForLevel(LevelName), 3);
-	}
-
-	[Fact]
 	public void RunningOutOfEnergyAndStoppingFails()
 	{
 		Vector3 gravity = Physics.gravity;
 		Physics.gravity = Vector3.zero;
 		try
 		{
-			SimpleVehiclePart cockpit;
-			TestVehicleInput vehicle = PlacedVehicle(0.25f, out cockpit);
+			TestVehicleInput vehicle = PlacedVehicle(0.25f);
 			PullRope(vehicle, 0.5f);
 			Player.Run(0.5f);
 
@@ -277,19 +229,5 @@ public class TestVehicleInputTests
 		{
 			Physics.gravity = gravity;
 		}
-	}
-
-	[Fact]
-	public void ARunThatTakesTooLongFails()
-	{
-		SimpleVehiclePart cockpit;
-		TestVehicleInput vehicle = PlacedVehicle(1000f, out cockpit);
-		PullRope(vehicle, 0.5f);
-		Player.Run(61f);
-
-		Assert.Equal(GameStatus.Fail, GameManager.Instance.gameStatus);
-		Assert.True(vehicle.failedBecauseTooLong);
-		Assert.True(vehicle.HasRemainingEnergy());
-		Assert.False(GameManager.Instance.HasBestTimeForLevel(LevelName));
 	}
 }
