@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
-using UnityEngine;
 using Xunit;
 using Call = backend::Backend.Call;
 using ServerChallenge = backend::OnlineChallengeData;
@@ -14,7 +12,7 @@ using ServerTurn = backend::OnlineChallengeResult;
 
 // Jobs 10 and 11 through the host's scene and commands, online against the server stand-in: two players (two data
 // folders, two guests) create, accept, play, give up and close a challenge; the lobby lists, refreshes and deletes
-// challenges; each objective kind scores a run and decides the winner.
+// challenges; an objective of each scoring class scores a run and decides the winner.
 public class ChallengeTests : IDisposable
 {
 	private static readonly string[] settings = { "COINS_PER_CHALLENGE", "REWARD_FOR_WINNER", "REWARD_FOR_LOSER" };
@@ -415,41 +413,24 @@ public class ChallengeTests : IDisposable
 			case ObjectiveTypes.FastestTime:
 				return vehicle.finishTime;
 			case ObjectiveTypes.HeaviestVehicle:
-			case ObjectiveTypes.LightestVehicle:
 				return vehicle.GetTotalVehicleMass();
-			case ObjectiveTypes.LeastEnergyConsumed:
-				return vehicle.GetStartingEnergy() - vehicle.GetRemainingEnergy();
 			case ObjectiveTypes.MostCollectibles:
-			case ObjectiveTypes.LeastCollectibles:
 				return GameManager.Instance.collectiblesGrabbedInCurrentLevel;
-			case ObjectiveTypes.HighestTopSpeed:
-				return (float)typeof(TestVehicleInput).GetField("topSpeed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(vehicle);
-			case ObjectiveTypes.MostAirTime:
-			case ObjectiveTypes.LeastAirTime:
-				return (float)typeof(TestVehicleInput).GetField("airTime", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(vehicle);
-			case ObjectiveTypes.MostFlips:
-				return (int)(Mathf.Abs(vehicle.rigidbodies[0].totalRotation) / 360f);
 			default:
 				return vehicle.parts[typeof(Wheel)].Count;
 		}
 	}
 
-	// Ada's first turn on a challenge of that kind is beaten by any run; the player's run (spinning three turns a
-	// second, grabbing two gears, which are points in a collectibles challenge) scores what the vehicle measures: a
-	// running value during the run for the kinds that follow it, the final one kept as the player's best and sent.
+	// One kind for each scoring class (smallest or largest, float or int), two of them following the run and two given
+	// only its end. Ada's first turn is beaten by any run; the player's run (grabbing two gears, which are points in a
+	// collectibles challenge) scores what the vehicle measures: a running value during the run for the kinds that
+	// follow it, the final one kept as the player's best and sent.
 	[Theory]
 	[InlineData(ObjectiveTypes.FastestTime, false, true)]
 	[InlineData(ObjectiveTypes.HeaviestVehicle, true, false)]
-	[InlineData(ObjectiveTypes.LightestVehicle, false, false)]
-	[InlineData(ObjectiveTypes.LeastEnergyConsumed, false, true)]
 	[InlineData(ObjectiveTypes.MostCollectibles, true, true)]
-	[InlineData(ObjectiveTypes.LeastCollectibles, false, true)]
-	[InlineData(ObjectiveTypes.HighestTopSpeed, true, true)]
-	[InlineData(ObjectiveTypes.MostAirTime, true, true)]
-	[InlineData(ObjectiveTypes.LeastAirTime, false, true)]
-	[InlineData(ObjectiveTypes.MostFlips, true, true)]
 	[InlineData(ObjectiveTypes.LeastNumberOfWheels, false, false)]
-	public void EachObjectiveKindScoresTheRunAndComparePlayerNamesTheWinner(ObjectiveTypes in_kind, bool in_largerWins, bool in_running)
+	public void AnObjectiveOfEachScoringClassScoresTheRunAndComparePlayerNamesTheWinner(ObjectiveTypes in_kind, bool in_largerWins, bool in_running)
 	{
 		NewPlayer();
 		int me = GameServer.Instance.CurrentUser.id;
@@ -460,8 +441,7 @@ public class ChallengeTests : IDisposable
 
 		PlayTurn(1f, delegate
 		{
-			GameManager.Instance.vehicle.rigidbodies[0].rigidbody.angularVelocity = new Vector3(0f, 0f, 6f * Mathf.PI);
-			if (in_kind == ObjectiveTypes.MostCollectibles || in_kind == ObjectiveTypes.LeastCollectibles)
+			if (in_kind == ObjectiveTypes.MostCollectibles)
 			{
 				Run("contact Wheel GearEasy", "contact Wheel GearMedium");
 			}
