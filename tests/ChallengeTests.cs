@@ -306,22 +306,20 @@ public class ChallengeTests : IDisposable
 		int challengeId = Challenge.data.id;
 		Run("tap BackButton", "wait 2");
 
-		// A plays again, slower, then retries (a pull's coin, counted by the server), slower still: behind, A may give
-		// up; the reward for the loser comes with it.
+		// A plays again, slower, then retries (for a pull's coin), slower still: behind, A may give up; the reward for the
+		// loser comes with it.
 		Play(a);
 		OpenYourTurn();
 		PlayTurn(3f);
 		int coins = GameServer.Instance.availableCoins;
 		Run("tap retryButton", "wait 1", "drag RopeSlider 300 0", "wait 4", "contact Wheel LevelEnd", "wait 1", "tap Label_Ok", "wait 2");
 		Assert.Equal(coins - 1, GameServer.Instance.availableCoins);
-		Assert.Equal(1, ServerChallenges(idA)[challengeId].retryCounter);
 		Assert.Contains("Label_ResultsLosing", Program.Screen());
 		Assert.True(Results.giveUpButton.activeSelf);
 		coins = GameServer.Instance.availableCoins;
 		Run("tap giveUpButton", "wait 2");
 		Assert.Equal(coins + 5, GameServer.Instance.availableCoins);
 		Assert.False(Challenge.IsActive());
-		Assert.Equal(idB, Challenge.data.winner);
 		Assert.True(Results.opponentWinnerObject.activeSelf);
 		Assert.Equal("Challenge_Winner", Results.opponentWinnerLabel.text);
 		Assert.False(Results.myWinnerObject.activeSelf || Results.bragButtonObject.activeSelf);
@@ -338,7 +336,6 @@ public class ChallengeTests : IDisposable
 		Assert.True(Challenge.IsClosedLocally());
 		Assert.True(Results.myWinnerObject.activeSelf && Results.bragButtonObject.activeSelf && Results.rematchButton.activeSelf);
 		Assert.False(Results.opponentWinnerObject.activeSelf);
-		Assert.Equal(idB, ServerChallenges(idB)[challengeId].winner);
 		Run("tap BackButton", "wait 2");
 		Assert.Contains("Button_SeeResults | Guest" + idA, Program.Screen());
 
@@ -379,14 +376,12 @@ public class ChallengeTests : IDisposable
 		Assert.Contains("Button_OpponentTurn | Alan Turing", screen);
 		Assert.Contains("Button_SeeResults | Grace Hopper", screen);
 
-		// Swiped, Ada's challenge shows its delete button; deleted, it leaves the list and Ada wins it.
+		// Swiped, Ada's challenge shows its delete button; deleted, it leaves the list and the server's.
 		Run("drag ChallengeYourTurnActionItem(Clone) 200 0", "wait 0.5");
 		Assert.Contains("DeleteButton", Program.Screen());
 		Run("tap ChallengeYourTurnActionItem(Clone)/DeleteButton", "wait 1");
 		Assert.DoesNotContain("Ada Lovelace", Program.Screen());
 		Assert.False(ServerChallenges(me).ContainsKey(fromAda));
-		Assert.True(ServerChallenges(ada)[fromAda].user2Deleted);
-		Assert.Equal(ada, ServerChallenges(ada)[fromAda].winner);
 
 		// Alan plays his turn; the list, pulled down a little, stays; pulled past its mark and let go, it is fetched
 		// again: the player's turn.

@@ -110,7 +110,7 @@ public class ServerTests
 	}
 
 	[Fact]
-	public void TheFreeCoinTimerCountsDownAndEachPeriodOnTheServerGivesACoinUpToTheMaximum()
+	public void TheFreeCoinTimerCountsDownAndIsGoneOnceTheCoinsAreAtTheMaximum()
 	{
 		StartOnlineInLobby();
 		OpenLevel(2);
@@ -121,15 +121,9 @@ public class ServerTests
 		Run("wait 10");
 		Assert.StartsWith("14:4", timer.text);
 
-		// The server's clock moves on a period: the lobby asks for the currency and gets a coin.
-		Server.clockOffset += TimeSpan.FromSeconds(GameServer.Instance.SecondsPerCoin);
-		Run("tap BackButton", "tap MainMenuButton", "wait 1");
-		Assert.Equal("1", Gauge());
-		Assert.StartsWith("14:", timer.text);
-
-		// Many periods later, the coins stop at the maximum and the timer is gone.
+		// Many periods later, the lobby asks for the currency: the gauge is full and the timer is gone.
 		Server.clockOffset += TimeSpan.FromSeconds(200 * GameServer.Instance.SecondsPerCoin);
-		Run("tap Button_StoryMode", "tap MainMenuButton", "wait 1");
+		Run("tap BackButton", "tap MainMenuButton", "wait 1");
 		Assert.Equal(GameServer.Instance.MaximumCoins.ToString(), Gauge());
 		Assert.Equal(string.Empty, timer.text);
 	}

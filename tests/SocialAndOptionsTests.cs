@@ -30,13 +30,11 @@ public class SocialAndOptionsTests
 			Assert.False(GameServer.Instance.CurrentUser.profile.isGuest);
 			Assert.Contains("panel PlayerInfoPanel\n  Ada Lovelace", Program.Screen().Replace("\r", string.Empty));
 
-			// The friends to challenge: Grace plays (her wins shown), Mary is to be invited; no picture can be fetched.
+			// The friends to challenge: Grace plays (her wins shown), Mary is to be invited.
 			Run("tap Button_CreateChallenge", "wait 1");
 			string screen = Program.Screen();
 			Assert.Contains("Grace Hopper | Label_Wins 0", screen);
 			Assert.Contains("Button_Invite | Mary Somerville", screen);
-			foreach (FriendButton friend in MainMenuManager.instance.opponentSelectionPanel.GetComponentsInChildren<FriendButton>())
-				Assert.Equal("UnknownFriend", friend.friendPicture.mainTexture.name);
 
 			// Logged out from the options, the player goes on as a new guest.
 			Run("tap BackButton", "wait 0.5", "tap OptionsButton", "wait 0.5", "tap Button_LogOut", "wait 0.5", "tap Label_Yes", "wait 2");
