@@ -7,10 +7,7 @@ namespace UnityEngine
 	public enum WrapMode
 	{
 		Default = 0,
-		Once = 1,
-		Loop = 2,
-		PingPong = 4,
-		ClampForever = 8
+		Loop = 2
 	}
 
 	public partial class Component
@@ -95,7 +92,7 @@ namespace UnityEngine
 
 		private void Advance()
 		{
-			if (!playing || clip.wrapMode == WrapMode.Loop || clip.wrapMode == WrapMode.PingPong || clip.wrapMode == WrapMode.ClampForever)
+			if (!playing || clip.wrapMode == WrapMode.Loop)
 				return;
 			if (baseTime + Time.time - resumedAt < clip.length)
 				return;
