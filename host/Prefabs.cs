@@ -377,7 +377,8 @@ public static class Prefabs
 	}
 
 	// A part of a category: its mass, its collider (a box of that size, none for a size of zero; a part mounted on a beam is
-	// deeper than the beam, so that a touch finds it first), its renderer and the glow shown while it is valid; the first of each category is unlocked from the start, the others are gifts.
+	// deeper than the beam, so that a touch finds it first), its renderer and the glow shown while it is valid; the first
+	// of each category is unlocked from the start, the others are gifts.
 	private static T Part<T>(SceneBuilder in_scene, string in_category, string in_name, Vector3 in_size, float in_mass) where T : BaseVehiclePart
 	{
 		T part = Resource<T>(in_scene, "Prefabs/CarParts/" + in_category + "/" + in_name);

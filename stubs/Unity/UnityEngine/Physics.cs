@@ -336,25 +336,28 @@ namespace UnityEngine
 		// Whether two such boxes overlap: no axis among their own and the cross products of theirs separates them.
 		internal static bool BoxesOverlap(Vector3[] in_a, Vector3[] in_b)
 		{
-			List<Vector3> axes = new List<Vector3>();
 			for (int i = 1; i < 4; i++)
 			{
-				axes.Add(in_a[i]);
-				axes.Add(in_b[i]);
-				for (int j = 1; j < 4; j++)
-					axes.Add(Vector3.Cross(in_a[i], in_b[j]));
-			}
-			foreach (Vector3 axis in axes)
-			{
-				if (axis.sqrMagnitude < 1e-12f)
-					continue;
-				float reach = 0f;
-				for (int i = 1; i < 4; i++)
-					reach += Math.Abs(Vector3.Dot(in_a[i], axis)) + Math.Abs(Vector3.Dot(in_b[i], axis));
-				if (Math.Abs(Vector3.Dot(in_b[0] - in_a[0], axis)) >= reach)
+				if (Separates(in_a, in_b, in_a[i]) || Separates(in_a, in_b, in_b[i]))
 					return false;
+				for (int j = 1; j < 4; j++)
+				{
+					if (Separates(in_a, in_b, Vector3.Cross(in_a[i], in_b[j])))
+						return false;
+				}
 			}
 			return true;
+		}
+
+		// Whether the boxes' shadows on the axis are apart (an axis of no length separates nothing).
+		private static bool Separates(Vector3[] in_a, Vector3[] in_b, Vector3 in_axis)
+		{
+			if (in_axis.sqrMagnitude < 1e-12f)
+				return false;
+			float reach = 0f;
+			for (int i = 1; i < 4; i++)
+				reach += Math.Abs(Vector3.Dot(in_a[i], in_axis)) + Math.Abs(Vector3.Dot(in_b[i], in_axis));
+			return Math.Abs(Vector3.Dot(in_b[0] - in_a[0], in_axis)) >= reach;
 		}
 
 		internal static float MaxAbs(float in_a, float in_b)
