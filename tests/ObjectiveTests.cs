@@ -62,11 +62,13 @@ public class ObjectiveTests
 		ObjectiveManager manager = FreshObjective(ObjectiveTypes.LeastAirTime);
 		GameManager referee = Referee();
 
+		// the opponent's result is in first: a player with no value yet is not the winner
+		manager.ForceObjectiveValueFromFloat(ObjectiveTypes.LeastAirTime, 1, 0.75f);
+		Assert.False(manager.currentObjectives[0].IsWinner(0));
 		// air time adds up during the run
 		manager.SubmitObjectiveValue(ObjectiveTypes.LeastAirTime, 0, 0.5f);
 		manager.SubmitObjectiveValue(ObjectiveTypes.LeastAirTime, 0, 1.25f);
 		manager.currentObjectives[0].FinalizeValue(0);
-		manager.ForceObjectiveValueFromFloat(ObjectiveTypes.LeastAirTime, 1, 0.75f);
 
 		Assert.Equal(1.25f, manager.currentObjectives[0].GetBestValueAsFloat(0));
 		Assert.Equal(PlayerComparison.Loser, referee.ComparePlayer(0, Result(1.25f, 9f), Result(0.75f, 12f)));
@@ -74,8 +76,9 @@ public class ObjectiveTests
 
 		manager.RemoveAllObjectives();
 		manager.AddObjective(manager.CreateObjective(ObjectiveTypes.LeastNumberOfWheels));
-		manager.SubmitObjectiveValue(ObjectiveTypes.LeastNumberOfWheels, 0, 4);
 		manager.ForceObjectiveValueFromFloat(ObjectiveTypes.LeastNumberOfWheels, 1, 4f);
+		Assert.False(manager.currentObjectives[0].IsWinner(0));
+		manager.SubmitObjectiveValue(ObjectiveTypes.LeastNumberOfWheels, 0, 4);
 
 		bool tied = false;
 		Assert.Equal(PlayerComparison.Winner, referee.ComparePlayer(0, Result(4f, 9f), Result(4f, 12f), ref tied));

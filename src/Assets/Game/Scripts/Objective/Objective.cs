@@ -366,7 +366,7 @@ public abstract class Objective_SmallestFloat : BaseObjective_FloatValue
         {
             if (i != in_playerIndex && isValueSet[i])
             {
-                if (floatValues[i] <= floatValues[in_playerIndex])
+                if (!isValueSet[in_playerIndex] || floatValues[i] <= floatValues[in_playerIndex])
                 {
                     return false;
                 }
@@ -508,7 +508,7 @@ public abstract class Objective_SmallestInt : BaseObjective_IntValue
             if (i != in_playerIndex && isValueSet[i])
             {
                 // Winner is the one with less value
-                if (intValues[i] <= intValues[in_playerIndex])
+                if (!isValueSet[in_playerIndex] || intValues[i] <= intValues[in_playerIndex])
                 {
                     return false;
                 }
