@@ -173,9 +173,9 @@ public class ChallengeLevelSelectionPanel : BasePanel
 				button.objectiveLabel.text = button.objectives[0].GetObjectiveTitle();
 				button.objectiveIcon.spriteName = button.objectives[0].GetObjectiveIconName();
 				button.objectiveIcon.MakePixelPerfect();
+				
+				objectivesPerLevel.Add(button.objectives[0].GetObjectiveType());
 			}
-			
-			objectivesPerLevel.Add(button.objectives[0].GetObjectiveType());
 		}
 		levelsParent.GetComponent<UIGrid>().Reposition();
 		
@@ -210,6 +210,7 @@ public class ChallengeLevelSelectionPanel : BasePanel
 	void OnSpendCoinsForRandomize(bool in_success)
 	{
 		RemoveWaitingPopup();
+		randomizedButtonClicked = in_success;
 		if (in_success)
 		{
 			GameManager.Instance.RandomizeLevelSelectionSeed();
@@ -261,6 +262,7 @@ public class ChallengeLevelSelectionPanel : BasePanel
 		if (in_result.success)
 		{
 			GameManager.Instance.currentChallenge.data = in_result.challenge;
+			levelVariationSeed = 0;
 			
 			GameManager.Instance.RandomizeLevelSelectionSeed();
 			
