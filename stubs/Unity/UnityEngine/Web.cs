@@ -46,7 +46,7 @@ namespace UnityEngine
 		}
 	}
 
-	public sealed class WWW : IAsyncWait
+	public sealed class WWW : IAsyncWait, IDisposable
 	{
 		private volatile bool done;
 		private string errorValue;
@@ -93,6 +93,12 @@ namespace UnityEngine
 		bool IAsyncWait.keepWaiting
 		{
 			get { return !done; }
+		}
+
+		// The downloaded data is let go.
+		public void Dispose()
+		{
+			bytesValue = new byte[0];
 		}
 
 		public static string EscapeURL(string s)

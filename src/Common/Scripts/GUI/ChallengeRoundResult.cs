@@ -643,6 +643,7 @@ public class ChallengeRoundResult : BasePanel
 				opponentTextureLoaded = true;
 			}
 		}
+		www.Dispose();
 	}
 	
 	private void UnloadMyTexture()
@@ -948,7 +949,7 @@ public class ChallengeRoundResult : BasePanel
 		
 		GameUser opponentUser = GameManager.Instance.currentChallenge.GetOpponentGameUser();
 		
-		float opponentBestAsFloat = ObjectiveManager.Instance.currentObjectives[0].GetBestValueAsFloat( GameManager.Instance.currentChallenge.GetLocalPlayerIndex() );
+		float opponentBestAsFloat = ObjectiveManager.Instance.currentObjectives[0].GetBestValueAsFloat( GameManager.Instance.currentChallenge.GetOpponentPlayerIndex() );
 		float myBest = myResult.time;
 		braggingRightMsg = string.Format(braggingRightMsg, opponentUser.FullNameToDisplay(), opponentBestAsFloat.ToString("0.000"), myBest.ToString("0.000"));
 		
