@@ -102,6 +102,11 @@ public class ServerTests
 		OpenLevel(0);
 		Run("tap PlayLevelButton", "wait 1");
 		Assert.Contains("popup PopupStore (Store, front)", Program.Screen());
+		// Asked with no callback, the spend opens the store too.
+		Run("tap Popup_Cancel");
+		GameServer.Instance.StartCoroutine(GameServer.Instance.SpendCoins(1, false, "story_play_level"));
+		Run("wait 1");
+		Assert.Contains("popup PopupStore (Store, front)", Program.Screen());
 		Server.clockOffset += TimeSpan.FromSeconds(15 * GameServer.Instance.SecondsPerCoin);
 		Run("tap Popup_Cancel", "tap PlayLevelButton", "wait 3");
 		Assert.Equal(MainMenuManager.instance.interfacePanel, MainMenuManager.instance.currentPanel);

@@ -1407,13 +1407,22 @@ public class GameServer : IgnoreTimeScale
 
     public static string GetMacAddress()
     {
+        if (Application.platform != RuntimePlatform.Android)
+        {
+            return string.Empty;
+        }
         AndroidJavaObject wifiManager = null;
-        using (var context = new AndroidJavaClass("com.unity3d.player.UnityPlayer").GetStatic<AndroidJavaObject>("currentActivity"))
+        using (var unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+        using (var context = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity"))
         {
             wifiManager = context.Call<AndroidJavaObject>("getSystemService", "wifi");
         }
         if(wifiManager != null) {
-            return wifiManager.Call<AndroidJavaObject>("getConnectionInfo").Call<string>("getMacAddress");
+            using (wifiManager)
+            using (var connectionInfo = wifiManager.Call<AndroidJavaObject>("getConnectionInfo"))
+            {
+                return connectionInfo.Call<string>("getMacAddress");
+            }
         }
         return string.Empty;
     }
@@ -2014,6 +2023,8 @@ public class GameServer : IgnoreTimeScale
 	
 	public IEnumerator SpendCoins(int in_coinAmount, bool in_noFail, string in_reason, System.Action<bool> in_delegate = null, System.Action in_retryDelegate = null)
 	{
+		if(in_delegate == null)
+			in_delegate = delegate(bool in_success) {};
 		if(IsOnline()) {
 			SpendCurrencyRequest result = new SpendCurrencyRequest();
 			yield return StartCoroutine(SpendCurrency(CurrentUser.id, in_coinAmount, in_noFail, (x) => 
