@@ -95,6 +95,14 @@ public class LevelMechanicsTests
 		Run("contact Cockpit_Racer Switch");
 		Assert.False(door.enabled);
 
+		// Played again from the editor with the cockpit inside: the door opens as the cockpit leaves.
+		vehicle.StartSimulation(true);
+		Assert.True(door.enabled);
+		Run("contact Cockpit_Racer Switch", "leave Cockpit_Racer Switch");
+		Assert.True(door.enabled);
+		Run("contact Cockpit_Racer Switch");
+		Assert.False(door.enabled);
+
 		vehicle.StartSimulation(false);
 		Assert.True(door.enabled);
 	}
@@ -113,6 +121,8 @@ public class LevelMechanicsTests
 			ManipulateAndResetObject button = Add<ManipulateAndResetObject>(in_root, "Button", new Vector3(100f, 0f, 0f));
 			button.objectToManipulate = platform;
 			button.soundsToStart.Add(piston);
+			// a slot of the list left empty
+			button.soundsToStart.Add(null);
 		});
 		Run("contact Wheel Button", "wait 1.5");
 

@@ -45,6 +45,7 @@ public class ControlOtherTrigger : LevelScript
     {
         enterActionExecuted = false;
         exitActionExecuted = false;
+        objectsInTrigger.Clear();
 
         foreach (TriggerRestoreState restoreState in triggerRestoreStates)
         {

@@ -170,7 +170,10 @@ public class ManipulateAndResetObject : LevelScript
 
 		foreach (WWiseGameplaySoundController snd in soundsToStart)
 		{
-			snd.StopSound();
+			if (snd != null)
+			{
+				snd.StopSound();
+			}
 		}
 		
 		triggerActivated = false;
