@@ -187,6 +187,16 @@ public class ReplayTests
 		AssertEndedAs(finishTime);
 		Assert.Equal(MainMenuManager.instance.endOfLevelStoryPanel, MainMenuManager.instance.currentPanel);
 
+		// A slower run with a wheel more is not a new best: its replay shows the vehicle that made it.
+		Run("tap EditorButton", "wait 0.5");
+		ChassisPart chassis = (ChassisPart)Vehicle.parts[typeof(ChassisPart)][0];
+		Vector3 place = new Vector3(1.6f, 1f, 0f);
+		VehicleData.NewObject(Vehicle, "Wheel", "Wheels", 0, place).ConnectToParent(chassis, 0, 0.9f, new Vector2(place.x, place.y));
+		Run("wait 0.2", "tap VehicleEditorPanel/playButton", "wait 0.5", "drag RopeSlider 300 0", "wait 2");
+		ReachTheEnd();
+		Run("tap seeReplayButton", "wait 0.5");
+		Assert.Equal(2, Vehicle.parts[typeof(Wheel)].Count);
+
 		// A second one, faster, finds him in the leaderboard of the end of the level, and watches him to the end: the
 		// frames move the vehicle and turn its wheel; the events land it and grab the gear again.
 		StartInLobby(true);

@@ -988,6 +988,7 @@ public class TestVehicleInput : MonoBehaviour
 
 		if (!showingReplay)
 		{
+			replayVehicleData = launchVehicleData;
 			if (GameManager.Instance.gameType == GameType.Challenge)
 			{
 				OnChallengeRunEnded(in_success);
