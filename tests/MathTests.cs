@@ -21,6 +21,7 @@ public class MathTests
 
 		Assert.True((spline.EvaluateForValue(2) - new Vector3(20, 0, 0)).magnitude < 0.01f);
 		Assert.InRange(spline.GetTotalLength(), 29.5f, 30.5f);
+		Assert.InRange(spline.ComputeTotalLength(10), 29.5f, 30.5f);
 		Assert.InRange(spline.GetLengthForValue(1), 9.5f, 10.5f);
 		Assert.InRange(spline.EvaluateForLength(15).x, 14.5f, 15.5f);
 		Assert.InRange(spline.GetValueForLength(spline.GetLengthForValue(2.5f)), 2.45f, 2.55f);

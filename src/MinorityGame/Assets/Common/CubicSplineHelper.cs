@@ -147,7 +147,7 @@ namespace Minority
 				return 0;
 			}
 			
-			float alpha = 1.0f / (in_samplesPerInterval + 1);
+			float alpha = 1.0f / in_samplesPerInterval;
 			Vector3 pos = points[0].pos;
 			for (int i = 0; i < points.Count - 1; ++i)
 			{
@@ -155,7 +155,7 @@ namespace Minority
 				{
 					continue;
 				}
-				for (int j = 0; j < in_samplesPerInterval; ++j)
+				for (int j = 1; j <= in_samplesPerInterval; ++j)
 				{
 					Vector3 nextPos = EvaluateSplinePoint(i, alpha * j);
 					result += (nextPos - pos).magnitude;
