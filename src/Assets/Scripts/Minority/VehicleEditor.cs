@@ -917,7 +917,7 @@ public class VehicleEditor : MonoBehaviour
 					}
 				}
 			}
-			else if( in_phase == TouchPhase.Ended )
+			else if( in_phase == TouchPhase.Ended || in_phase == TouchPhase.Canceled )
 			{
 				firstTouchId = -1;
 

@@ -148,7 +148,7 @@ public class ChassisPart : BaseVehiclePart {
 	}
 
 	public float TransformLength() {
-		return frameCenter.localScale.x + addedLength;
+		return frameCenter.localScale.x + addedLength + capInteriorOffset;
 	}
 
 	public Vector2 Direction() 
@@ -445,7 +445,7 @@ public class ChassisPart : BaseVehiclePart {
 				if( vehicle.editor.grabbedPart != null && vehicle.editor.grabbedPart is Connector ) {
 					Connector lNonCommon = GetNonCommonConnector(in_otherPart as ChassisPart);
 					// If this part's other connector (the non-common one) is linked to the other part, if it's not at the same position as the grabbed part (important check) we overlap.
-					if( !lNonCommon.HasInOverlaps(in_otherPart) || lNonCommon.GetPoint(0) == vehicle.editor.grabbedPart.GetPoint(0) ) {
+					if( lNonCommon == null || !lNonCommon.HasInOverlaps(in_otherPart) || lNonCommon.GetPoint(0) == vehicle.editor.grabbedPart.GetPoint(0) ) {
 						return true;
 					} else {
 						return false;

@@ -201,6 +201,7 @@ public class PartButton : DragDropItem
 						displayTextureCaptor.y += projectionOffset.y * 1536f / Screen.height;
 						displayTextureCaptor.z = -250;
 						displayTexture.transform.localPosition = displayTextureCaptor;
+						originalPosition = transform.localPosition;
 				} else {
 						Drop ();
 						leftSelectionArea = false;

@@ -73,6 +73,7 @@ public class MandatoryPartsList : MonoBehaviour
                         if (candidate.name == mandatoryPart.partPrefab.name)
                         {
                             mandatoryPart.partCandidate = candidate;
+                            mandatoryPartsCandidates.Remove(candidate);
                             break;
                         }
                     }

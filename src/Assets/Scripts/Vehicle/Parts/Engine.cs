@@ -156,7 +156,7 @@ public class Engine : BaseVehiclePart
 		
 			if(engineAnim != null)
 			{
-				
+				runningStartAnimState = null;
 				switch(in_engineState)
 				{
 					case EngineState.Idle:

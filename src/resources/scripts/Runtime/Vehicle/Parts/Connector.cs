@@ -101,7 +101,6 @@ public class Connector : BaseVehiclePart
 			{
 				hasRotationalJoint = true;
 				jointChildren.Add(child);
-				break;
 			}
 		}
 		
