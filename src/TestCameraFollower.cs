@@ -91,7 +91,7 @@ public class TestCameraFollower : MonoBehaviour
 		{
 			lookatPoint = cameraTarget.GetTargetPosition(target, out offsetFromTarget);
 
-			if(initialized)
+			if(initialized && in_deltaTime > 0)
 			{
 				Vector3 targetVelocity = (lookatPoint - previousTargetPosition) / in_deltaTime;
 				targetVelocity = Vector3.ClampMagnitude(targetVelocity, 100); // Artificial ceiling to internalize speedhacking

@@ -54,6 +54,7 @@ public class TestDottedLine : MonoBehaviour
 			float coveredLength = 0.0f;
 			Vector3 currentPoint = point1;
 			int currentSegment = 0;
+			float loopStartLength = -1.0f;
 
 			while(coveredLength < totalLength)
 			{
@@ -76,6 +77,11 @@ public class TestDottedLine : MonoBehaviour
 				if(currentSegment == segments.Count)
 				{
 					currentSegment = Mathf.Min(firstLoopingSegment, segments.Count - 1);
+					if(coveredLength <= loopStartLength)
+					{
+						break;
+					}
+					loopStartLength = coveredLength;
 				}
 			}
 		}

@@ -78,6 +78,7 @@ public class TestHideTrigger : LevelScript
 			if(in_otherObject.layer == carLayer || in_otherObject.layer == carWheelsLayer)
 			{
 				ActivateTrigger();
+				triggerActivated = true;
 			}
 		}
     }

@@ -118,16 +118,16 @@ public class CameraPath : MonoBehaviour
             CameraContextStringBlend foundBlendForSameStringWithCrossover = pathContextStringBlends.Find((b) => b.contextString == blend.contextString && b.blendOutEndTime >= blend.blendInStartTime);
             if (foundBlendForSameStringWithCrossover != null)
             {
-                foundBlendForSameStringWithCrossover.blendOutEndTime = Mathf.Max(blend.blendOutEndTime, foundBlendForSameStringWithoutCrossover.blendOutEndTime);
-                foundBlendForSameStringWithCrossover.blendOutStartTime = Mathf.Max(blend.blendOutStartTime, foundBlendForSameStringWithoutCrossover.blendOutStartTime);
+                foundBlendForSameStringWithCrossover.blendOutEndTime = Mathf.Max(blend.blendOutEndTime, foundBlendForSameStringWithCrossover.blendOutEndTime);
+                foundBlendForSameStringWithCrossover.blendOutStartTime = Mathf.Max(blend.blendOutStartTime, foundBlendForSameStringWithCrossover.blendOutStartTime);
                 foundBlendForSameStringWithCrossover.uniqueStringIndex = foundBlendForSameStringWithoutCrossover != null ? foundBlendForSameStringWithoutCrossover.uniqueStringIndex : colorAndStringIndex++;
-                foundBlendForSameStringWithCrossover.color = blendEditorColors[colorAndStringIndex % blendEditorColors.Length];
+                foundBlendForSameStringWithCrossover.color = blendEditorColors[foundBlendForSameStringWithCrossover.uniqueStringIndex % blendEditorColors.Length];
             }
             else
             {
                 pathContextStringBlends.Add(blend);
                 blend.uniqueStringIndex = foundBlendForSameStringWithoutCrossover != null ? foundBlendForSameStringWithoutCrossover.uniqueStringIndex : colorAndStringIndex++;
-                blend.color = blendEditorColors[colorAndStringIndex % blendEditorColors.Length];
+                blend.color = blendEditorColors[blend.uniqueStringIndex % blendEditorColors.Length];
             }
         }
     }
