@@ -208,5 +208,17 @@ public class StoryTests
 		Assert.False(GameManager.Instance.IsBestTimeDirty(levelName));
 		OpenLevel(1);
 		Assert.Contains(GameServer.Instance.CurrentUser.NameToDisplay() + " | " + time, Program.Screen());
+
+		// The network goes as the level is paid: offline, a run; online again from the end of the level, its leaderboard
+		// is asked for.
+		Application.internetReachability = NetworkReachability.NotReachable;
+		Run("tap PlayLevelButton", "wait 3", "tap Button_GoOffline", "wait 1", "tap PlayLevelButton", "wait 8");
+		Run("tap editorButton", "wait 0.5", "tap VehicleEditorPanel/playButton", "wait 0.5", "drag RopeSlider 300 0", "wait 0.5");
+		Run("contact Wheel LevelEnd", "wait 1");
+		EndOfLevel("Label_Success");
+		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+		Run("tap GoOnlineButton", "wait 5");
+		Assert.True(GameServer.Instance.IsOnline());
+		Assert.Contains(GameServer.Instance.CurrentUser.NameToDisplay() + " | " + time, Program.Screen());
 	}
 }

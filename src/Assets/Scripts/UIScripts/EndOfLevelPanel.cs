@@ -248,6 +248,11 @@ public class EndOfLevelStoryPanel : BasePanel
             noScoreLabel.gameObject.SetActive(true);
             noScoreLabel.text = Localization.instance.Get("Label_NoScoreYet");
         }
+        else if(GameServer.Instance.IsOnline()
+            && vehicle.storyScores == null)
+        {
+            GetStoryScores();
+        }
 
         if(GameServer.Instance.IsOffline())
         {
@@ -557,6 +562,10 @@ public class EndOfLevelStoryPanel : BasePanel
             string cancelText = Localization.instance.Get("Popup_Cancel");
 
             PopupManager.instance.InsertYesNoPopup(description, title, confirmText, cancelText, AcceptBackToMenu, null);
+        }
+        else
+        {
+            AcceptBackToMenu();
         }
     }
     
