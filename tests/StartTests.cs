@@ -80,7 +80,12 @@ public class StartTests
 		Assert.False(PopupManager.instance.HasPopup());
 
 		PopupManager.instance.InsertYesNoPopup("Body", "Title", "Yes", "No", () => accepted++, () => cancelled++);
-		Run("wait 0.1", "tap No", "wait 0.1");
+		Run("wait 0.1");
+		// a popup queued behind it and closed first leaves it in front
+		PopupManager.instance.InsertOkPopup("Later").KillPopup();
+		Run("wait 0.1");
+		Assert.True(PopupManager.instance.HasPopup());
+		Run("tap No", "wait 0.1");
 		Assert.Equal(1, accepted);
 		Assert.Equal(1, cancelled);
 		Assert.False(PopupManager.instance.HasPopup());

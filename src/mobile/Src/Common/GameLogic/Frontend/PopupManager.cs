@@ -280,7 +280,7 @@ public class PopupManager : MonoBehaviour
 	{
 		if (popupQueue.Contains(in_popup))
 			popupQueue.Remove(in_popup);
-		if (in_popup == activePopup || popupQueue.Count == 0)
+		if (in_popup == activePopup || (activePopup == null && popupQueue.Count == 0))
 		{
 			SetActivePopup(null);
 		}
@@ -294,11 +294,13 @@ public class PopupManager : MonoBehaviour
 			actifPopup.KillPopup();
 		}
 		
-		for (var popup=popupQueue.First; popup != null && popup.Value != null; popup = popup.Next)
+		for (var popup=popupQueue.First; popup != null; )
 		{
-			Popup p = popup.Value.GetComponentInChildren<Popup>();
+			var nextPopup = popup.Next;
+			Popup p = popup.Value != null ? popup.Value.GetComponentInChildren<Popup>() : null;
 			if (p != null)
 				p.KillPopup();
+			popup = nextPopup;
 		}
 		
 		popupQueue.Clear();
@@ -312,12 +314,14 @@ public class PopupManager : MonoBehaviour
 	*/
 	public void Update()
 	{
-		for (var popup=popupQueue.First; popup != null; popup = popup.Next)
+		for (var popup=popupQueue.First; popup != null; )
 		{
+			var nextPopup = popup.Next;
 			if (popup.Value == null)
 			{
 				popupQueue.Remove(popup);
 			}
+			popup = nextPopup;
 		}
 		
 		if (popupQueue.Count > 0 && activePopup == null)
@@ -425,7 +429,7 @@ public class PopupManager : MonoBehaviour
 	public Popup InsertWaitingBottomRightPopup()
 	{
 		GameObject newPopup = (GameObject)GameObject.Instantiate(waitingBottomRightPopupPrefab);
-		newPopup.name = waitingPopupPrefab.name;
+		newPopup.name = waitingBottomRightPopupPrefab.name;
 		
 		Popup popupScript = newPopup.GetComponent<Popup>();
 		
