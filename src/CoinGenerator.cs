@@ -111,7 +111,7 @@ public class CoinGenerator : MonoBehaviour {
 			    index < diff;
 			    ++index )
 			{
-				if( currentCoinsList.Count > 1 )
+				if( currentCoinsList.Count > 0 )
 				{
 					UISprite coin = currentCoinsList[ currentCoinsList.Count - 1 ];
 					Vector3 targetScale = Vector3.zero;

@@ -122,6 +122,9 @@ public class ServerTests
 		Run("tap Label_Yes", "wait 1", "tap BackButton");
 		UILabel timer = UnityEngine.Object.FindObjectOfType<CoinGenerator>().nextCoinLabel;
 		Assert.Equal("0", Gauge());
+		// the gauge's last coin goes too
+		Run("wait 1");
+		Assert.Equal(0, UnityEngine.Object.FindObjectOfType<CoinGenerator>().rootCoins.childCount);
 		Assert.StartsWith("14:5", timer.text);
 		Run("wait 10");
 		Assert.StartsWith("14:4", timer.text);
