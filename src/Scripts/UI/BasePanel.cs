@@ -36,7 +36,7 @@ public class BasePanel : MonoBehaviour
     {
         if(this.transform.position.y > 50000.0f)
         {
-            this.transform.position = new Vector3(this.transform.position.x, startingY, this.transform.position.z);
+            this.transform.localPosition = new Vector3(this.transform.localPosition.x, startingY, this.transform.localPosition.z);
         }
         
         OnActivate();

@@ -58,6 +58,7 @@ public class LoadFacebookPicture : MonoBehaviour
 						friendPicture.material.mainTexture = www.texture;
 						textureLoaded = true;
 				}
+				www.Dispose ();
 		}
 
 		public void UnloadAssets ()

@@ -30,7 +30,7 @@ public class NotifyOnExitBounds : MonoBehaviour
 		max.z = min.z = 0;
 		wasInside = workBoundsToMonitor.Contains (max) && workBoundsToMonitor.Contains (min);
 		
-		previousDiff = myTransform.localPosition - workBoundsToMonitor.center;
+		previousDiff = myTransform.position - workBoundsToMonitor.center;
 	}
 		
 	void Update ()

@@ -119,7 +119,7 @@ public class StoryLeaderboard :  BaseInfiniteListPanel
 		leaderboardScoreItem.boundsNotifier.boundsToMonitor = infiniteGridBoundsTarget.transform;
 		leaderboardScoreItem.boundsNotifier.objectToNotify = gameObject;
 		
-		leaderboardScoreItem.facebookPicture.facebookId = in_score.gameUser.facebookId;
+		leaderboardScoreItem.facebookPicture.facebookId = in_score.gameUser != null ? in_score.gameUser.facebookId : string.Empty;
 		if(leaderboardScoreItem.facebookPicture.inited) {
 			leaderboardScoreItem.facebookPicture.ReloadPicture();
 		}

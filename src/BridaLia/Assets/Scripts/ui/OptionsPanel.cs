@@ -197,6 +197,9 @@ public class OptionsPanel : BasePanel
 				AkSoundEngine.PostEvent(AK.EVENTS.UI_SELECTION, this.gameObject);
 				
 				Localization.instance.currentLanguage = "English";
+				if(langLabel != null) {
+					langLabel.text = Localization.instance.currentLanguage;
+				}
 				
 				UpdatePlayerIdLabel();
 				UpdateFacebookOption();
@@ -211,6 +214,9 @@ public class OptionsPanel : BasePanel
 				AkSoundEngine.PostEvent(AK.EVENTS.UI_SELECTION, this.gameObject);
 				
 				Localization.instance.currentLanguage = "French";
+				if(langLabel != null) {
+					langLabel.text = Localization.instance.currentLanguage;
+				}
 				
 				UpdatePlayerIdLabel();
 				UpdateFacebookOption();

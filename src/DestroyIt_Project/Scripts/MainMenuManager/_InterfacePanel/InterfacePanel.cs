@@ -388,7 +388,7 @@ public class InterfacePanel : BasePanel
             {
                 currentTime.text  = string.Format(Localization.instance.Get("CurrentTime"), vehicle.finishTime.ToString("0.000"));
             }
-            bestScore.text    = string.Format(Localization.instance.Get("BestTime"), vehicle.bestTime);
+            bestScore.text    = string.Format(Localization.instance.Get("BestTime"), vehicle.bestTime.ToString("0.000"));
         }
     }
 

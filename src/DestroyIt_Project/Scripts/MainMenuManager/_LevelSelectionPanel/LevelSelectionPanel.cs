@@ -38,10 +38,10 @@ public class LevelSelectionPanel : BasePanel
 
         if (chapterID < MainMenuManager.instance.chapterIntros.Count){
             introPanel = MainMenuManager.instance.chapterIntros[chapterID];
-            introPanel.chapterName = chapterName;
         }
         else
             introPanel = MainMenuManager.instance.chapterIntros[0];
+        introPanel.chapterName = chapterName;
 
         
 
