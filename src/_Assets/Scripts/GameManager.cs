@@ -813,7 +813,7 @@ public class GameManager : MonoBehaviour
 	public void OnAndroidStart()
 	{
 		Debug.Log("OnAndroidStart");
-		if (!firstAndroidStart)
+		if (firstAndroidStart)
 		{
 			firstAndroidStart = false;
 			return;

@@ -45,6 +45,7 @@ public class MinorityWwise
 		if ( res != AKRESULT.AK_Success )
 		{
 			Debug.LogError( "WwiseUnity: Failed load " + bankName + " with result: " + res.ToString() );
+			UnloadBankData( bankName );
 		}
 		return res;
 	}
@@ -154,10 +155,12 @@ public class MinorityWwise
 		{
 			Debug.Log("Error unpacking '" + loadBankPath + "'");
 			Debug.Log("Error is '" + streamReader.error + "'");
+			streamReader.Dispose();
 		}
 		else
 		{
 			byte[] soundBankData = streamReader.bytes;
+			streamReader.Dispose();
 			IntPtr unmanagedData = Marshal.AllocHGlobal( soundBankData.Length + 16 );
 			IntPtr alignedPtr = new IntPtr( 16 * ( ( ( (long)unmanagedData ) + 15 )/16 ) );
 			Marshal.Copy( soundBankData, 0, alignedPtr, soundBankData.Length );
