@@ -1030,7 +1030,6 @@ public class TestVehicleInput : MonoBehaviour
 			{
 				gameManager.SetBestTimeForLevel(levelName, finishTime);
 				gameManager.SetBestTimeDirty(levelName, true);
-				replayVehicleData = launchVehicleData;
 				gameManager.SetBestDataForLevel(levelName, launchVehicleData.ToBase64String(), replayManager.replayData.ToBase64String(GameServer.MaxReplayFramesForDatabase));
 			}
 			bestTime = gameManager.GetBestTimeForLevel(levelName);
@@ -1141,7 +1140,6 @@ public class TestVehicleInput : MonoBehaviour
 				best.hasReplay = true;
 				challenge.SetLocalResult(best);
 				bestTime = finishTime;
-				replayVehicleData = launchVehicleData;
 
 				string replayString = replayManager.replayData.ToBase64String(GameServer.MaxReplayFramesForDatabase);
 				StartCoroutine(SendChallengeResult(challenge, localPlayerIndex, best, launchVehicleData, replayString));
