@@ -120,11 +120,12 @@ public class ServerTests
 		StartOnlineInLobby();
 		OpenLevel(2);
 		Run("tap Label_Yes", "wait 1", "tap BackButton");
-		UILabel timer = UnityEngine.Object.FindObjectOfType<CoinGenerator>().nextCoinLabel;
+		CoinGenerator generator = UnityEngine.Object.FindObjectOfType<CoinGenerator>();
+		UILabel timer = generator.nextCoinLabel;
 		Assert.Equal("0", Gauge());
 		// the gauge's last coin goes too
 		Run("wait 1");
-		Assert.Equal(0, UnityEngine.Object.FindObjectOfType<CoinGenerator>().rootCoins.childCount);
+		Assert.Equal(0, generator.rootCoins.childCount);
 		Assert.StartsWith("14:5", timer.text);
 		Run("wait 10");
 		Assert.StartsWith("14:4", timer.text);
