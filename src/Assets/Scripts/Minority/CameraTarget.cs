@@ -45,9 +45,9 @@ public class CarCameraTarget : CameraTarget
         GameStatus status = useOverride ? gameStatusOverride : GameManager.Instance.gameStatus;
         if (status == GameStatus.Intro)
         {
-            Vector3 car = base.GetTargetPosition(in_target,out out_AdditionalOffset);
-            out_AdditionalOffset.y -= car.y;
-            return car;
+            Vector3 carPosition = base.GetTargetPosition(in_target,out out_AdditionalOffset);
+            out_AdditionalOffset.y -= carPosition.y;
+            return carPosition;
         }
         else
         {

@@ -55,8 +55,8 @@ public class MainMenuManager : MonoBehaviour
 				mInst = FindObjectOfType(typeof(MainMenuManager)) as MainMenuManager;
 				
 				if(mInst == null) {
-					GameObject obj = new GameObject("MainMenuManager");
-					mInst = obj.AddComponent<MainMenuManager>();
+					GameObject go = new GameObject("MainMenuManager");
+					mInst = go.AddComponent<MainMenuManager>();
 				}
 			}
 			return mInst;

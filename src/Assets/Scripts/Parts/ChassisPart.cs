@@ -223,15 +223,15 @@ public class ChassisPart : BaseVehiclePart {
 		}
 
 		if( vehicle.editor.grabbedPart is Connector ) {
-			bool lVVOF = false;
+			bool lGrabbedPartOverlapping = false;
 			foreach( BaseVehiclePart lPart in touchesOverlapping) {
 				if( lPart == vehicle.editor.grabbedPart ) {
-					lVVOF = true;
+					lGrabbedPartOverlapping = true;
 					break;
 				}
 			}
 			
-			if( lVVOF ) {
+			if( lGrabbedPartOverlapping ) {
 				foreach( BaseVehiclePart lPart in touchesOverlapping) {
 					if( lPart == null ) {
 						continue;

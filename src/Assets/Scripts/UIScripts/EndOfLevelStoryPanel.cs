@@ -74,7 +74,7 @@ public class EndOfLevelStoryPanel : BasePanel
 
     public float delayBetweenCollectibleAnimation;
 
-    bool isWaitingForCollectibleEndAnimation;
+    bool collectibleEndAnimationDone;
 
     public float onCollectibleShakeIntensity = 30;
     protected override void Start()
@@ -336,7 +336,7 @@ public class EndOfLevelStoryPanel : BasePanel
             CollectibleAnimation collectAnim = collectible.GetComponent<CollectibleAnimation>();
             collectAnim.AnimateCollectible(OnCollectibleEndAnimation);
 
-            while(!isWaitingForCollectibleEndAnimation)
+            while(!collectibleEndAnimationDone)
             {
                 yield return null;
             }
@@ -345,14 +345,14 @@ public class EndOfLevelStoryPanel : BasePanel
 
             yield return new WaitForSeconds(delayBetweenCollectibleAnimation);
 
-            isWaitingForCollectibleEndAnimation = false;
+            collectibleEndAnimationDone = false;
         }
     }
 
     // Called by the animation on animation end 
     private void OnCollectibleEndAnimation()
     {
-        isWaitingForCollectibleEndAnimation = true;
+        collectibleEndAnimationDone = true;
     }
 
     private void GetStoryScores()

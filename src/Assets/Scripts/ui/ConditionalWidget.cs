@@ -55,9 +55,9 @@ public class ConditionalWidget : MonoBehaviour
 								UIAnchor anchor = widget.transform.parent.GetComponentInChildren<UIAnchor> ();
 								tween.from = anchor.transform.localPosition;
 								UITweener[] tweens = widget.GetComponents<UITweener> ();
-								foreach (UITweener iTween in tweens) {
-										iTween.Reset ();
-										iTween.Play (true);
+								foreach (UITweener tweener in tweens) {
+										tweener.Reset ();
+										tweener.Play (true);
 								}
 						}
 				}

@@ -21,8 +21,8 @@ public class LevelButton : MonoBehaviour
 		{
 				levelName = in_levelName;
 				string levelTitle = LevelsManager.Instance.LocalizedLevelName (levelName);
-				int indoor, levelIndex;
-				LevelsManager.Instance.GetLevelIndices (levelName, out indoor, out levelIndex);
+				int chapterIndex, levelIndex;
+				LevelsManager.Instance.GetLevelIndices (levelName, out chapterIndex, out levelIndex);
 				levelIndex++;
 				label.text = string.Format ("{0}. {1}", levelIndex, levelTitle);
 				texture.mainTexture = Resources.Load ("Textures/UI/Thumbnails/" + levelName) as Texture;

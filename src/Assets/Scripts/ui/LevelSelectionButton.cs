@@ -58,8 +58,8 @@ public class LevelSelectionButton : MonoBehaviour
 
 				levelName = in_levelName;
 
-				int indoor, levelIndex;
-				LevelsManager.Instance.GetLevelIndices (levelName, out indoor, out levelIndex);
+				int chapterIndex, levelIndex;
+				LevelsManager.Instance.GetLevelIndices (levelName, out chapterIndex, out levelIndex);
 				levelIndex++;
 
 				string levelTitle = LevelsManager.Instance.LocalizedLevelName (levelName);

@@ -91,8 +91,7 @@ public class PartButton : DragDropItem
 				lockedIcon.SetActive (lockedPart);
 
 				displayTexture.gameObject.SetActive (true);
-				Texture texture = Resources.Load ("Textures/UI/CarParts/" + part.visualVariationName + "_" + variationIndex.ToString ("00")) as Texture;
-				displayTexture.mainTexture = texture;
+				displayTexture.mainTexture = Resources.Load ("Textures/UI/CarParts/" + part.visualVariationName + "_" + variationIndex.ToString ("00")) as Texture;
 				if (lockedPart) {
 						displayTexture.color = Color.black;
 				} else {
@@ -192,15 +191,15 @@ public class PartButton : DragDropItem
 						return;
 				}
 				if (in_isPressed) {
-						Vector3 displayTextureCaptor = displayTexture.transform.localPosition;				
-						displayTextureCaptor = Minority.Util.Vector2(displayTextureCaptor);
+						Vector3 displayTexturePosition = displayTexture.transform.localPosition;				
+						displayTexturePosition = Minority.Util.Vector2(displayTexturePosition);
 
 						Vector2 projectionOffset = UICamera.currentTouch.pos - Minority.Util.Vector2(UICamera.currentCamera.WorldToScreenPoint(displayTexture.transform.position));
 
-						displayTextureCaptor.x += projectionOffset.x * 1536f / Screen.height;
-						displayTextureCaptor.y += projectionOffset.y * 1536f / Screen.height;
-						displayTextureCaptor.z = -250;
-						displayTexture.transform.localPosition = displayTextureCaptor;
+						displayTexturePosition.x += projectionOffset.x * 1536f / Screen.height;
+						displayTexturePosition.y += projectionOffset.y * 1536f / Screen.height;
+						displayTexturePosition.z = -250;
+						displayTexture.transform.localPosition = displayTexturePosition;
 						originalPosition = transform.localPosition;
 				} else {
 						Drop ();

@@ -29,10 +29,10 @@ public class SpendCoinAnimation : MonoBehaviour
                 instance = (SpendCoinAnimation)FindObjectOfType(typeof(SpendCoinAnimation));
                 if (instance == null)
                 {
-                    SpendCoinAnimation lighter = (SpendCoinAnimation)Resources.Load("Prefabs/UI/SpendCoinAnimation", typeof(SpendCoinAnimation));
-                    if (lighter != null)
+                    SpendCoinAnimation prefab = (SpendCoinAnimation)Resources.Load("Prefabs/UI/SpendCoinAnimation", typeof(SpendCoinAnimation));
+                    if (prefab != null)
                     {
-                        instance = (SpendCoinAnimation)Instantiate(lighter);
+                        instance = (SpendCoinAnimation)Instantiate(prefab);
                     }
                 }
             }

@@ -45,11 +45,11 @@ public class SuccessPopupAnimation : MonoBehaviour
         for (int i = 0; i < all.Length; i++)
         {
             s = all[i];
-            UILabel obj = (UILabel)Instantiate(refLabel);
-            obj.transform.parent = rootLetters;
-            obj.transform.localScale = refLabel.transform.localScale;
-            obj.text = s.ToString();
-            letters.Add(obj);
+            UILabel letterLabel = (UILabel)Instantiate(refLabel);
+            letterLabel.transform.parent = rootLetters;
+            letterLabel.transform.localScale = refLabel.transform.localScale;
+            letterLabel.text = s.ToString();
+            letters.Add(letterLabel);
         }
     }
 
