@@ -283,8 +283,8 @@ public class VehicleEditor : MonoBehaviour
 		hitPosOffset = Vector3.zero;
 
 		GameManager.Instance.ChangeTimeScale( 1.0f );
-		Time.fixedDeltaTime = 0.01666667f;
-		Time.maximumDeltaTime = 0.05f;
+		Time.fixedDeltaTime = GameManager.editorFixedDeltaTime;
+		Time.maximumDeltaTime = GameManager.editorMaxAllowedFixedDeltaTime;
 		LoadVehicleForLevel();
 		SaveCar();
 		
@@ -318,9 +318,7 @@ public class VehicleEditor : MonoBehaviour
 	{
 		RaycastHit hit;
 		hit = new RaycastHit();
-		bool TouchOverGUI = UICamera.Raycast( in_touchPoint, ref hit );
-		
-		if( TouchOverGUI )
+		if( UICamera.Raycast( in_touchPoint, ref hit ) )
 		{
 			return true;
 		}
@@ -563,11 +561,11 @@ public class VehicleEditor : MonoBehaviour
 	
 	void UpdateTouch(Vector2 in_position, int in_identifier, TouchPhase in_phase, Vector2 in_touchDelta)
 	{
-		Vector2 rawPos = (Vector2)Minority.MathUtil.ScreenToXYPlane(in_position);
+		Vector2 rawPos = Minority.MathUtil.ScreenToXYPlane(in_position);
 		Vector2 prevRawPos = in_position - in_touchDelta;
 		
 		Vector2 pos = rawPos;
-		Vector2 prevPos = (Vector2)Minority.MathUtil.ScreenToXYPlane(prevRawPos);
+		Vector2 prevPos = Minority.MathUtil.ScreenToXYPlane(prevRawPos);
 		Vector2 worldDelta = (pos - prevPos);
 		
 		worldDeltaCumulator += worldDelta;
@@ -1083,11 +1081,11 @@ public class VehicleEditor : MonoBehaviour
 			}
 			else if(Input.GetMouseButtonUp(0))
 			{
-				UpdateTouch(Input.mousePosition, 1, TouchPhase.Ended, (Vector2)(Input.mousePosition - lastMousePosition));
+				UpdateTouch(Input.mousePosition, 1, TouchPhase.Ended, Input.mousePosition - lastMousePosition);
 			}
 			else if(Input.GetMouseButton(0) && lastMousePosition != Input.mousePosition)
 			{
-				UpdateTouch(Input.mousePosition, 1, TouchPhase.Moved, (Vector2)(Input.mousePosition - lastMousePosition));
+				UpdateTouch(Input.mousePosition, 1, TouchPhase.Moved, Input.mousePosition - lastMousePosition);
 			}
 			else if(Input.GetMouseButton(0))
 			{

@@ -32,8 +32,7 @@ public class PartUnlockedPanel : BasePanel
 		BaseVehiclePart vehiclePart = in_partToUnlock.basePrefab.GetComponent<BaseVehiclePart>();
 		
 		displayTexture.gameObject.SetActive(true);
-		Texture foundTexture = (Texture)Resources.Load("Textures/UI/CarParts/" + vehiclePart.visualVariationName + "_" + in_partToUnlock.variationIndex.ToString("00"));
-		displayTexture.mainTexture = foundTexture;
+		displayTexture.mainTexture = (Texture)Resources.Load("Textures/UI/CarParts/" + vehiclePart.visualVariationName + "_" + in_partToUnlock.variationIndex.ToString("00"));
 		
 		firstTween.Reset();
 		firstTween.Play(true);

@@ -6,7 +6,6 @@ public class LevelCameraConfigurations : MonoBehaviour
 	
     public CameraPath GetIntroCameraPath()
     {
-        CameraPath introPath = GetComponent<CameraPath>();
-        return (introPath);
+        return GetComponent<CameraPath>();
     }
 }

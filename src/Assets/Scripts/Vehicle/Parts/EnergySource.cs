@@ -78,8 +78,8 @@ public class EnergySource : BaseVehiclePart
 		
 		if (parentConnection != null && parentConnection.parentPart as ChassisPart) 
 		{
-			ChassisPart chassisGround = parentConnection.parentPart as ChassisPart;
-			if(chassisGround != null && chassisGround.Length() < 0.5f)
+			ChassisPart parentChassis = parentConnection.parentPart as ChassisPart;
+			if(parentChassis != null && parentChassis.Length() < ChassisPart.MinLength)
 			{
 				return false;
 			}
