@@ -74,14 +74,14 @@ public class VehicleData
 
 	private void SaveChildValues( TestVehicleInput in_car, string in_categoryName )
 	{
-		int num = 0;
+		int partCount = 0;
 		foreach( BaseVehiclePart baseVehiclePart in in_car.allParts )
 		{
 			if( baseVehiclePart && baseVehiclePart.GetCategoryName() == in_categoryName )
 			{
 				Transform t = baseVehiclePart.transform;
 				
-				string key = in_categoryName + "_" + num.ToString();
+				string key = in_categoryName + "_" + partCount.ToString();
 				if( baseVehiclePart.visualVariationCount > 0 )
 					SetString( key + "_name", t.gameObject.name + "_" + baseVehiclePart.visualVariationIndex.ToString( "00" ) );
 				else
@@ -96,11 +96,11 @@ public class VehicleData
 				
 				baseVehiclePart.SaveProperties( this, key );
 				
-				num++;
+				partCount++;
 			}
 		}
 		
-		SetInt( in_categoryName + "_Count", num );
+		SetInt( in_categoryName + "_Count", partCount );
 	}
 
 	public void SaveValues( TestVehicleInput in_car )
@@ -165,8 +165,8 @@ public class VehicleData
 
 	private void LoadChildValues( TestVehicleInput in_car, GameObject in_parent )
 	{
-		int num = GetInt( in_parent.name + "_Count" );
-		for( int i = 0; i < num; i++ )
+		int partCount = GetInt( in_parent.name + "_Count" );
+		for( int i = 0; i < partCount; i++ )
 		{
 			//create the new object
 			string key = in_parent.name + "_" + i.ToString();
@@ -183,14 +183,14 @@ public class VehicleData
 			r.z = GetFloat( key + "_rz" );
 			r.w = GetFloat( key + "_rw" );
 			
-			BaseVehiclePart p2 = null;
+			BaseVehiclePart part = null;
 			int variation = 0;
 		    string partName = string.Empty;
 		    GetPrefabForName( name, in_parent.name, out variation, out partName );
-		    p2 = NewObject( in_car, partName, in_parent.name, variation, p, r, false );
-			p2.LoadProperties( this, key );
+		    part = NewObject( in_car, partName, in_parent.name, variation, p, r, false );
+			part.LoadProperties( this, key );
 			
-			p2.UpdateCarParent();
+			part.UpdateCarParent();
 		}
 	}
 	
@@ -284,10 +284,10 @@ public class VehicleData
 	public void ReadFromPlayerPrefs( string in_levelName, GameObject in_parent )
 	{
 		string countString = in_parent.name + "_Count";
-		int num = Minority.SerializeToFile.PlayerPrefs.GetInt( countString + "_" + in_levelName, "Vehicles" );
-		SetInt( countString, num );
+		int partCount = Minority.SerializeToFile.PlayerPrefs.GetInt( countString + "_" + in_levelName, "Vehicles" );
+		SetInt( countString, partCount );
 	
-		for( int i = 0; i < num; i++ )
+		for( int i = 0; i < partCount; i++ )
 		{
 			//create the new object
 			string key = in_parent.name + "_" + i.ToString();
@@ -307,8 +307,8 @@ public class VehicleData
 			int variation = 0;
 			string partName = string.Empty;
 			GameObject instance = GetPrefabForName( name, in_parent.name, out variation, out partName );
-			BaseVehiclePart p2 = instance.GetComponent<BaseVehiclePart>();
-			p2.ReadPropertiesFromPlayerPrefs( this, in_levelName, key );
+			BaseVehiclePart part = instance.GetComponent<BaseVehiclePart>();
+			part.ReadPropertiesFromPlayerPrefs( this, in_levelName, key );
 		}
 	}
 	
@@ -324,15 +324,15 @@ public class VehicleData
 		//get the name of the part
 		string partPath = "Prefabs/CarParts/" + in_parentName + "/";
 		
-		int attachIdIndex = in_name.LastIndexOf( '_' );
-		if( attachIdIndex == -1 || !Int32.TryParse( in_name.Substring( attachIdIndex+1 ), out out_variation ) )
+		int variationSeparatorIndex = in_name.LastIndexOf( '_' );
+		if( variationSeparatorIndex == -1 || !Int32.TryParse( in_name.Substring( variationSeparatorIndex+1 ), out out_variation ) )
 		{
 			out_variation = 0;
 			out_name = in_name;
 		}
 		else
 		{
-			out_name = in_name.Substring( 0, attachIdIndex );
+			out_name = in_name.Substring( 0, variationSeparatorIndex );
 		}
 		
 		//create the new object
@@ -364,13 +364,13 @@ public class VehicleData
 		if( newObject.rigidbody )
 			newObject.rigidbody.constraints = RigidbodyConstraints.FreezePosition | RigidbodyConstraints.FreezeRotation;
 		
-		BaseVehiclePart p2 = newObject.GetComponent<BaseVehiclePart>();
-		p2.LoadVariation( in_variation );
+		BaseVehiclePart part = newObject.GetComponent<BaseVehiclePart>();
+		part.LoadVariation( in_variation );
 		
 		if( in_connectToCarParent )
-			p2.UpdateCarParent();
+			part.UpdateCarParent();
 
-		return p2;
+		return part;
 	}
 
 	public string ToBase64String()

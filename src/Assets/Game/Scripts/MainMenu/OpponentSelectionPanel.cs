@@ -147,12 +147,12 @@ public class OpponentSelectionPanel : BaseFriendPanel
 		float zOffset = 0.0f;
 		int depth = -buttons.Count;
 		
-		foreach(GameObject obj in buttons)
+		foreach(GameObject button in buttons)
 		{
-			Vector3 pos = obj.transform.FindChild("Background").localPosition;
+			Vector3 pos = button.transform.FindChild("Background").localPosition;
 			pos.z = zOffset;
-			obj.transform.FindChild("Background").localPosition = pos;
-			obj.transform.FindChild("Background").GetComponent<UIWidget>().depth = depth;
+			button.transform.FindChild("Background").localPosition = pos;
+			button.transform.FindChild("Background").GetComponent<UIWidget>().depth = depth;
 			
 			depth++;
 			zOffset -= 0.05f;
