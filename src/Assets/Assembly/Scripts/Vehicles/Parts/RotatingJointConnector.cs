@@ -74,7 +74,7 @@ public class RotatingJointConnector : BaseVehiclePart
 			{
 				if( IsChildOf( baseVehiclePart ) ||
 				    !baseVehiclePart.IsValid() ||
-				    ( HasParent() && ( baseVehiclePart.IsChildOf( parentConnection.parentPart ) || ((ChassisPart)baseVehiclePart).SharesSameConnectors( parentConnection.parentPart ) ) ) ||
+				    ( HasParent() && ( baseVehiclePart.IsChildOf( parentConnection.parentPart ) || chassis.SharesSameConnectors( parentConnection.parentPart ) ) ) ||
 				    ( baseVehiclePart.HasParent() && ( chassis.connectors[ 0 ].IsChildOf( this ) || chassis.connectors[ 1 ].IsChildOf( this ) ) ) )
 					continue;
 			}
@@ -97,7 +97,7 @@ public class RotatingJointConnector : BaseVehiclePart
 		if( parentConnection != null )
 		{
 			ChassisPart parent = parentConnection.parentPart as ChassisPart;
-			if( parent != null && parent.Length() < 0.5f ) return false;
+			if( parent != null && parent.Length() < ChassisPart.MinLength ) return false;
 		}
 			
 		return true;
@@ -126,10 +126,10 @@ public class RotatingJointConnector : BaseVehiclePart
 					break;
 				}
 
-				List<BaseVehiclePart> childParts2 = childPart.GetChildParts();
-				foreach( BaseVehiclePart childPart2 in childParts2 )
+				List<BaseVehiclePart> grandchildParts = childPart.GetChildParts();
+				foreach( BaseVehiclePart grandchildPart in grandchildParts )
 				{
-					if( childPart2.IsChildOf( baseVehiclePart ) )
+					if( grandchildPart.IsChildOf( baseVehiclePart ) )
 					{
 						allow = false;
 						break;
@@ -185,7 +185,7 @@ public class RotatingJointConnector : BaseVehiclePart
 	
 	public override bool MoveFromGrab( Vector3 in_newPosition )
 	{
-		bool hornStyle = base.MoveFromGrab( in_newPosition );
+		bool isSnapped = base.MoveFromGrab( in_newPosition );
 		if( HasParent() && GetParentDirection() == Vector2.zero )
 		{
 			var point = Util.Vector2( in_newPosition ) - parentConnection.parentPart.GetPoint( 0 );
@@ -206,7 +206,7 @@ public class RotatingJointConnector : BaseVehiclePart
 		}
 
 		PropagateMoveToChildren( GetPoint( 0 ) );		
-		return hornStyle;
+		return isSnapped;
 	}
 	
 	public override bool IsRigidAttachment( bool in_forChild )

@@ -50,8 +50,8 @@ public class SimpleVehiclePart : BaseVehiclePart
 
 	public override bool MoveFromGrab( Vector3 in_newPosition )
 	{
-		bool hornStyle = base.MoveFromGrab( in_newPosition );
-		if( hornStyle )
+		bool isSnapped = base.MoveFromGrab( in_newPosition );
+		if( isSnapped )
 		{
 			RotateOnConnectedPart( myTransform.up );
 		}
@@ -59,7 +59,7 @@ public class SimpleVehiclePart : BaseVehiclePart
 		{
 			OrientTowards( Vector2.up );
 		}
-		return hornStyle;
+		return isSnapped;
 	}
 	
 	public override bool IsValid()
@@ -84,7 +84,7 @@ public class SimpleVehiclePart : BaseVehiclePart
 		if( parentConnection != null )
 		{
 			ChassisPart parent = parentConnection.parentPart as ChassisPart;
-			if( parent != null && parent.Length() < 0.5f ) return false;
+			if( parent != null && parent.Length() < ChassisPart.MinLength ) return false;
 		}
 			
 		return true;
