@@ -157,8 +157,7 @@ public class GameServer : IgnoreTimeScale
 	
 	public int SavedPlayerId {
 		get {
-			int val = PlayerPrefs.GetInt("CurrentPlayerId", -1);
-			return val;
+			return PlayerPrefs.GetInt("CurrentPlayerId", -1);
 		}
 		set {
 			PlayerPrefs.SetInt("CurrentPlayerId", value);
@@ -168,8 +167,7 @@ public class GameServer : IgnoreTimeScale
 	
 	public int SavedGuestId {
 		get {
-			int val = PlayerPrefs.GetInt("CurrentGuestId", -1);
-			return val;
+			return PlayerPrefs.GetInt("CurrentGuestId", -1);
 		}
 		set {
 			PlayerPrefs.SetInt("CurrentGuestId", value);
@@ -1556,12 +1554,12 @@ public class GameServer : IgnoreTimeScale
 
 		// get the highest level id
 		LevelsRequest levelsRequest = null;
-		HTTP.Request r = new HTTP.Request("GET", tempServer.url + "/levels/");
-		AddRequiredHeaders(tempServer, ref r, false);
-		r.Send();
-		while(!r.isDone)
+		HTTP.Request levelsHttpRequest = new HTTP.Request("GET", tempServer.url + "/levels/");
+		AddRequiredHeaders(tempServer, ref levelsHttpRequest, false);
+		levelsHttpRequest.Send();
+		while(!levelsHttpRequest.isDone)
 			Thread.Sleep(15);
-		ParseServerResult<LevelsRequest>(r, (x) => 
+		ParseServerResult<LevelsRequest>(levelsHttpRequest, (x) => 
 		{
 			levelsRequest = x;
 		});
@@ -1574,12 +1572,12 @@ public class GameServer : IgnoreTimeScale
 		
 		// get the highest objective id
 		ObjectivesRequest objectivesRequest = null;
-		HTTP.Request r2 = new HTTP.Request("GET", tempServer.url + "/objectives/");
-		AddRequiredHeaders(tempServer, ref r2, false);
-		r2.Send();
-		while(!r2.isDone)
+		HTTP.Request objectivesHttpRequest = new HTTP.Request("GET", tempServer.url + "/objectives/");
+		AddRequiredHeaders(tempServer, ref objectivesHttpRequest, false);
+		objectivesHttpRequest.Send();
+		while(!objectivesHttpRequest.isDone)
 			Thread.Sleep(15);
-		ParseServerResult<ObjectivesRequest>(r2, (x) => 
+		ParseServerResult<ObjectivesRequest>(objectivesHttpRequest, (x) => 
 		{
 			objectivesRequest = x;
 		});
@@ -1610,10 +1608,10 @@ public class GameServer : IgnoreTimeScale
 					string strLocalized = LevelsManager.Instance.LocalizedLevelName(level.levelName);
 					levelForm.AddField("description", strLocalized);
 					
-					HTTP.Request r3 = new HTTP.Request(tempServer.url + "/level/", levelForm);
-					AddRequiredHeaders(tempServer, ref r3, false);
-					r3.Send();
-					while(!r3.isDone)
+					HTTP.Request levelHttpRequest = new HTTP.Request(tempServer.url + "/level/", levelForm);
+					AddRequiredHeaders(tempServer, ref levelHttpRequest, false);
+					levelHttpRequest.Send();
+					while(!levelHttpRequest.isDone)
 						Thread.Sleep(15);
 					
 					level.levelDatabaseId = highestLevelId;
@@ -1645,10 +1643,10 @@ public class GameServer : IgnoreTimeScale
 				objectiveForm.AddField("subtitle", objectiveSubtitle);
 				objectiveForm.AddField("description", objectiveResultLocalized);
 				
-				HTTP.Request r4 = new HTTP.Request(tempServer.url + "/objective/", objectiveForm);
-				AddRequiredHeaders(tempServer, ref r4, false);
-				r4.Send();
-				while(!r4.isDone)
+				HTTP.Request objectiveHttpRequest = new HTTP.Request(tempServer.url + "/objective/", objectiveForm);
+				AddRequiredHeaders(tempServer, ref objectiveHttpRequest, false);
+				objectiveHttpRequest.Send();
+				while(!objectiveHttpRequest.isDone)
 					Thread.Sleep(15);
 				
 				objective.objectiveDatabaseId = highestObjectiveId;
@@ -1681,14 +1679,14 @@ public class GameServer : IgnoreTimeScale
 					string strLocalized = LevelsManager.Instance.LocalizedLevelName(level.levelName);
 					levelForm.AddField("description", strLocalized);
 					
-					HTTP.Request r = new HTTP.Request(tempServer.url + "/level/", levelForm);
-					AddRequiredHeaders(tempServer, ref r, false);
-					r.Send();
-					while(!r.isDone)
+					HTTP.Request levelHttpRequest = new HTTP.Request(tempServer.url + "/level/", levelForm);
+					AddRequiredHeaders(tempServer, ref levelHttpRequest, false);
+					levelHttpRequest.Send();
+					while(!levelHttpRequest.isDone)
 						Thread.Sleep(15);
 					
 					LevelRequest levelResult = new LevelRequest();
-					ParseServerResult<LevelRequest>(r, (x) => 
+					ParseServerResult<LevelRequest>(levelHttpRequest, (x) => 
 					{
 						levelResult = x;
 					});
@@ -1711,14 +1709,14 @@ public class GameServer : IgnoreTimeScale
 				objectiveForm.AddField("subtitle", objectiveSubtitle);
 				objectiveForm.AddField("description", objectiveResultLocalized);
 				
-				HTTP.Request r2 = new HTTP.Request(tempServer.url + "/objective/", objectiveForm);
-				AddRequiredHeaders(tempServer, ref r2, false);
-				r2.Send();
-				while(!r2.isDone)
+				HTTP.Request objectiveHttpRequest = new HTTP.Request(tempServer.url + "/objective/", objectiveForm);
+				AddRequiredHeaders(tempServer, ref objectiveHttpRequest, false);
+				objectiveHttpRequest.Send();
+				while(!objectiveHttpRequest.isDone)
 					Thread.Sleep(15);
 				
 				ObjectiveRequest objectiveResult = new ObjectiveRequest();
-				ParseServerResult<ObjectiveRequest>(r2, (x) => 
+				ParseServerResult<ObjectiveRequest>(objectiveHttpRequest, (x) => 
 				{
 					objectiveResult = x;
 				});
