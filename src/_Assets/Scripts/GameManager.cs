@@ -1647,7 +1647,7 @@ public class GameManager : MonoBehaviour
 		float winRatio = 0.0f;
 		if (in_statsRequest.challenges.completed > 0)
 		{
-			winRatio = (float)in_statsRequest.challenges.won / (float)in_statsRequest.challenges.completed;
+			winRatio = (float)in_statsRequest.challenges.won / in_statsRequest.challenges.completed;
 		}
 		
 		in_properties["current_panel"] = MainMenuManager.instance.currentPanel != null ? MainMenuManager.instance.currentPanel.name : "None";
@@ -2132,11 +2132,11 @@ public class GameManager : MonoBehaviour
 		if (stats != null)
 		{
 			Mixpanel.SuperProperties["coins_balance"] = GameServer.Instance.availableCoins;
-			Mixpanel.SuperProperties["total_spent_amount"] = Math.Round((double)stats.stats.money_spent, 2);
+			Mixpanel.SuperProperties["total_spent_amount"] = Math.Round(stats.stats.money_spent, 2);
 			Mixpanel.SuperProperties["store_transactions"] = stats.stats.store_tx;
 			if (stats.stats.store_tx > 0)
 			{
-				Mixpanel.SuperProperties["average_transaction"] = Math.Round((double)(stats.stats.money_spent / stats.stats.store_tx), 2);
+				Mixpanel.SuperProperties["average_transaction"] = Math.Round(stats.stats.money_spent / stats.stats.store_tx, 2);
 			}
 			else
 			{
@@ -2190,11 +2190,11 @@ public class GameManager : MonoBehaviour
 			Mixpanel.PeopleProperties["$first_name"] = GameServer.Instance.CurrentUser.first_name;
 			Mixpanel.PeopleProperties["$last_name"] = GameServer.Instance.CurrentUser.last_name;
 			Mixpanel.PeopleProperties["$username"] = GameServer.Instance.CurrentUser.username;
-			Mixpanel.PeopleProperties["Total Spent Amount"] = Math.Round((double)in_stats.stats.money_spent, 2);
+			Mixpanel.PeopleProperties["Total Spent Amount"] = Math.Round(in_stats.stats.money_spent, 2);
 			Mixpanel.PeopleProperties["Store Transactions"] = in_stats.stats.store_tx;
-			Mixpanel.PeopleProperties["Average Transaction"] = Math.Round((double)(in_stats.stats.money_spent / in_stats.stats.store_tx), 2);
-			Mixpanel.PeopleProperties["Highest Transaction"] = Math.Round((double)in_stats.stats.highest_tx, 2);
-			Mixpanel.PeopleProperties["Lowest Transaction"] = Math.Round((double)in_stats.stats.lowest_tx, 2);
+			Mixpanel.PeopleProperties["Average Transaction"] = Math.Round(in_stats.stats.money_spent / in_stats.stats.store_tx, 2);
+			Mixpanel.PeopleProperties["Highest Transaction"] = Math.Round(in_stats.stats.highest_tx, 2);
+			Mixpanel.PeopleProperties["Lowest Transaction"] = Math.Round(in_stats.stats.lowest_tx, 2);
 			Mixpanel.PeopleProperties["Number Of Logins"] = in_stats.stats.connections;
 			Mixpanel.PeopleProperties["Date Joined"] = GameServer.Instance.CurrentUser.date_joined.ToString("yyyy-MM-dd");
 

@@ -155,8 +155,7 @@ public class ChallengeLevelSelectionPanel : BasePanel
 		{
 			int levelIndex = Random.Range(0, levelsToPick.Count);
 			int levelDatabaseId = levelsToPick[levelIndex];
-			int pickLevelName = levelDatabaseId;
-			string levelName = LevelsManager.Instance.GetLevelNameFromDatabaseId(pickLevelName);
+			string levelName = LevelsManager.Instance.GetLevelNameFromDatabaseId(levelDatabaseId);
 			GameObject newLevel = NGUITools.AddChild(levelsParent, levelButtonPrefab);
 			LevelButton button = newLevel.GetComponent<LevelButton>();
 			button.Setup(this, levelName, true);

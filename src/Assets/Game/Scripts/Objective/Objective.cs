@@ -81,8 +81,8 @@ public abstract class BaseObjective_FloatValue : BaseObjective
     protected bool currentValueSet = false;
     protected float currentFloatValue = 0.0f;
 
-    protected bool[] isValueSet = new bool[2];
-    protected float [] floatValues = new float[2] { 0.0f, 0.0f };
+    protected bool[] isValueSet = new bool[maxPlayers];
+    protected float [] floatValues = new float[maxPlayers] { 0.0f, 0.0f };
 
     public override ObjectiveValueTypes GetObjectiveValueType()
     {
@@ -96,7 +96,7 @@ public abstract class BaseObjective_FloatValue : BaseObjective
         GUI.Label(new Rect(xPos + 30, yPos, 500, 30), "currentValue : " + (currentValueSet ? currentFloatValue.ToString() : "<Not set>"));
         yPos += 30;
 
-        for (int i = 0; i < 2; ++i)
+        for (int i = 0; i < maxPlayers; ++i)
         {
             GUI.Label(new Rect(xPos + 30, yPos, 500, 30), "floatValues[" + i + "] : " + (isValueSet[i] ? floatValues[i].ToString() : "<Not set>"));
             yPos += 30;
@@ -117,7 +117,7 @@ public abstract class BaseObjective_FloatValue : BaseObjective
         
     public override bool IsTied(int in_playerIndex)
     {
-        for (int i = 0; i < 2; ++i)
+        for (int i = 0; i < maxPlayers; ++i)
         {
             if (i != in_playerIndex &&
                 floatValues[i] != floatValues[in_playerIndex])
@@ -161,8 +161,8 @@ public abstract class BaseObjective_IntValue : BaseObjective
     protected bool currentValueSet = false;
     protected int currentIntValue = 0;
 
-    protected bool[] isValueSet = new bool[2];
-    protected int[] intValues = new int[2] { 0, 0 };
+    protected bool[] isValueSet = new bool[maxPlayers];
+    protected int[] intValues = new int[maxPlayers] { 0, 0 };
 
     public override ObjectiveValueTypes GetObjectiveValueType()
     {
@@ -176,7 +176,7 @@ public abstract class BaseObjective_IntValue : BaseObjective
         GUI.Label(new Rect(xPos + 30, yPos, 500, 30), "currentValue : " + (currentValueSet ? currentIntValue.ToString() : "<Not set>"));
         yPos += 30;
 
-        for (int i = 0; i < 2; ++i)
+        for (int i = 0; i < maxPlayers; ++i)
         {
             GUI.Label(new Rect(xPos + 30, yPos, 500, 30), "intValues[" + i + "] : " + (isValueSet[i] ? intValues[i].ToString() : "<Not set>"));
             yPos += 30;
@@ -197,7 +197,7 @@ public abstract class BaseObjective_IntValue : BaseObjective
 
     public override bool IsTied(int in_playerIndex)
     {
-        for (int i = 0; i < 2; ++i)
+        for (int i = 0; i < maxPlayers; ++i)
         {
             if (i != in_playerIndex &&
                 intValues[i] != intValues[in_playerIndex])
@@ -240,7 +240,7 @@ public abstract class BaseObjective_BoolValue : BaseObjective
 {
     protected bool currentBoolValue = false;
 
-    protected bool[] boolValues = new bool[2] { false, false };
+    protected bool[] boolValues = new bool[maxPlayers] { false, false };
 
     public override ObjectiveValueTypes GetObjectiveValueType()
     {
@@ -271,7 +271,7 @@ public abstract class BaseObjective_BoolValue : BaseObjective
 
     public override bool IsTied(int in_playerIndex)
     {
-        for (int i = 0; i < 2; ++i)
+        for (int i = 0; i < maxPlayers; ++i)
         {
             if (i != in_playerIndex &&
                 boolValues[i] != boolValues[in_playerIndex])
@@ -287,7 +287,7 @@ public abstract class BaseObjective_BoolValue : BaseObjective
     {
         if (boolValues[in_playerIndex])
         {
-            for (int i = 0; i < 2; ++i)
+            for (int i = 0; i < maxPlayers; ++i)
             {
                 if (i != in_playerIndex &&
                     boolValues[i])
