@@ -23,7 +23,7 @@ public class MainMenuPanel : BaseInfiniteListPanel
 	public GameObject listLoadingAnim;
 	public bool justUnlockedChallenges;
 	private bool checkedForUnfinishedTransactions;
-	private int[] indexes = new int[13];
+	private int[] indexes = new int[(int)BaseActionItem.ActionItemOrder.COUNT];
 	protected override int GetMaxAllowedIndex()
 	{
 		return Mathf.Max(this.mainMenuActionItems.Count - 1, 0);
@@ -79,10 +79,10 @@ public class MainMenuPanel : BaseInfiniteListPanel
 		{
 			LevelsManager.Instance.SetInitialFlowCompleted();
 		}
-		CoinGenerator componentInChildren = MainMenuManager.instance.GetComponentInChildren<CoinGenerator>();
-		if (componentInChildren != null)
+		CoinGenerator coinGenerator = MainMenuManager.instance.GetComponentInChildren<CoinGenerator>();
+		if (coinGenerator != null)
 		{
-			componentInChildren.doCoinsUpdate = true;
+			coinGenerator.doCoinsUpdate = true;
 		}
 		this.HideEverything();
 		this.mainMenuActionItems.Clear();
@@ -117,12 +117,12 @@ public class MainMenuPanel : BaseInfiniteListPanel
 		this.topMostObjectIndex = 0;
 		this.bottomMostObjectIndex = Mathf.Min(this.maxElements - 1, this.mainMenuActionItems.Count - 1);
 		this.infiniteGrid.Reposition();
-		int num = 0;
+		int buttonIndex = 0;
 		this.buttons.Sort(new Comparison<GameObject>(MainMenuPanel.SortGameObjectsByListIndex));
-		foreach (GameObject current in this.buttons)
+		foreach (GameObject button in this.buttons)
 		{
-			current.SetActive(num < this.maxElements);
-			num++;
+			button.SetActive(buttonIndex < this.maxElements);
+			buttonIndex++;
 		}
 		if (GameServer.Instance.IsOnline())
 		{
@@ -213,17 +213,17 @@ public class MainMenuPanel : BaseInfiniteListPanel
 			{
 				while (enumerator.MoveNext())
 				{
-					OnlineChallengeData current = enumerator.Current;
+					OnlineChallengeData challengeData = enumerator.Current;
 					OnlineChallenge onlineChallenge = new OnlineChallenge();
-					onlineChallenge.data = current;
+					onlineChallenge.data = challengeData;
 					this.challenges.Add(onlineChallenge);
-					if (!this.usersToFetch.Contains(current.user1))
+					if (!this.usersToFetch.Contains(challengeData.user1))
 					{
-						this.usersToFetch.Add(current.user1);
+						this.usersToFetch.Add(challengeData.user1);
 					}
-					if (!this.usersToFetch.Contains(current.user2))
+					if (!this.usersToFetch.Contains(challengeData.user2))
 					{
-						this.usersToFetch.Add(current.user2);
+						this.usersToFetch.Add(challengeData.user2);
 					}
 				}
 			}
@@ -258,30 +258,30 @@ public class MainMenuPanel : BaseInfiniteListPanel
 		{
 			this.numberForBadgeIcon = 0;
 			this.challengeUsers = new Dictionary<int, GameUser>();
-			foreach (GameUser current in in_result.users)
+			foreach (GameUser user in in_result.users)
 			{
-				this.challengeUsers.Add(current.id, current);
+				this.challengeUsers.Add(user.id, user);
 			}
-			foreach (OnlineChallenge current2 in this.challenges)
+			foreach (OnlineChallenge challenge in this.challenges)
 			{
-				current2.gameUser1 = this.challengeUsers[current2.data.user1];
-				current2.gameUser2 = this.challengeUsers[current2.data.user2];
-				if (current2.IsClosedLocally() || (!current2.IsLocalTurn() && current2.IsActive()))
+				challenge.gameUser1 = this.challengeUsers[challenge.data.user1];
+				challenge.gameUser2 = this.challengeUsers[challenge.data.user2];
+				if (challenge.IsClosedLocally() || (!challenge.IsLocalTurn() && challenge.IsActive()))
 				{
-					if (current2.data.turnCounter >= 1)
+					if (challenge.data.turnCounter >= 1)
 					{
-						if (!current2.data.automatic || current2.data.turnCounter >= 2)
+						if (!challenge.data.automatic || challenge.data.turnCounter >= 2)
 						{
-							this.AddChallengeWaitingActionItem(current2);
+							this.AddChallengeWaitingActionItem(challenge);
 						}
 					}
 				}
 				else
 				{
-					if (current2.IsActive() || current2.data.turnCounter >= 1)
+					if (challenge.IsActive() || challenge.data.turnCounter >= 1)
 					{
 						this.numberForBadgeIcon++;
-						this.AddChallengeYourTurnActionItem(current2);
+						this.AddChallengeYourTurnActionItem(challenge);
 					}
 				}
 			}
@@ -289,15 +289,15 @@ public class MainMenuPanel : BaseInfiniteListPanel
 			this.topMostObjectIndex = 0;
 			this.bottomMostObjectIndex = Mathf.Min(this.maxElements - 1, this.mainMenuActionItems.Count - 1);
 			this.infiniteGrid.Reposition();
-			int num = 0;
+			int buttonIndex = 0;
 			this.buttons.Sort(new Comparison<GameObject>(MainMenuPanel.SortGameObjectsByListIndex));
-			using (List<GameObject>.Enumerator enumerator3 = this.buttons.GetEnumerator())
+			using (List<GameObject>.Enumerator enumerator = this.buttons.GetEnumerator())
 			{
-				while (enumerator3.MoveNext())
+				while (enumerator.MoveNext())
 				{
-					GameObject current3 = enumerator3.Current;
-					current3.SetActive(num < this.maxElements);
-					num++;
+					GameObject button = enumerator.Current;
+					button.SetActive(buttonIndex < this.maxElements);
+					buttonIndex++;
 				}
 			}
 			this.AddOffsetToGridElements();
@@ -318,9 +318,9 @@ public class MainMenuPanel : BaseInfiniteListPanel
 	}
 	private void AddOffsetToGridElements()
 	{
-		foreach (BaseActionItem current in this.mainMenuActionItems)
+		foreach (BaseActionItem actionItem in this.mainMenuActionItems)
 		{
-			current.transform.FindChild("Background").GetComponent<UIWidget>().depth = -1000 + current.sortIndex;
+			actionItem.transform.FindChild("Background").GetComponent<UIWidget>().depth = -1000 + actionItem.sortIndex;
 		}
 	}
 	private void OnStoryModeButton(GameObject button)
@@ -375,122 +375,122 @@ public class MainMenuPanel : BaseInfiniteListPanel
 	}
 	public static int SortByListIndex(Transform a, Transform b)
 	{
-		BaseActionItem component = a.GetComponent<BaseActionItem>();
-		BaseActionItem component2 = b.GetComponent<BaseActionItem>();
-		return component.sortIndex - component2.sortIndex;
+		BaseActionItem itemA = a.GetComponent<BaseActionItem>();
+		BaseActionItem itemB = b.GetComponent<BaseActionItem>();
+		return itemA.sortIndex - itemB.sortIndex;
 	}
 	public static int SortGameObjectsByListIndex(GameObject a, GameObject b)
 	{
-		BaseActionItem component = a.GetComponent<BaseActionItem>();
-		BaseActionItem component2 = b.GetComponent<BaseActionItem>();
-		return component.sortIndex - component2.sortIndex;
+		BaseActionItem itemA = a.GetComponent<BaseActionItem>();
+		BaseActionItem itemB = b.GetComponent<BaseActionItem>();
+		return itemA.sortIndex - itemB.sortIndex;
 	}
 	private void AddStoryModeActionItem()
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
-		BaseActionItem component = gameObject.GetComponent<BaseActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		component.actionItemOrder = BaseActionItem.ActionItemOrder.StoryMode;
-		component.mainTextLabel.text = Localization.instance.Get("Button_StoryMode");
-		component.actionButtonLabel.text = Localization.instance.Get("Button_Play");
-		UISprite mainIcon = component.mainIcon;
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
+		BaseActionItem actionItem = itemObject.GetComponent<BaseActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		actionItem.actionItemOrder = BaseActionItem.ActionItemOrder.StoryMode;
+		actionItem.mainTextLabel.text = Localization.instance.Get("Button_StoryMode");
+		actionItem.actionButtonLabel.text = Localization.instance.Get("Button_Play");
+		UISprite mainIcon = actionItem.mainIcon;
 		if (mainIcon != null && !string.IsNullOrEmpty(this.storyModeSpriteName))
 		{
 			mainIcon.spriteName = this.storyModeSpriteName;
 		}
-		component.actionPressedDelegate = new Action<GameObject>(this.OnStoryModeButton);
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
+		actionItem.actionPressedDelegate = new Action<GameObject>(this.OnStoryModeButton);
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
 	}
 	private void AddGoOnlineActionItem()
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
-		BaseActionItem component = gameObject.GetComponent<BaseActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		component.actionItemOrder = BaseActionItem.ActionItemOrder.GoOnline;
-		component.mainTextLabel.text = Localization.instance.Get("Button_GoOnline");
-		component.actionButtonLabel.text = Localization.instance.Get("Button_Play");
-		UISprite mainIcon = component.mainIcon;
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
+		BaseActionItem actionItem = itemObject.GetComponent<BaseActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		actionItem.actionItemOrder = BaseActionItem.ActionItemOrder.GoOnline;
+		actionItem.mainTextLabel.text = Localization.instance.Get("Button_GoOnline");
+		actionItem.actionButtonLabel.text = Localization.instance.Get("Button_Play");
+		UISprite mainIcon = actionItem.mainIcon;
 		if (mainIcon != null && !string.IsNullOrEmpty(this.onlineChallengeSpriteName))
 		{
 			mainIcon.spriteName = this.onlineChallengeSpriteName;
 		}
-		component.actionPressedDelegate = new Action<GameObject>(this.OnGoOnlineButton);
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
+		actionItem.actionPressedDelegate = new Action<GameObject>(this.OnGoOnlineButton);
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
 	}
 	private void AddLoginToFacebookActionItem()
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.loginToFacebookActionItemPrefab);
-		LoginToFacebookActionItem component = gameObject.GetComponent<LoginToFacebookActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.loginToFacebookActionItemPrefab);
+		LoginToFacebookActionItem actionItem = itemObject.GetComponent<LoginToFacebookActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
 	}
 	private void AddInviteFriendActionItem()
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
-		BaseActionItem component = gameObject.GetComponent<BaseActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		component.mainTextLabel.text = Localization.instance.Get("Button_InviteFriends");
-		component.actionButtonLabel.text = Localization.instance.Get("Button_Invite");
-		component.actionPressedDelegate = new Action<GameObject>(this.OnInviteFriendsButton);
-		component.actionItemOrder = BaseActionItem.ActionItemOrder.InviteFriend;
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
-		component.mainIcon.spriteName = "icon_invite_friends";
-		component.mainIcon.MakePixelPerfect();
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
+		BaseActionItem actionItem = itemObject.GetComponent<BaseActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		actionItem.mainTextLabel.text = Localization.instance.Get("Button_InviteFriends");
+		actionItem.actionButtonLabel.text = Localization.instance.Get("Button_Invite");
+		actionItem.actionPressedDelegate = new Action<GameObject>(this.OnInviteFriendsButton);
+		actionItem.actionItemOrder = BaseActionItem.ActionItemOrder.InviteFriend;
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
+		actionItem.mainIcon.spriteName = "icon_invite_friends";
+		actionItem.mainIcon.MakePixelPerfect();
 	}
 	private void AddCreateChallengeActionItem()
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
-		BaseActionItem component = gameObject.GetComponent<BaseActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		component.actionItemOrder = BaseActionItem.ActionItemOrder.CreateChallenge;
-		component.mainTextLabel.text = Localization.instance.Get("Button_CreateChallenge");
-		component.actionButtonLabel.text = Localization.instance.Get("Button_Play");
-		UISprite mainIcon = component.mainIcon;
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.genericActionItemPrefab);
+		BaseActionItem actionItem = itemObject.GetComponent<BaseActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		actionItem.actionItemOrder = BaseActionItem.ActionItemOrder.CreateChallenge;
+		actionItem.mainTextLabel.text = Localization.instance.Get("Button_CreateChallenge");
+		actionItem.actionButtonLabel.text = Localization.instance.Get("Button_Play");
+		UISprite mainIcon = actionItem.mainIcon;
 		if (mainIcon != null && !string.IsNullOrEmpty(this.onlineChallengeSpriteName))
 		{
 			mainIcon.spriteName = this.onlineChallengeSpriteName;
 		}
-		component.actionPressedDelegate = new Action<GameObject>(this.OnCreateChallengeButton);
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
+		actionItem.actionPressedDelegate = new Action<GameObject>(this.OnCreateChallengeButton);
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
 	}
 	private void AddChallengeModeUnlockHintActionItem()
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.unlockChallengesActionItemPrefab);
-		BaseActionItem component = gameObject.GetComponent<BaseActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		component.actionItemOrder = BaseActionItem.ActionItemOrder.CreateChallenge;
-		int num = GameServer.Instance.LevelsForChallengeModeUnlocked - (LevelsManager.Instance.GetTotalLevelsUnlockedCount() - LevelsManager.Instance.chapters.Count);
-		num = Mathf.Clamp(num, 0, num);
-		component.mainTextLabel.text = string.Format(Localization.instance.Get((num <= 1) ? "Label_ConditionToUnlockChallenge" : "Label_ConditionToUnlockChallengePlural"), num);
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.unlockChallengesActionItemPrefab);
+		BaseActionItem actionItem = itemObject.GetComponent<BaseActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		actionItem.actionItemOrder = BaseActionItem.ActionItemOrder.CreateChallenge;
+		int levelsLeftToUnlock = GameServer.Instance.LevelsForChallengeModeUnlocked - (LevelsManager.Instance.GetTotalLevelsUnlockedCount() - LevelsManager.Instance.chapters.Count);
+		levelsLeftToUnlock = Mathf.Clamp(levelsLeftToUnlock, 0, levelsLeftToUnlock);
+		actionItem.mainTextLabel.text = string.Format(Localization.instance.Get((levelsLeftToUnlock <= 1) ? "Label_ConditionToUnlockChallenge" : "Label_ConditionToUnlockChallengePlural"), levelsLeftToUnlock);
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
 	}
 	private void AddChallengeYourTurnActionItem(OnlineChallenge in_challengeData)
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.challengeYourTurnActionItemPrefab);
-		ChallengeModeYourTurnActionItem component = gameObject.GetComponent<ChallengeModeYourTurnActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		component.deletePressedDelegate = new Action<GameObject>(this.DeleteYourTurnChallenge);
-		component.SetupWithChallenge(in_challengeData);
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.challengeYourTurnActionItemPrefab);
+		ChallengeModeYourTurnActionItem actionItem = itemObject.GetComponent<ChallengeModeYourTurnActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		actionItem.deletePressedDelegate = new Action<GameObject>(this.DeleteYourTurnChallenge);
+		actionItem.SetupWithChallenge(in_challengeData);
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
 	}
 	private void DeleteYourTurnChallenge(GameObject in_button)
 	{
-		ChallengeModeYourTurnActionItem component = in_button.GetComponent<ChallengeModeYourTurnActionItem>();
-		if (component != null)
+		ChallengeModeYourTurnActionItem actionItem = in_button.GetComponent<ChallengeModeYourTurnActionItem>();
+		if (actionItem != null)
 		{
 			if (AkSoundEngine.IsInitialized())
 			{
 				AkSoundEngine.PostEvent(AK.EVENTS.UI_BACK, base.gameObject);
 			}
-			base.StartCoroutine(GameServer.Instance.DeleteChallenge(component.challengeData.data.id, component.challengeData.GetLocalPlayerIndex(), new Action<ChallengeRequest>(this.OnYourTurnChallengeDeleted)));
-			this.RemoveActionItem(component);
+			base.StartCoroutine(GameServer.Instance.DeleteChallenge(actionItem.challengeData.data.id, actionItem.challengeData.GetLocalPlayerIndex(), new Action<ChallengeRequest>(this.OnYourTurnChallengeDeleted)));
+			this.RemoveActionItem(actionItem);
 			this.numberForBadgeIcon--;
 			this.UpdateIconBadgeNumber();
 		}
@@ -515,25 +515,25 @@ public class MainMenuPanel : BaseInfiniteListPanel
 	}
 	private void AddChallengeWaitingActionItem(OnlineChallenge in_challengeData)
 	{
-		GameObject gameObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.challengeWaitingActionItemPrefab);
-		ChallengeModeWaitingActionItem component = gameObject.GetComponent<ChallengeModeWaitingActionItem>();
-		component.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
-		component.deletePressedDelegate = new Action<GameObject>(this.DeleteWaitingChallenge);
-		component.SetupWithChallenge(in_challengeData);
-		this.mainMenuActionItems.Add(component);
-		this.buttons.Add(gameObject);
+		GameObject itemObject = NGUITools.AddChild(this.infiniteGrid.gameObject, MainMenuManager.instance.challengeWaitingActionItemPrefab);
+		ChallengeModeWaitingActionItem actionItem = itemObject.GetComponent<ChallengeModeWaitingActionItem>();
+		actionItem.SetupBaseValues(this.infiniteGridDraggableCamera, this.infiniteGridBoundsTarget.transform, base.gameObject);
+		actionItem.deletePressedDelegate = new Action<GameObject>(this.DeleteWaitingChallenge);
+		actionItem.SetupWithChallenge(in_challengeData);
+		this.mainMenuActionItems.Add(actionItem);
+		this.buttons.Add(itemObject);
 	}
 	private void DeleteWaitingChallenge(GameObject in_button)
 	{
-		ChallengeModeWaitingActionItem component = in_button.GetComponent<ChallengeModeWaitingActionItem>();
-		if (component != null)
+		ChallengeModeWaitingActionItem actionItem = in_button.GetComponent<ChallengeModeWaitingActionItem>();
+		if (actionItem != null)
 		{
 			if (AkSoundEngine.IsInitialized())
 			{
 				AkSoundEngine.PostEvent(AK.EVENTS.UI_BACK, base.gameObject);
 			}
-			base.StartCoroutine(GameServer.Instance.DeleteChallenge(component.challengeData.data.id, component.challengeData.GetLocalPlayerIndex(), new Action<ChallengeRequest>(this.OnWaitingChallengeDeleted)));
-			this.RemoveActionItem(component);
+			base.StartCoroutine(GameServer.Instance.DeleteChallenge(actionItem.challengeData.data.id, actionItem.challengeData.GetLocalPlayerIndex(), new Action<ChallengeRequest>(this.OnWaitingChallengeDeleted)));
+			this.RemoveActionItem(actionItem);
 		}
 	}
 	private void OnWaitingChallengeDeleted(ChallengeRequest in_result)
@@ -562,9 +562,9 @@ public class MainMenuPanel : BaseInfiniteListPanel
 		this.topMostObjectIndex = Mathf.Clamp(this.bottomMostObjectIndex - Mathf.Min(this.maxElements - 1, this.mainMenuActionItems.Count - 1), 0, this.bottomMostObjectIndex);
 		this.buttons[this.bottomMostObjectIndex].SetActive(true);
 		this.buttons[this.topMostObjectIndex].SetActive(true);
-		GameObject gameObject = in_actionItem.gameObject;
-		gameObject.transform.parent = null;
-		UnityEngine.Object.Destroy(gameObject);
+		GameObject itemObject = in_actionItem.gameObject;
+		itemObject.transform.parent = null;
+		UnityEngine.Object.Destroy(itemObject);
 		this.infiniteGrid.Reposition();
 		this.infiniteGridDraggableCamera.UpdateConstrainingBounds();
 		this.infiniteGridDraggableCamera.ConstrainToBounds(false);
@@ -576,10 +576,10 @@ public class MainMenuPanel : BaseInfiniteListPanel
 		{
 			this.indexes[i] = 0;
 		}
-		foreach (BaseActionItem current in this.mainMenuActionItems)
+		foreach (BaseActionItem actionItem in this.mainMenuActionItems)
 		{
-			current.sortIndex = (int)current.actionItemOrder * count + this.indexes[(int)current.actionItemOrder];
-			this.indexes[(int)current.actionItemOrder]++;
+			actionItem.sortIndex = (int)actionItem.actionItemOrder * count + this.indexes[(int)actionItem.actionItemOrder];
+			this.indexes[(int)actionItem.actionItemOrder]++;
 		}
 	}
 	protected override void ShiftObjectUp()
