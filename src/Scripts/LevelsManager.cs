@@ -260,9 +260,9 @@ public class LevelsManager : MonoBehaviour
 	}
 	
 	public void LoadNextLevel(bool in_showInterface, Action in_delegate) {
-		string in_levelName = GetNextLevelName();
+		string nextLevelName = GetNextLevelName();
 
-		StartCoroutine(LoadLevel( in_levelName, in_showInterface, in_delegate ));
+		StartCoroutine(LoadLevel( nextLevelName, in_showInterface, in_delegate ));
 	}
 	
 	public void LoadLevel(int in_levelId, bool in_showInterface, Action in_delegate) {

@@ -409,11 +409,11 @@ public class VehicleEditorPanel : BasePanel
         timeSinceLastDrawChassisHint = LevelsManager.Instance.InitialFlowCompleted() ? timeForDrawChassisHint : 0.5f;
         timeSinceLastPartPlacementHint = timeForPartPlacementHint;
 
-        string levelTitleKey = LevelsManager.Instance.LocalizedLevelName(GameManager.Instance.vehicle.levelName);
+        string localizedLevelName = LevelsManager.Instance.LocalizedLevelName(GameManager.Instance.vehicle.levelName);
         int levelIndex, chapterIndex;
         LevelsManager.Instance.GetLevelIndices(GameManager.Instance.vehicle.levelName, out chapterIndex, out levelIndex);
         levelIndex++;
-        levelTitle.text = string.Format("{0}. {1}", levelIndex, levelTitleKey);
+        levelTitle.text = string.Format("{0}. {1}", levelIndex, localizedLevelName);
 
         undoButton.transform.localPosition = new Vector3(undoButton.transform.localPosition.x, editor.CanUndo() ? 0 : offsetUndoButttonHidden);
 
@@ -777,9 +777,7 @@ public class VehicleEditorPanel : BasePanel
     public static string GetStrippedPartName(string in_partName)
     {
         int firstIndexOf = in_partName.IndexOf('_');
-        string name = firstIndexOf > 0 ? in_partName.Substring(0, firstIndexOf) : in_partName;
-
-        return name;
+        return firstIndexOf > 0 ? in_partName.Substring(0, firstIndexOf) : in_partName;
     }
 
     public void OnPartVariationButtonClick(GameObject in_button)
@@ -867,11 +865,11 @@ public class VehicleEditorPanel : BasePanel
             UpdateAvailableButtons();
         }
 
-        var isGrabbed = editor.grabbedPart == null;
+        var nothingGrabbed = editor.grabbedPart == null;
 
-        if (isGrabbed != commonGlowScale.enabled)
+        if (nothingGrabbed != commonGlowScale.enabled)
         {
-            commonGlowScale.enabled = isGrabbed;
+            commonGlowScale.enabled = nothingGrabbed;
         }
 
         bool showPartsList = vehicle.allParts.Count > 0;

@@ -99,8 +99,8 @@ public class Wheel : BaseVehiclePart
 			{
 				if (emitterSquealing == null)
 				{
-					GameObject objectOfColliding = (GameObject)GameObject.Instantiate(vehicle.emitterPrefabSquealing.gameObject);
-					emitterSquealing = objectOfColliding.particleSystem;
+					GameObject squealingEmitterObject = (GameObject)GameObject.Instantiate(vehicle.emitterPrefabSquealing.gameObject);
+					emitterSquealing = squealingEmitterObject.particleSystem;
 					emitterSquealing.Play();
 				}
 				
@@ -123,8 +123,8 @@ public class Wheel : BaseVehiclePart
 			
 			if (emitterSquealing == null)
 			{
-				GameObject objectOfColliding = (GameObject)GameObject.Instantiate(vehicle.emitterPrefabSquealing.gameObject);
-				emitterSquealing = objectOfColliding.particleSystem;
+				GameObject squealingEmitterObject = (GameObject)GameObject.Instantiate(vehicle.emitterPrefabSquealing.gameObject);
+				emitterSquealing = squealingEmitterObject.particleSystem;
 				emitterSquealing.Play();
 			}
 			
@@ -430,7 +430,7 @@ public class Wheel : BaseVehiclePart
 					if (sqrDist < smallestSqrDist || (isConnector && point == closestPoint))
 					{
 						// We also need to make sure that we don't connect to chassis parts that are too short
-						if ((part is ChassisPart) && ((ChassisPart)part).Length() < 0.5f)
+						if ((part is ChassisPart) && ((ChassisPart)part).Length() < ChassisPart.MinLength)
 						{
 							continue;
 						}
