@@ -75,7 +75,7 @@ public class FramerateMonitor : MonoBehaviour
 				if (this.timeleft <= 0.0)
 		        {
 					fps = accum / frames;
-                    fixedUpdatesPerFrame = (float)fixedUpdateCounter / (float)frames;
+                    fixedUpdatesPerFrame = (float)fixedUpdateCounter / frames;
 					
 					this.timeleft = this.updateInterval;
 				this.accum = 0.0f;

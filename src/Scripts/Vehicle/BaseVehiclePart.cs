@@ -166,8 +166,8 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
         if (mobileAnimatedObject != null)
         {
             visualVariationIndex = in_variationIndex;
-            GameObject obj = NGUITools.AddChild(gameObject, mobileAnimatedObject);
-            Util.SetLayerRecursively(obj, gameObject.layer);
+            GameObject variationObject = NGUITools.AddChild(gameObject, mobileAnimatedObject);
+            Util.SetLayerRecursively(variationObject, gameObject.layer);
 
             if (Application.isPlaying)
             {
@@ -187,7 +187,7 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
             else
             {
                 // non destroyable in editor mode
-                obj.transform.parent = null;
+                variationObject.transform.parent = null;
             }
         }
     }
@@ -874,9 +874,9 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 				wc += c.bounds.center.Vector2();
 			}
 			
-			return wc / (float)myColliders.Count;
+			return wc / myColliders.Count;
 		}
-		return (Vector2)transform.position;
+		return transform.position;
 	}
 	
 	public virtual Vector2 GetClosestPointTo(Vector2 in_position, out int out_pointIndex, out float out_ratio)
@@ -956,14 +956,14 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 		float universalMass = 0;
 		float universalDensity = 0;
 		
-		foreach(B2DShape B2DShape in b2dShapes) {
-			universalMass += B2DShape.GetMass();
+		foreach(B2DShape shape in b2dShapes) {
+			universalMass += shape.GetMass();
 		}
 		
 		float ratio = mass / universalMass;
-		foreach(B2DShape B2DShape in b2dShapes) {
-			universalDensity = ratio * B2DShape.GetDensity();
-			B2DShape.SetDensity(universalDensity);	
+		foreach(B2DShape shape in b2dShapes) {
+			universalDensity = ratio * shape.GetDensity();
+			shape.SetDensity(universalDensity);	
 		}
 	}
 	
@@ -1125,7 +1125,7 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 		int currentPointIndex = 0;
 		float currentRatio = 0f;
 		BaseVehiclePart currentBVP = null;
-		float currentBestRatio = float.MaxValue;
+		float currentBestSqrDist = float.MaxValue;
 		Vector2 intersectionPoint = new Vector2();
 		
 		foreach(BaseVehiclePart bvp in touchesUnderLineDistance) {
@@ -1150,11 +1150,11 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 				// go with this part, at this index, and at this ratio.
 				// should use the closest point either way to avoid having the part at a certain distance - we want it to be exact.
 				// since we're going with squared magnitudes, the comparison works out
-				if(currentDist < currentBestRatio) {
+				if(currentDist < currentBestSqrDist) {
 					currentBVP = bvp;
 					currentPointIndex = pointIndex;
 					currentRatio = ratio;
-					currentBestRatio = currentDist;
+					currentBestSqrDist = currentDist;
 					intersectionPoint = closestPoint;
 				}
 			}
@@ -1216,7 +1216,7 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 	public virtual void StartSettling()
 	{
 		settleFrames = 2; // wait for all physics to have been updated (the FixedUpdates might not be concordant with the actual Update calls)
-		AddCollisionHelpers((List<Collider>)null);
+		AddCollisionHelpers(null);
 
 		foreach(BaseVehiclePart child in childParts) {
 			child.StartSettling();
@@ -1324,7 +1324,7 @@ public abstract class BaseVehiclePart : MonoBehaviour, IEquatable<BaseVehiclePar
 		// Also verify the chassis - in case the last ratio we had was ok, but something happened to the chassis size
 		if(parentConnection != null) {
 			ChassisPart chassis = parentConnection.parentPart as ChassisPart;
-			if(chassis != null && chassis.Length() < 0.5f) {
+			if(chassis != null && chassis.Length() < ChassisPart.MinLength) {
 				return false;
 			}
 		}
