@@ -81,13 +81,13 @@ public class StorePopup : Popup
 		updatingItems.SetActive(false);
 		SortAllPurchasableItems();
 		int spriteItemIndex = 0;
-		foreach (PurchasableItem in_storeItem in allPurchasableItemsList) {			
+		foreach (PurchasableItem purchasableItem in allPurchasableItemsList) {			
 
-			StoreItemData storeItemData = GameServer.Instance.storeItemDefinitions.Find(p => (p.guid == in_storeItem.Id));
+			StoreItemData storeItemData = GameServer.Instance.storeItemDefinitions.Find(p => (p.guid == purchasableItem.Id));
 			if (storeItemData != null && storeItemData.showInGame){
 				GameObject newStoreItem = NGUITools.AddChild(storeItemsGrid.gameObject, storeItemPrefab);
 				StoreItem storeItem = newStoreItem.GetComponent<StoreItem>();
-				storeItem.Setup(spriteItemIcons[spriteItemIndex], in_storeItem, storeItemData, this);
+				storeItem.Setup(spriteItemIcons[spriteItemIndex], purchasableItem, storeItemData, this);
 				if (spriteItemIndex < (spriteItemIcons.Count - 1)) {
 					spriteItemIndex += 1;
 				}

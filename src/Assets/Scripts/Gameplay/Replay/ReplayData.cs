@@ -211,8 +211,7 @@ public class ReplayData
 	public byte[] InternalStreamAsArray()
 	{
 		EnsureResolveInternalStream ();
-		byte[] res = internalReplayStream.ToArray();
-		return	res;
+		return internalReplayStream.ToArray();
 	}
 
 	// Original 'slow' code that assigns frames to each other and slowly builds the memory stream
@@ -418,8 +417,7 @@ public class ReplayData
 
 	public byte[] ToByteArray()
 	{
-		byte[] res = InternalStreamAsArray();
-		return res;
+		return InternalStreamAsArray();
 	}
 
 	public byte[] ToByteArray_ORIGINAL()
@@ -436,12 +434,12 @@ public class ReplayData
 		byte[] res = internalReplayStream.ToArray();
 		replayProfiler.AddSubdivision (" copy byte[]: ");
 		
-		var res2 =System.Convert.ToBase64String(res);
+		var base64String =System.Convert.ToBase64String(res);
 		replayProfiler.AddSubdivision (" toBase64: ");
 		
 		replayProfiler.LogReport();
 		
-		return res2;
+		return base64String;
 		
 	}
 	

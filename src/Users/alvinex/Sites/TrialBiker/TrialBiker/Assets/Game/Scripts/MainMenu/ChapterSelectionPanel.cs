@@ -29,16 +29,16 @@ public class ChapterSelectionPanel : BasePanel
 		foreach(ChapterData chapterData in LevelsManager.Instance.chapters)
 		{
 			string chapterName = chapterData.chapterName;
-			GameObject obj = NGUITools.AddChild(chapterButtonsParent, chapterButtonPrefab);
-			ChapterButton chapterButton = obj.GetComponent<ChapterButton>();
+			GameObject buttonObject = NGUITools.AddChild(chapterButtonsParent, chapterButtonPrefab);
+			ChapterButton chapterButton = buttonObject.GetComponent<ChapterButton>();
 			chapterButton.Setup(this, chapterName, chapterNum+1);
 			chapterNum++;
 		}
 
         if (chapterButtonComingSoonPrefab != null)
         {
-			GameObject obj = NGUITools.AddChild(chapterButtonsParent, chapterButtonComingSoonPrefab);
-			ChapterButton chapterButton = obj.GetComponent<ChapterButton>();
+			GameObject buttonObject = NGUITools.AddChild(chapterButtonsParent, chapterButtonComingSoonPrefab);
+			ChapterButton chapterButton = buttonObject.GetComponent<ChapterButton>();
 			chapterButton.Setup(this, "Chapter_ComingSoon", -1);
         }
 

@@ -267,7 +267,7 @@ public class CreditsPanel : BasePanel
             float picturePadding = pieceSize / 5f;
             for (int i = 0; i < pictureTextures.Count; ++i)
             {
-                float pictureStart = (float)i / (float)pictureTextures.Count;
+                float pictureStart = (float)i / pictureTextures.Count;
                 float pictureEnd = pictureStart + pieceSize;
 
                 if (completion >= pictureStart && completion <= pictureEnd - picturePadding)
