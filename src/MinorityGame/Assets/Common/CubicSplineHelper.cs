@@ -190,7 +190,7 @@ namespace Minority
 				int samples = (i == points.Count - 2) ? in_samplesPerInterval + 1 : in_samplesPerInterval;
 				for (int j = 0; j < samples; ++j)
 				{
-					float alpha = (float)j / (float)in_samplesPerInterval;
+					float alpha = (float)j / in_samplesPerInterval;
 					Vector3 nextPos = EvaluateSplinePoint(i, alpha);
 					arcLength += (nextPos - pos).magnitude;
 					float value = Mathf.Lerp(points[i].value, points[i+1].value, alpha);

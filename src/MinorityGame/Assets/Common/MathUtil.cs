@@ -14,8 +14,7 @@ namespace Minority
 		//--------------------------------------------------------------------------------
 		public static Vector3 ScreenToXYPlane(Vector2 in_screenPosition)
 		{
-			Camera main = Camera.main;
-			Ray ray = main.ScreenPointToRay(in_screenPosition);
+			Ray ray = Camera.main.ScreenPointToRay(in_screenPosition);
 			float rayDistance;
 			xyPlane.Raycast(ray, out rayDistance);
 			return ray.origin + ray.direction * rayDistance;
@@ -393,7 +392,7 @@ namespace Minority
 		// round value to digits decimal digits
 		public static float Round(float value, int digits)
 		{
-			float mult = Mathf.Pow(10f, (float)digits);
+			float mult = Mathf.Pow(10f, digits);
 			return Mathf.Round(value*mult) / mult;
 		}
 	}

@@ -73,8 +73,7 @@ public class StoryLevelPopup : Popup
 	void SendDirtyScore()
 	{
 		scoreLoadingIcon.SetActive(true);
-		string text = Localization.instance.Get("Popup_SendingScore");
-		waitingPopup = PopupManager.instance.InsertWaitingPopup(text);
+		waitingPopup = PopupManager.instance.InsertWaitingPopup(Localization.instance.Get("Popup_SendingScore"));
 		StartCoroutine(GameManager.Instance.SendDirtyScoreToServer(levelName, OnDirtyScoreSent));
 	}
 	

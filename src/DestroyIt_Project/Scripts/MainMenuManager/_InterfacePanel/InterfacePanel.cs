@@ -439,7 +439,7 @@ public class InterfacePanel : BasePanel
             lastSliderValue = sliderValue;
             if (AkSoundEngine.IsInitialized())
             {
-                AkSoundEngine.SetRTPCValue(AK.GAME_PARAMETERS.POWER_CHORD_LENGHT, (float)lastSliderValue);
+                AkSoundEngine.SetRTPCValue(AK.GAME_PARAMETERS.POWER_CHORD_LENGHT, lastSliderValue);
                 AkSoundEngine.PostEvent(AK.EVENTS.POWER_CHORD_INCREMENT, vehicle.gameObject);
             }
         }

@@ -357,7 +357,7 @@ public class Connector : BaseVehiclePart
 		snappedToPart = null;
 		
 		bool initialChassisLengthCheck = false;
-		if(childParts.Count == 1 && ((ChassisPart)childParts[0]).Length() <= 0.5f)
+		if(childParts.Count == 1 && ((ChassisPart)childParts[0]).Length() <= ChassisPart.MinLength)
 		{
 			initialChassisLengthCheck = true;
 		}
@@ -373,7 +373,7 @@ public class Connector : BaseVehiclePart
 		bool postChassisLengthCheck = false;
 		
 		bool playSnapSound = false;
-		if(childParts.Count == 1 && ((ChassisPart)childParts[0]).Length() <= 0.5f)
+		if(childParts.Count == 1 && ((ChassisPart)childParts[0]).Length() <= ChassisPart.MinLength)
 		{
 			postChassisLengthCheck = true;
 		}
