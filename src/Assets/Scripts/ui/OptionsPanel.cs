@@ -23,9 +23,7 @@ public class OptionsPanel : BasePanel
 	protected override void OnActivate() {
 		updatedOnce = false;
 
-		if(langLabel != null) {
-			langLabel.text = Localization.instance.currentLanguage;
-		}
+		UpdateLanguageLabel();
 
 		GameManager.Instance.vehicle.RequestMenuMusic(AK.EVENTS.MUSIC_MENU_ENTER, true, false);
 		
@@ -57,6 +55,12 @@ public class OptionsPanel : BasePanel
 	
 	void UpdatePlayerIdLabel() {
 		playerIdLabel.text = string.Format(Localization.instance.Get("Help_PlayerId"), GameServer.Instance.SavedPlayerId);
+	}
+
+	void UpdateLanguageLabel() {
+		if(langLabel != null) {
+			langLabel.text = Localization.instance.currentLanguage;
+		}
 	}
 
 	protected override void OnDeactivate() {
@@ -197,9 +201,7 @@ public class OptionsPanel : BasePanel
 				AkSoundEngine.PostEvent(AK.EVENTS.UI_SELECTION, this.gameObject);
 				
 				Localization.instance.currentLanguage = "English";
-				if(langLabel != null) {
-					langLabel.text = Localization.instance.currentLanguage;
-				}
+				UpdateLanguageLabel();
 				
 				UpdatePlayerIdLabel();
 				UpdateFacebookOption();
@@ -214,9 +216,7 @@ public class OptionsPanel : BasePanel
 				AkSoundEngine.PostEvent(AK.EVENTS.UI_SELECTION, this.gameObject);
 				
 				Localization.instance.currentLanguage = "French";
-				if(langLabel != null) {
-					langLabel.text = Localization.instance.currentLanguage;
-				}
+				UpdateLanguageLabel();
 				
 				UpdatePlayerIdLabel();
 				UpdateFacebookOption();
